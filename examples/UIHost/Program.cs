@@ -1,0 +1,9 @@
+using System;
+using System.IO;
+
+if (args.Length < 1 || !Directory.Exists(args[0]))
+{
+    Console.Error.WriteLine("usage: dotnet run --project examples/UIHost -- <folder>");
+    return 1;
+}
+return 0;
