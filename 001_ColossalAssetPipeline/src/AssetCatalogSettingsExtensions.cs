@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 using Colossal.AssetPipeline.Importers;
 using Colossal.Core.Utils;
 

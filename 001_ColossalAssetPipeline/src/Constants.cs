@@ -270,6 +270,7 @@ public static class Constants
         public const string kNormal =                   "_Normal";                  // *deprecated* Legacy normal map
         public const string kNormalMap =                "_NormalMap";               // Standard normal map
         public const string kEmissiveColorMap =         "_EmissiveColorMap";        // Standard emissive map
+        public const string BakedEmissive =             "_BakedEmissive";           // Emissive baked by EmissiveBakingPostProcessor
         public const string kMainTex =                  "_MainTex";                 // Only b channel (blue), contains 4 semi-independent emissive sub-mask
         public const string kEmissiveMask =             "_Emissive";
         public const string kEmissive0 =                "_Emissive0";

@@ -1,4 +1,4 @@
-using Colossal.AssetPipeline.Importers.ModelImporter;
+using static Colossal.AssetPipeline.Importers.ModelImporter;
 using UnityEngine.Rendering;
 
 namespace Colossal.AssetPipeline {

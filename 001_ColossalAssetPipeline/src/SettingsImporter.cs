@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Colossal.AssetPipeline.Diagnostic;
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.Collections;

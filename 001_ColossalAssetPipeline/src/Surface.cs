@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Colossal.AssetPipeline.Importers.TextureImporter;
+using static Colossal.AssetPipeline.Importers.TextureImporter;
 using UnityEngine;
 
 namespace Colossal.AssetPipeline {

@@ -87,7 +87,7 @@ namespace Colossal.UI
                     {
                         foreach (var host_location in paths)
                         {
-                            var root = host_location.location;
+                            var root = host_location.url;
                             // Plain string concatenation is used instead of Path.Combine because
                             // uri.Path starts with '/', and Path.Combine would discard the root.
                             // When several roots contain the main file, the last match wins.
@@ -105,7 +105,7 @@ namespace Colossal.UI
                         // save all watchers
                         foreach (var host_location in paths)
                         {
-                            var root = host_location.location;
+                            var root = host_location.url;
                             try
                             {
                                 var watcher = new BufferedFileSystemWatcher(root, "*.*", true);

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 using Colossal.AssetPipeline.Native;
 using Colossal.Json;
 using Unity.Collections;
@@ -79,7 +79,7 @@ namespace Colossal.AssetPipeline.Importers
             var outputTexture = new Texture(Path.GetFileNameWithoutExtension(filePath), filePath, file.Length, isSRGB);
             outputTexture.normalMap = importSettings.normalMap;
 
-            NativeTextures.ImageInfo imgInfo;
+            NativeTextures.ImageFileInfo imgInfo;
             if (NativeTextures.FileGetInfo(
                 (IntPtr)file.GetUnsafeReadOnlyPtr(),
                 file.Length,
@@ -121,10 +121,10 @@ namespace Colossal.AssetPipeline.Importers
             if (importSettings.keep16Bit)
                 outputTexture.Ensure16BitsPerChannel();
 
-            // The sRGB flag for mip filtering comes from the wrap mode, not from isSRGB.
+            // The clamp flag for mip filtering comes from the wrap mode.
             if (importSettings.computeMips)
                 outputTexture.ComputeMips(
-                    useSrgb: importSettings.wrapMode == TextureWrapMode.Clamp,
+                    wrapClamp: importSettings.wrapMode == TextureWrapMode.Clamp,
                     alphaIsTransparency: importSettings.alphaIsTransparency
                     );
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 using Colossal.Json;
 using Unity.Burst;
 using Unity.Collections;

@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 using Colossal.AssetPipeline.Collectors;
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 
 namespace Colossal.AssetPipeline.Importers
 {
@@ -241,7 +241,7 @@ namespace Colossal.AssetPipeline.Importers
             public List<NativeArray<byte>> compressedMips = new();
 
             private bool sRGB;
-            public string name { get; init; }
+            public string name { get; private set; }
             public int width => info.width;
             public int height => info.height;
             public int mipsCount => compressedMips.Count > 0 ? compressedMipsCount : rawMipsCount;
@@ -787,6 +787,23 @@ namespace Colossal.AssetPipeline.Importers
                     dst[chDst] = src[chSrc];
                     src += srcChannels;
                     dst += dstChannels;
+                }
+            }
+
+            [BurstCompile]
+            private static unsafe void SwapChannelsImpl<T>(int width, int height, T* a, T* b,
+                int aChannels, int bChannels, int chA, int chB)
+                where T : unmanaged
+            {
+                // Same walk as CopyChannelImpl, but the two selected channels trade values. With
+                // a and b on the same buffer this swaps two channels of one texture.
+                for (int _i = 0, _c = width * height; _i != _c; _i++)
+                {
+                    T tmp = a[chA];
+                    a[chA] = b[chB];
+                    b[chB] = tmp;
+                    a += aChannels;
+                    b += bChannels;
                 }
             }
 

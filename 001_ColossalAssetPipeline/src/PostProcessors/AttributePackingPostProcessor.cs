@@ -17,7 +17,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 {
 	// Always applied in the pipeline
 	[BurstCompile]
-	public class AttributePackingPostProcessor : IGeometryPostProcessor, ISettingable
+	public partial class AttributePackingPostProcessor : IGeometryPostProcessor, ISettingable
 	{
 		static readonly ProfilerMarker s_ProfExecute = new ProfilerMarker("AttributePackingPostProcessor.Execute");
 
@@ -82,7 +82,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 		{
 			using var markerScope = s_ProfExecute.Auto();
 
-			using (var step = report.AddImportStep($"Post processed by {GetPostProcessorString(GetType())} - " +
+			using (var step = report.AddImportStep($"Post processed by {PPUtils.GetPostProcessorString(GetType())} - " +
 							 $"Import settings: {settings.ToJSONString()}"))
 			{
 				var model = modelAsset.instance[modelIndex];
@@ -94,7 +94,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 		{
 			using var markerScope = s_ProfExecute.Auto();
 
-			using (report.AddImportStep($"Post processed by {GetPostProcessorString(GetType())} - " +
+			using (report.AddImportStep($"Post processed by {PPUtils.GetPostProcessorString(GetType())} - " +
 							 $"Import settings: {settings.ToJSONString()}"))
 			{
 				foreach (var asset in assets)

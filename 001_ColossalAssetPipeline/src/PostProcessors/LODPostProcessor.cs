@@ -13,6 +13,7 @@ using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
 using Unity.Profiling;
 using UnityEngine;
+using VertexAttribute = UnityEngine.Rendering.VertexAttribute;
 
 namespace Colossal.AssetPipeline.PostProcessors
 {

@@ -302,11 +302,11 @@ namespace Colossal.AssetPipeline.PostProcessors
 
         public void Execute(Context context,
             List<LOD> assets,
-            (Report report, Report.Asset asset, Report.AssetData reportData, Report.AssetData[] processedData) report)
+            (Report report, Report.Asset assetReport, Report.AssetData srcReportData, Report.AssetData[] ldoReportData) report)
         {
             using var scope = s_ProfExecute.Auto();
 
-            using var importStep = report.reportData.AddImportStep(
+            using var importStep = report.srcReportData.AddImportStep(
                 $"Post processed by {PPUtils.GetPostProcessorString(GetType(), true)} - Import settings: {Colossal.Json.Extensions.ToJSONString(context.settings, Colossal.Json.EncodeOptions.ReadableJson)}");
 
             for (int i = 0; i < assets.Count; i++)

@@ -327,7 +327,7 @@ namespace Colossal.AssetPipeline.PostProcessors
             {
                 m_Shader = new DetectModelNeedsAlphaClipShader
                 {
-                    m_TextureData = texture.GetRawMipData(0),
+                    m_TextureData = texture.GetRawMipData(0, 0),
                     m_TextureWidth = texture.width,
                     m_TextureHeight = texture.height,
                     m_UsesAlpha = &hasAlpha,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
-using Colossal.AssetPipeline.Importers.TextureImporter;
+using static Colossal.AssetPipeline.Importers.TextureImporter;
 using Colossal.AssetPipeline.Native;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
@@ -138,7 +138,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
         }
 
         public void Execute(Context context, ModelAsset model, int modelIndex, Surface surface, (Report report, 
-            Report.Asset assetReport, Report.FileReport fileReport, Report.AssetData reportData) report)
+            Report.Asset assetReport, Report.FileReport reportEntry, Report.AssetData reportData) report)
         {
             using var _ = s_ProfExecute.Auto();
 
@@ -189,14 +189,16 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                 }
                 
                 List<TriangleGroup> resultIndiv;
+                List<Triangle> triangles;
+                Dictionary<int, List<int>> neighbors;
                 
                 {
                     using var _1 = s_Gather.Auto();
                     
                     // A true result means a triangle had more lights than fit. That stops the
                     // import rather than dropping lights.
-                    if (Helpers.GatherTriangles(textures, indices, uvData, width, height, out var triangles,
-                            out var neighbors, error))
+                    if (Helpers.GatherTriangles(textures, indices, uvData, width, height, out triangles,
+                            out neighbors, error))
                     {
                         throw new InvalidProgramException($"Too many lights assigned to individual triangles, model {modelInst.name}");
                     }
@@ -241,7 +243,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                             TriangleGroup sourceGroup = separated[i];
                             Helpers.SortGroup(sourceGroup, neighbors, triangles);
                             List<TriangleGroup> results = new List<TriangleGroup>();
-                            Helpers.SplitGroups(sourceGroup, triangles, meshData, indices, results);
+                            Helpers.SplitGroups(sourceGroup, triangles, meshData, indices.AsSpan(), results);
                             // The split groups are put back into resultIndiv, the list that is
                             // rendered next.
                             Helpers.PreserveOrdering(results, resultIndiv);
@@ -342,7 +344,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                     report.report.AddAssetData(asset.name, typeof(Texture), true).AddFile(asset);
                     
                     surface.AddProperty(Constants.Material.BakedEmissive, texture);
-                    surface.AddKeyword(Constants.Material.kEmissiveProcedural);
+                    surface.AddKeyword(Constants.Material.Keyword.kEmissiveProcedural);
                 }
                 
                 // Only valid layers are recorded, and each keeps its original slot number as

@@ -20,6 +20,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
     public class EmissiveLayers
     {
         public const int kMaxIDs = 256;
+        public const uint MaxLayers = kMaxIDs;
 
         public readonly EmissiveLayerData[] layers = new EmissiveLayerData[kMaxIDs];
 

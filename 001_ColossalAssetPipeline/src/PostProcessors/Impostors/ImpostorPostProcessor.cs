@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
-using Colossal.AssetPipeline.Importers.ModelImporter;
-using Colossal.AssetPipeline.Importers.TextureImporter;
+using static Colossal.AssetPipeline.Importers.ModelImporter;
+using static Colossal.AssetPipeline.Importers.TextureImporter;
 using Colossal.AssetPipeline.Native.Burst;
 using Colossal.Json;
 using Colossal.Mathematics;
@@ -206,7 +206,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
             using var importStep = report.AddImportStep($"Post processed by {PPUtils.GetPostProcessorString(GetType())} - Import settings: {settings.ToJSONString()}");
 		    
             // Only the first LOD is baked; the new LOD is built from its hierarchy.
-            using var templateGameObject = asset[0].ToGameObject();
+            using var templateGameObject = asset[0].ToGameObject(true);
             using var bakeMaterials = new BakeMaterials();
 
             Dictionary<Shader, Material> userShaderBindings = new Dictionary<Shader, Material>();
@@ -263,7 +263,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                         var textureName = $"{name}{texture2.name}";
                     
                         var debugOutput = $"{GetType().Name}/" + assetRootPath  + $"/{textureName}";
-                        var textureAsset = TextureAsset.CreateDummy(textureName, debugOutput);
+                        var textureAsset = TextureAsset.CreateDummy(textureName, debugOutput, false);
                         var texReport = report.Item2.AddFile(textureAsset);
                         dataReport.AddFile(textureAsset);
                         
@@ -273,7 +273,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                             jsonTexture.sourceAsset = textureAsset;
                             // Mips are computed with the clamp flag when the texture is set to
                             // clamp wrap mode.
-                            jsonTexture.ComputeMips(jsonTexture.wrapMode == TextureWrapMode.Clamp);
+                            jsonTexture.ComputeMips(jsonTexture.wrapMode == TextureWrapMode.Clamp, false);
                             jsonTexture.CompressBC(3);
                         
                             var textureDataReport = report.Item1.AddAssetData(textureAsset.name, typeof(Importers.TextureImporter.Texture), true);
@@ -296,7 +296,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 Geometry generatedGeometry = new Geometry(new[] { CreateModel(geometryName, output.mesh, output.sphericalshot.bounds) });
             
                 ModelAsset generatedModel =
-                    ModelAsset.CreateDummy(geometryName, GetType().Name + "/" + assetRootPath + "/" + geometryName);
+                    ModelAsset.CreateDummy(geometryName, GetType().Name + "/" + assetRootPath + "/" + geometryName, true);
             
                 var geoReportModel = report.Item2.AddFile(generatedModel);
                 geoDataReport.AddFile(generatedModel);

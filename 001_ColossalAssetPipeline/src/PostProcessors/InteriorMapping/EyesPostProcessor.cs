@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 using Colossal.AssetPipeline.Importers;
-using Colossal.AssetPipeline.Importers.ModelImporter;
+using static Colossal.AssetPipeline.Importers.ModelImporter;
 using Colossal.AssetPipeline.Native.Burst;
 using Colossal.Json;
 using Unity.Collections;

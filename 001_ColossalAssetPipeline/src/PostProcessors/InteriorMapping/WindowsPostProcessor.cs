@@ -1,4 +1,4 @@
-using Colossal.AssetPipeline.Diagnostic.Report;
+using static Colossal.AssetPipeline.Diagnostic.Report;
 using Colossal.AssetPipeline.Importers;
 using Colossal.Json;
 using Colossal.Logging;

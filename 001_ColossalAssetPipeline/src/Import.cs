@@ -1,0 +1,4 @@
+// The namespace HashUtils.cs names in a using; it holds no types.
+namespace Colossal.AssetPipeline.Import
+{
+}

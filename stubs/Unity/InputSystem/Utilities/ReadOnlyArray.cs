@@ -1,0 +1,31 @@
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem.Utilities.ReadOnlyArray<T>): a read-only view of an array.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine.InputSystem.Utilities
+{
+    public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    {
+        private readonly TValue[] m_Array;
+
+        public ReadOnlyArray(TValue[] array)
+        {
+            m_Array = array;
+        }
+
+        public int Count => m_Array?.Length ?? 0;
+
+        public TValue this[int index] => m_Array[index];
+
+        public IEnumerator<TValue> GetEnumerator()
+        {
+            for (int i = 0; i < Count; i++)
+                yield return m_Array[i];
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}
