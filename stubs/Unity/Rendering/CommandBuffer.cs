@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.CommandBuffer, CommandBufferPool): a list of
-// rendering commands. Draws and blits record nothing; only the choice of render target and its
-// clears are kept, and run when the buffer is executed.
+// Stand-in for the Unity engine (UnityEngine.Rendering.CommandBuffer, CommandBufferPool): a list of rendering commands. Draws and blits record nothing; only the choice of render target and its clears are kept, and run when the buffer is executed.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Experimental.Rendering;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity render pipeline core (UnityEngine.Rendering.CoreUtils): engine materials
-// and object destruction.
+// Stand-in for the Unity render pipeline core (UnityEngine.Rendering.CoreUtils): engine materials and object destruction.
 namespace UnityEngine.Rendering
 {
     public static class CoreUtils

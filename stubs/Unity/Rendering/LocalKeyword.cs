@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.LocalKeyword, ShaderPropertyType): a
-// shader keyword by name in the space of one shader, and the kinds of shader property.
+// Stand-in for the Unity engine (UnityEngine.Rendering.LocalKeyword, ShaderPropertyType): a shader keyword by name in the space of one shader, and the kinds of shader property.
 namespace UnityEngine.Rendering
 {
     public readonly struct LocalKeyword

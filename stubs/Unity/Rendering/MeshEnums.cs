@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.IndexFormat, MeshUpdateFlags): the index
-// size of a mesh and the checks a mesh update may skip.
+// Stand-in for the Unity engine (UnityEngine.Rendering.IndexFormat, MeshUpdateFlags): the index size of a mesh and the checks a mesh update may skip.
 using System;
 
 namespace UnityEngine.Rendering

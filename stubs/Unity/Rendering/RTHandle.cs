@@ -1,5 +1,4 @@
-// Stand-in for the Unity render pipeline core (UnityEngine.Rendering.RTHandle, RTHandles,
-// TextureXR): handles to render textures allocated without a graphics device.
+// Stand-in for the Unity render pipeline core (UnityEngine.Rendering.RTHandle, RTHandles, TextureXR): handles to render textures allocated without a graphics device.
 using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine.Rendering

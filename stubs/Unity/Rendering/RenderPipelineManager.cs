@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.RenderPipelineManager,
-// ScriptableRenderContext): the frame events of the render pipeline, raised by EngineLoop.Tick.
+// Stand-in for the Unity engine (UnityEngine.Rendering.RenderPipelineManager, ScriptableRenderContext): the frame events of the render pipeline, raised by EngineLoop.Tick.
 using System;
 
 namespace UnityEngine.Rendering

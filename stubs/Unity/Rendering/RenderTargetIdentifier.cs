@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.RenderTargetIdentifier): names a render
-// target by built-in type, property id or texture.
+// Stand-in for the Unity engine (UnityEngine.Rendering.RenderTargetIdentifier): names a render target by built-in type, property id or texture.
 namespace UnityEngine.Rendering
 {
     public struct RenderTargetIdentifier

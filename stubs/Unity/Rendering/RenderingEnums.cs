@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering enums: TextureDimension, ColorWriteMask,
-// ClearFlag, GraphicsDeviceType, BuiltinRenderTextureType, RenderBufferLoadAction, RenderBufferStoreAction).
+// Stand-in for the Unity engine (UnityEngine.Rendering enums: TextureDimension, ColorWriteMask, ClearFlag, GraphicsDeviceType, BuiltinRenderTextureType, RenderBufferLoadAction, RenderBufferStoreAction).
 using System;
 
 namespace UnityEngine.Rendering

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.SubMeshDescriptor): the index range,
-// topology, vertex range and bounds of one submesh.
+// Stand-in for the Unity engine (UnityEngine.Rendering.SubMeshDescriptor): the index range, topology, vertex range and bounds of one submesh.
 namespace UnityEngine.Rendering
 {
     public struct SubMeshDescriptor

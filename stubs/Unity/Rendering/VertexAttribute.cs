@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.VertexAttribute, VertexAttributeFormat):
-// the vertex attributes of a mesh, in Unity's fixed layout order, and their component formats.
+// Stand-in for the Unity engine (UnityEngine.Rendering.VertexAttribute, VertexAttributeFormat): the vertex attributes of a mesh, in Unity's fixed layout order, and their component formats.
 namespace UnityEngine.Rendering
 {
     public enum VertexAttribute

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Rendering.VertexAttributeDescriptor): one attribute
-// of a mesh vertex layout (attribute, format, dimension and the stream it lives in).
+// Stand-in for the Unity engine (UnityEngine.Rendering.VertexAttributeDescriptor): one attribute of a mesh vertex layout (attribute, format, dimension and the stream it lives in).
 using System;
 
 namespace UnityEngine.Rendering

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Application, RuntimePlatform): the running player's
-// version, platform and folders; the data folder is the program's own folder.
+// Stand-in for the Unity engine (UnityEngine.Application, RuntimePlatform): the running player's version, platform and folders; the data folder is the program's own folder.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.AsyncOperation, ResourceRequest): an operation a
-// coroutine can wait on; the stand-in's operations finish through Complete().
+// Stand-in for the Unity engine (UnityEngine.AsyncOperation, ResourceRequest): an operation a coroutine can wait on; the stand-in's operations finish through Complete().
 namespace UnityEngine
 {
     public class AsyncOperation : YieldInstruction

@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.RuntimeInitializeOnLoadMethodAttribute,
-// RuntimeInitializeLoadType): marks a method the engine calls at start-up; a host calls them
-// through EngineLoop.RunInitializeOnLoadMethods.
+// Stand-in for the Unity engine (UnityEngine.RuntimeInitializeOnLoadMethodAttribute, RuntimeInitializeLoadType): marks a method the engine calls at start-up; a host calls them through EngineLoop.RunInitializeOnLoadMethods.
 using System;
 
 namespace UnityEngine

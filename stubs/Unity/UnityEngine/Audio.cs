@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.AudioClip, AudioSource): there is no audio device, so a
-// source only keeps its clip and play state, and a streamed clip keeps the reader nothing calls.
+// Stand-in for the Unity engine (UnityEngine.AudioClip, AudioSource): there is no audio device, so a source only keeps its clip and play state, and a streamed clip keeps the reader nothing calls.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Camera, CameraType, CameraClearFlags): a camera that
-// keeps its settings and renders nothing; Render only clears its target to the background colour.
+// Stand-in for the Unity engine (UnityEngine.Camera, CameraType, CameraClearFlags): a camera that keeps its settings and renders nothing; Render only clears its target to the background colour.
 using System.Collections.Generic;
 
 namespace UnityEngine

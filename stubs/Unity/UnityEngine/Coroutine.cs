@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Coroutine, YieldInstruction): what a coroutine
-// yields, and the running coroutine itself.
+// Stand-in for the Unity engine (UnityEngine.Coroutine, YieldInstruction): what a coroutine yields, and the running coroutine itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;

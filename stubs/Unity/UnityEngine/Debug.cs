@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Debug): log messages go to the console, warnings and
-// errors to the error stream.
+// Stand-in for the Unity engine (UnityEngine.Debug): log messages go to the console, warnings and errors to the error stream.
 using System;
 
 namespace UnityEngine

@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine's player loop (not a Unity API): the host of a library calls Tick
-// once per frame to play the engine's part: advance Time, resume coroutines, then raise the render
-// pipeline's frame events with the custom passes of every camera.
+// Stand-in for the Unity engine's player loop (not a Unity API): the host of a library calls Tick once per frame to play the engine's part: advance Time, resume coroutines, then raise the render pipeline's frame events with the custom passes of every camera.
 using System;
 using System.Linq;
 using System.Reflection;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.GameObject): a scene object holding its components,
-// always with a Transform first.
+// Stand-in for the Unity engine (UnityEngine.GameObject): a scene object holding its components, always with a Transform first.
 using System;
 using System.Collections.Generic;
 

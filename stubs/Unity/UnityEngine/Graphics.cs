@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Graphics, GL): drawing calls with no graphics device.
-// Blits and command buffers draw nothing; clears are remembered by the target render texture.
+// Stand-in for the Unity engine (UnityEngine.Graphics, GL): drawing calls with no graphics device. Blits and command buffers draw nothing; clears are remembered by the target render texture.
 using UnityEngine.Rendering;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.ImageConversion): encodes a readable texture as an
-// uncompressed TGA image (32-bit with alpha, else 24-bit; rows bottom up, as textures keep them).
+// Stand-in for the Unity engine (UnityEngine.ImageConversion): encodes a readable texture as an uncompressed TGA image (32-bit with alpha, else 24-bit; rows bottom up, as textures keep them).
 using System.IO;
 using UnityEngine.Experimental.Rendering;
 

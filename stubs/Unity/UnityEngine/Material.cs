@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Material): a shader with the property values and
-// keywords set on it, kept and given back by name or property id.
+// Stand-in for the Unity engine (UnityEngine.Material): a shader with the property values and keywords set on it, kept and given back by name or property id.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.MaterialPropertyBlock): per-draw property values,
-// kept by property id for draws that render nothing.
+// Stand-in for the Unity engine (UnityEngine.MaterialPropertyBlock): per-draw property values, kept by property id for draws that render nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine

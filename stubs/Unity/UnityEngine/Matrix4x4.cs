@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Matrix4x4): a column-major 4x4 float matrix with
-// Unity's transforms (TRS, inverse, point and vector multiplication).
+// Stand-in for the Unity engine (UnityEngine.Matrix4x4): a column-major 4x4 float matrix with Unity's transforms (TRS, inverse, point and vector multiplication).
 using System;
 using System.Globalization;
 

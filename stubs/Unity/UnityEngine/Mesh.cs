@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Mesh): vertex streams laid out by their attribute
-// descriptors, an index buffer, submeshes, bind poses and blend shapes, all kept on the CPU and
-// given back through both the simple (vertices, triangles, ...) and the advanced API.
+// Stand-in for the Unity engine (UnityEngine.Mesh): vertex streams laid out by their attribute descriptors, an index buffer, submeshes, bind poses and blend shapes, all kept on the CPU and given back through both the simple (vertices, triangles, ...) and the advanced API.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.MonoBehaviour): a script component that runs
-// coroutines on the stand-in's frame loop (see EngineLoop).
+// Stand-in for the Unity engine (UnityEngine.MonoBehaviour): a script component that runs coroutines on the stand-in's frame loop (see EngineLoop).
 using System.Collections;
 
 namespace UnityEngine

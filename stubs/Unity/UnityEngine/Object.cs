@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Object): the base of engine objects, with Unity's
-// null semantics (a destroyed object compares equal to null).
+// Stand-in for the Unity engine (UnityEngine.Object): the base of engine objects, with Unity's null semantics (a destroyed object compares equal to null).
 using System;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.QualitySettings, ColorSpace): the project renders in
-// linear colour space.
+// Stand-in for the Unity engine (UnityEngine.QualitySettings, ColorSpace): the project renders in linear colour space.
 namespace UnityEngine
 {
     public enum ColorSpace

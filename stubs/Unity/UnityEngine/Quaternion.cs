@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Quaternion): unit rotations with Unity's conventions
-// (left-handed, Euler angles in degrees applied Z, then X, then Y).
+// Stand-in for the Unity engine (UnityEngine.Quaternion): unit rotations with Unity's conventions (left-handed, Euler angles in degrees applied Z, then X, then Y).
 using System;
 using System.Globalization;
 

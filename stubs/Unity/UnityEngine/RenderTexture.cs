@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.RenderTexture, RenderTextureFormat,
-// RenderTextureReadWrite, RenderBuffer): a render target that keeps its description; nothing is
-// rendered into it, it only remembers the colour it was last cleared to.
+// Stand-in for the Unity engine (UnityEngine.RenderTexture, RenderTextureFormat, RenderTextureReadWrite, RenderBuffer): a render target that keeps its description; nothing is rendered into it, it only remembers the colour it was last cleared to.
 using System.Collections.Generic;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Renderer, MeshRenderer, SkinnedMeshRenderer,
-// MeshFilter): components that keep the mesh and materials an object is drawn with.
+// Stand-in for the Unity engine (UnityEngine.Renderer, MeshRenderer, SkinnedMeshRenderer, MeshFilter): components that keep the mesh and materials an object is drawn with.
 using System;
 
 namespace UnityEngine

@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Resources): the game's Resources content is not part
-// of this project. A material preset (missing art) loads as a blank placeholder material; every
-// other lookup (textures, pipeline assets) answers null, which its callers treat as absent.
+// Stand-in for the Unity engine (UnityEngine.Resources): the game's Resources content is not part of this project. A material preset (missing art) loads as a blank placeholder material; every other lookup (textures, pipeline assets) answers null, which its callers treat as absent.
 using System;
 using System.Collections.Generic;
 

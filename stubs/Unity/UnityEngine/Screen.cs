@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Screen): the size of the player window; a host sets
-// it with SetResolution (the full-screen flag is ignored).
+// Stand-in for the Unity engine (UnityEngine.Screen): the size of the player window; a host sets it with SetResolution (the full-screen flag is ignored).
 namespace UnityEngine
 {
     public static class Screen

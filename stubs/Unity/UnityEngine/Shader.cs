@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Shader): shaders are not compiled here, so Find gives
-// a named placeholder that declares no properties; PropertyToID gives stable ids per name.
+// Stand-in for the Unity engine (UnityEngine.Shader): shaders are not compiled here, so Find gives a named placeholder that declares no properties; PropertyToID gives stable ids per name.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;

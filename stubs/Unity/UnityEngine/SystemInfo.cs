@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.SystemInfo): the device as the stand-in presents it,
-// a null graphics device that accepts every render texture format.
+// Stand-in for the Unity engine (UnityEngine.SystemInfo): the device as the stand-in presents it, a null graphics device that accepts every render texture format.
 using System;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: reads and writes single texels of the uncompressed graphics
-// formats as colours, for the CPU pixel accessors of the textures.
+// Stand-in for the Unity engine: reads and writes single texels of the uncompressed graphics formats as colours, for the CPU pixel accessors of the textures.
 using System;
 using UnityEngine.Experimental.Rendering;
 

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Texture, TextureWrapMode, FilterMode): the base of
-// textures, keeping its size, format and sampling settings on the CPU.
+// Stand-in for the Unity engine (UnityEngine.Texture, TextureWrapMode, FilterMode): the base of textures, keeping its size, format and sampling settings on the CPU.
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Texture2D): a 2D texture whose mip chain is kept on
-// the CPU in one block of native memory, mip 0 first, and given back through the pixel accessors.
+// Stand-in for the Unity engine (UnityEngine.Texture2D): a 2D texture whose mip chain is kept on the CPU in one block of native memory, mip 0 first, and given back through the pixel accessors.
 using System;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Texture2DArray): a stack of same-sized 2D textures
-// whose mip chains are kept on the CPU, element after element.
+// Stand-in for the Unity engine (UnityEngine.Texture2DArray): a stack of same-sized 2D textures whose mip chains are kept on the CPU, element after element.
 using System;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Transform): position, rotation and scale of a game
-// object within its parent's space, and the hierarchy of children.
+// Stand-in for the Unity engine (UnityEngine.Transform): position, rotation and scale of a game object within its parent's space, and the hierarchy of children.
 using System.Collections.Generic;
 
 namespace UnityEngine

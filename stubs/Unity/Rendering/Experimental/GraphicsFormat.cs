@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Experimental.Rendering.GraphicsFormat,
-// TextureCreationFlags): texel formats by Unity's values, and the flags of texture creation.
+// Stand-in for the Unity engine (UnityEngine.Experimental.Rendering.GraphicsFormat, TextureCreationFlags): texel formats by Unity's values, and the flags of texture creation.
 using System;
 
 namespace UnityEngine.Experimental.Rendering

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Experimental.Rendering.GraphicsFormatUtility): the
-// block size, components, alpha, colour space and mip sizes of each graphics format.
+// Stand-in for the Unity engine (UnityEngine.Experimental.Rendering.GraphicsFormatUtility): the block size, components, alpha, colour space and mip sizes of each graphics format.
 using System;
 
 namespace UnityEngine.Experimental.Rendering

@@ -1,6 +1,4 @@
-// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.CustomPass,
-// CustomPassInjectionPoint, CustomPassContext, HDCamera): a user pass the pipeline sets up once,
-// executes for each camera of a frame (see EngineLoop.Tick) and cleans up with its volume.
+// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.CustomPass, CustomPassInjectionPoint, CustomPassContext, HDCamera): a user pass the pipeline sets up once, executes for each camera of a frame (see EngineLoop.Tick) and cleans up with its volume.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
-// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.CustomPassVolume):
-// the component holding custom passes; global, so its passes run for every camera.
+// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.CustomPassVolume): the component holding custom passes; global, so its passes run for every camera.
 using System;
 using System.Collections.Generic;
 using System.Linq;

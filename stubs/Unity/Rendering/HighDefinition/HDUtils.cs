@@ -1,5 +1,4 @@
-// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.HDUtils):
-// full-screen draws, which draw nothing without a graphics device.
+// Stand-in for the High Definition Render Pipeline (UnityEngine.Rendering.HighDefinition.HDUtils): full-screen draws, which draw nothing without a graphics device.
 namespace UnityEngine.Rendering.HighDefinition
 {
     public static class HDUtils

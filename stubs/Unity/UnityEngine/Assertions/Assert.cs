@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Assertions.Assert): checks that throw an
-// AssertionException when they fail.
+// Stand-in for the Unity engine (UnityEngine.Assertions.Assert): checks that throw an AssertionException when they fail.
 using System;
 using System.Collections.Generic;
 
