@@ -391,8 +391,9 @@ namespace Colossal.AssetPipeline
             if (settingsRef.assetMapping.TryGetValue("*", out var globalAssets) && !globalAssets.Contains("LODS"))
             {
                 // The negative lookahead matches every name except the ones that have their own
-                // settings file. With no settings files the alternative is "*", taken as a regex.
-                var pattern = $@"(?!({(settingsFiles.Any() ? string.Join("|", settingsFiles.Select(a => a.Item1)) : "*")})$)([^\n]*)";
+                // settings file. With no settings files the alternative is empty, so every name
+                // matches.
+                var pattern = $@"(?!({(settingsFiles.Any() ? string.Join("|", settingsFiles.Select(a => a.Item1)) : "")})$)([^\n]*)";
                 var globalFilter = new List<string> { "#characterLOD.Geometry" };
                 SettingsImporter.ExpandAssetMapping(pattern, globalFilter, ref settingsRef, report);
             }
@@ -556,8 +557,7 @@ namespace Colossal.AssetPipeline
             for (var si = 0; si < extensionSettings.shapeAssets.Count; si++)
             {
                 var shapeAsset = extensionSettings.shapeAssets[si];
-                // Shapes are matched by path, overlays by assetName, and props by assetName here
-                // but by path in the lookup below.
+                // Shapes are matched by path, overlays and props by assetName.
                 if (settings.shapeAssets.All(t => t.path != shapeAsset.path))
                 {
                     for (var index = 0; index < shapeAsset.skinnedRenderObjects.Count; index++)
@@ -603,13 +603,17 @@ namespace Colossal.AssetPipeline
                             settings.templateAssets[redirections[AssetType.Template][overlayAsset.templateIndex]]
                                 .skinnedRenderObjects[overlayMaterialIndex].materialExportIndex.First();
                         overlayAtlasConnection.materialIndex = redirectMaterialIndex;
+                        overlayAsset.overlayMaterialConnections[mi] = overlayAtlasConnection;
 
                         for (int i1 = 0; i1 < overlayAtlasConnection.overlayAtlasInformations.Count; i1++)
                         {
-                            // This appends a copy of a texture entry that is already in the base
-                            // list, and the region texture indices are left as they were.
-                            settings.textures.Add(
-                                settings.textures[overlayAtlasConnection.overlayAtlasInformations[i1].variantRegions.First().textureIndex]);
+                            // The extension's texture of the first region is appended, and the
+                            // region is pointed at it in the base list.
+                            var regions = overlayAtlasConnection.overlayAtlasInformations[i1].variantRegions;
+                            settings.textures.Add(extensionSettings.textures[regions.First().textureIndex]);
+                            var region = regions[0];
+                            region.textureIndex = settings.textures.Count() - 1;
+                            regions[0] = region;
                         }
                     }
 
@@ -646,9 +650,7 @@ namespace Colossal.AssetPipeline
                     settings.propAssets.Add(propAsset);
                 }
 
-                // If no prop shares the path, FindIndex returns -1 and that value is stored as the
-                // redirection.
-                var redirectPropIndex = settings.propAssets.FindIndex(t => t.path == propAsset.path);
+                var redirectPropIndex = settings.propAssets.FindIndex(t => t.assetName == propAsset.assetName);
                 redirections[AssetType.Prop].Add(pi, redirectPropIndex);
             }
 

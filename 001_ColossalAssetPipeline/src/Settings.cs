@@ -524,9 +524,9 @@ namespace Colossal.AssetPipeline
         /// <summary>
         /// Ranks a pattern so that more literal, specific patterns sort first. Each parenthesised
         /// group adds the average length of the word runs inside it, each word run outside groups
-        /// adds its length, and then the count of '.', '*' and '?' characters, negated, is
-        /// subtracted. Example: "(ab|cd)x" scores (2 + 2) / 2 = 2 for the group plus 1 for "x",
-        /// with no operators, giving 3.
+        /// adds its length, and then the count of '.', '*' and '?' characters is subtracted.
+        /// Example: "(ab|cd)x" scores (2 + 2) / 2 = 2 for the group plus 1 for "x", with no
+        /// operators, giving 3.
         /// </summary>
         private static int CalculateScore(string regex)
         {
@@ -551,9 +551,7 @@ namespace Colossal.AssetPipeline
                 score += match.Value.Length;
             }
 
-            // The count is negated here and subtracted on return, so each '.', '*' or '?' ends up
-            // adding one point to the score.
-            int operatorCount = regex.Count(c => c == '.' || c == '*' || c == '?') * -1;
+            int operatorCount = regex.Count(c => c == '.' || c == '*' || c == '?');
 
             return score - operatorCount;
         }

@@ -221,16 +221,16 @@ namespace Colossal.UI
         }
 
         /// <summary>
-        /// Numpad takes priority. Otherwise the side is found by looking up the mapped code in the
-        /// left and right modifier tables.
+        /// Numpad takes priority. Otherwise the side is found by looking up the key in the left and
+        /// right modifier tables.
         /// </summary>
-        private KeyEventData.EventLocation GetKeyLocation(KeyEventDataCached evtData)
+        private KeyEventData.EventLocation GetKeyLocation(KeyEventDataCached evtData, Key key)
         {
             if (evtData.IsNumPad)
                 return KeyEventData.EventLocation.Numpad;
-            if (Array.Exists(KeyCodeMapping.leftKeysMap, k => k == evtData.KeyCode))
+            if (Array.Exists(KeyCodeMapping.leftKeysMap, k => k == (int)key))
                 return KeyEventData.EventLocation.Left;
-            if (Array.Exists(KeyCodeMapping.rightKeysMap, k => k == evtData.KeyCode))
+            if (Array.Exists(KeyCodeMapping.rightKeysMap, k => k == (int)key))
                 return KeyEventData.EventLocation.Right;
             return KeyEventData.EventLocation.Standard;
         }
@@ -247,9 +247,9 @@ namespace Colossal.UI
                 SetKeyCode(ref eventData, (int)keyControl.keyCode);
                 eventData.IsNumPad = IsNumPadKey((int)keyControl.keyCode);
                 eventData.IsSystemKey = IsSystemKey();
-                eventData.Modifiers.IsNumLockOn = eventData.IsNumPad;
                 eventData.Modifiers = GetKeyboardModifiers();
-                eventData.Location = GetKeyLocation(eventData);
+                eventData.Modifiers.IsNumLockOn = eventData.IsNumPad;
+                eventData.Location = GetKeyLocation(eventData, keyControl.keyCode);
                 if (keyControl.isPressed)
                 {
                     eventData.Type = KeyEventData.EventType.KeyDown;
@@ -271,7 +271,7 @@ namespace Colossal.UI
         }
 
         /// <summary>
-        /// True only when exactly one key is held and its mapped code appears in either modifier
+        /// True only when exactly one key is held and it appears in either modifier
         /// table. Modifier chords with other keys still repeat.
         /// </summary>
         private static bool IsModifierKey(Dictionary<int, KeyEventDataCached> pressed)
@@ -280,9 +280,9 @@ namespace Colossal.UI
             {
                 foreach (var key in pressed)
                 {
-                    if (Array.Exists(KeyCodeMapping.leftKeysMap, k => k == key.Value.KeyCode))
+                    if (Array.Exists(KeyCodeMapping.leftKeysMap, k => k == key.Key))
                         return true;
-                    if (Array.Exists(KeyCodeMapping.rightKeysMap, k => k == key.Value.KeyCode))
+                    if (Array.Exists(KeyCodeMapping.rightKeysMap, k => k == key.Key))
                         return true;
                 }
             }
@@ -337,6 +337,7 @@ namespace Colossal.UI
         public override void Enable()
         {
             s_KeyboardAction.Enable();
+            UnsubscribeTextInput();
             SubscribeTextInput();
             base.Enable();
         }
@@ -479,26 +480,25 @@ namespace Colossal.UI
                 keysMap[(int)Key.LeftAlt] = 18;
                 keysMap[(int)Key.RightMeta] = 92;
                 keysMap[(int)Key.LeftMeta] = 91;
-                keysMap[(int)Key.PrintScreen] = 42;
+                keysMap[(int)Key.PrintScreen] = 44;
                 keysMap[(int)Key.ContextMenu] = 93;
 
-                // Both tables hold mapped codes, not Key values, so lookups must compare against
-                // the translated KeyCode.
+                // Both tables hold Key values, not mapped codes: left and right share their codes.
                 rightKeysMap = new[]
                 {
-                    keysMap[(int)Key.RightShift],
-                    keysMap[(int)Key.RightCtrl],
-                    keysMap[(int)Key.RightAlt],
-                    keysMap[(int)Key.RightMeta],
-                    keysMap[(int)Key.RightMeta]
+                    (int)Key.RightShift,
+                    (int)Key.RightCtrl,
+                    (int)Key.RightAlt,
+                    (int)Key.RightMeta,
+                    (int)Key.RightMeta
                 };
                 leftKeysMap = new[]
                 {
-                    keysMap[(int)Key.LeftShift],
-                    keysMap[(int)Key.LeftCtrl],
-                    keysMap[(int)Key.LeftAlt],
-                    keysMap[(int)Key.LeftMeta],
-                    keysMap[(int)Key.LeftMeta]
+                    (int)Key.LeftShift,
+                    (int)Key.LeftCtrl,
+                    (int)Key.LeftAlt,
+                    (int)Key.LeftMeta,
+                    (int)Key.LeftMeta
                 };
             }
         }

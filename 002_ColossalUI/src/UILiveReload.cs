@@ -255,10 +255,11 @@ namespace Colossal.UI
                         watcher.Polling = BufferedFileSystemWatcher.PollingMode.DirectoryLastWrites;
                         watcher.All += OnChanged;
                         watcher.StartWatching();
-                        // When TryAdd fails, the new watcher has already started and is not
-                        // stored.
+                        // When TryAdd fails, the root is watched already and the new watcher is
+                        // dropped.
                         if (!m_Watchers.TryAdd(root, watcher))
                         {
+                            watcher.Dispose();
                             log.WarnFormat("Watcher is trying to register an existing path again: {0}", root);
                         }
                     }
@@ -365,9 +366,8 @@ namespace Colossal.UI
         }
 
         /// <summary>
-        /// The marker file alone is not enough. An established TCP connection on local port 9000
-        /// must also exist, so a marker left behind after a crash is not trusted. The port is fixed
-        /// here and independent of devServerPort.
+        /// The marker file alone is not enough. An established TCP connection on the local
+        /// devServerPort must also exist, so a marker left behind after a crash is not trusted.
         /// </summary>
         bool IsDevServerActive()
         {
@@ -377,7 +377,7 @@ namespace Colossal.UI
             }
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             TcpConnectionInformation[] tcpConnections = ipGlobalProperties.GetActiveTcpConnections();
-            return tcpConnections.Any((TcpConnectionInformation info) => info.State == TcpState.Established && info.LocalEndPoint.Port == 9000);
+            return tcpConnections.Any((TcpConnectionInformation info) => info.State == TcpState.Established && info.LocalEndPoint.Port == m_Target.devServerPort);
         }
 
         void TryDeleteDevServerActiveFile()

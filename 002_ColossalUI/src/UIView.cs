@@ -230,9 +230,8 @@ namespace Colossal.UI
             }
             else
             {
-                // Without pixel-perfect sizing, width and height are still 0 here, so
-                // RecreateViewTexture is asked for a 0 by 0 texture.
-                RecreateRenderTarget();
+                // Without pixel-perfect sizing, the target takes the size given in the settings.
+                Resize((int)m_Settings.width, (int)m_Settings.height);
             }
 
             log.DebugFormat("UIView {0} created (Camera: {1})", id, RenderingCamera != null ? RenderingCamera.name : null);
@@ -820,7 +819,7 @@ namespace Colossal.UI
                 {
                     // Values are escaped on write, while only the string Read unescapes them, so
                     // numeric and enum reads expect unescaped text. Keys are written as they are.
-                    result += key + "=" + Uri.EscapeUriString(value) + "&";
+                    result += key + "=" + Uri.EscapeDataString(value) + "&";
                 }
             }
 

@@ -226,11 +226,7 @@ namespace Colossal.AssetPipeline.Diagnostic
                 }
             }
 
-            /// <summary>
-            /// This does not override ReportBase.hasWarnings, so the components are only checked
-            /// when the call is made through the Prefab type.
-            /// </summary>
-            public bool hasWarnings
+            public override bool hasWarnings
             {
                 get
                 {
@@ -301,11 +297,7 @@ namespace Colossal.AssetPipeline.Diagnostic
                 }
             }
             
-            /// <summary>
-            /// This hides rather than overrides the base property, so file warnings are only seen
-            /// when the call is made through the Asset type.
-            /// </summary>
-            public bool hasWarnings
+            public override bool hasWarnings
             {
                 get
                 {
@@ -570,10 +562,7 @@ namespace Colossal.AssetPipeline.Diagnostic
             }
         }
 
-        /// <summary>
-        /// This hides the base property. Log relies on it because it calls through the Report type.
-        /// </summary>
-        public bool hasWarnings
+        public override bool hasWarnings
         {
             get
             {
@@ -657,8 +646,8 @@ namespace Colossal.AssetPipeline.Diagnostic
                         using (builder.indent.scoped)
                             PrintReportBase(builder, file, severity);
                         // Sizes are summed per FileReport entry. The same file registered under
-                        // two assets is counted twice.
-                        size += file.file.size;
+                        // two assets is counted twice; a missing file (size -1) adds nothing.
+                        size += Math.Max(0, file.file.size);
                         count++;
                     }
                 }
@@ -684,8 +673,6 @@ namespace Colossal.AssetPipeline.Diagnostic
                             using (builder.indent.scoped)
                                 PrintReportBase(builder, fileReport, severity);
                         }
-
-                        PrintSteps(builder, asset.steps, severity);
                     }
 
                     // assetData is a struct, so an entry that never had AssignAssetData called
@@ -716,7 +703,6 @@ namespace Colossal.AssetPipeline.Diagnostic
                                 builder.AppendLine($"{component}");
                                 using (builder.indent.scoped) PrintReportBase(builder, component, severity);
                             }
-                            PrintSteps(builder, prefab.steps, severity);
                         }
                     }
                 }

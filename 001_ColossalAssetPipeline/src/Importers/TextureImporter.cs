@@ -241,7 +241,7 @@ namespace Colossal.AssetPipeline.Importers
             public List<NativeArray<byte>> compressedMips = new();
 
             private bool sRGB;
-            public string name { get; private set; }
+            public string name { get; init; }
             public int width => info.width;
             public int height => info.height;
             public int mipsCount => compressedMips.Count > 0 ? compressedMipsCount : rawMipsCount;

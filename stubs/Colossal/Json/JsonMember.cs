@@ -86,7 +86,10 @@ namespace Colossal.Json
                 || typeof(Delegate).IsAssignableFrom(memberType);
         }
 
-        /// <summary>Data properties only: a public get and set over a compiler-made backing field, never computed ones.</summary>
+        /// <summary>
+        /// Data properties only: a public get and set over a compiler-made backing field or over a field named m_ and
+        /// the property's name (name over m_Name), never computed ones.
+        /// </summary>
         private static bool IsAutoProperty(PropertyInfo property)
         {
             if (property.GetIndexParameters().Length > 0 || property.GetGetMethod() == null || property.GetSetMethod() == null)
@@ -95,7 +98,8 @@ namespace Colossal.Json
             }
             return property.DeclaringType
                 .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                .Any(f => f.Name == "<" + property.Name + ">k__BackingField");
+                .Any(f => f.Name == "<" + property.Name + ">k__BackingField"
+                    || f.Name == "m_" + char.ToUpperInvariant(property.Name[0]) + property.Name.Substring(1));
         }
 
         private static int Depth(Type type)

@@ -132,6 +132,11 @@ namespace cohtml.Net
             get { lock (m_Lock) return m_StreamResponses.ToArray(); }
         }
 
+        /// <summary>
+        /// Host's side: the system the view belongs to (its fonts and gamepads).
+        /// </summary>
+        public IUISystem System => m_System;
+
         public uint GetId()
         {
             return m_Id;

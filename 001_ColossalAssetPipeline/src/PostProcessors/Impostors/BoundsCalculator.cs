@@ -37,8 +37,9 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
         /// <summary>
         /// A sphere fitted to the renderers' vertices (a renderer without a mesh counts with the
         /// corners of its bounds), grown by factor. The fit starts from the two points furthest
-        /// apart along one sweep and widens until every point is inside, which is tighter than the
-        /// sphere around the box.
+        /// apart along one sweep and widens until every point is inside; the sphere about the
+        /// centre of the points' box, reaching the furthest point, is taken instead when smaller,
+        /// so the result is never looser than GetBoundingSphere.
         /// </summary>
         public static BoundingSphere GetBoundingSphereTight(Renderer[] renderers, Matrix4x4 view, float factor)
         {
@@ -83,6 +84,18 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                     center += (point - center) * ((newRadius - radius) / distance);
                     radius = newRadius;
                 }
+            }
+
+            var box = new Bounds(points[0], Vector3.zero);
+            foreach (var point in points)
+            {
+                box.Encapsulate(point);
+            }
+            var boxRadius = (Furthest(points, box.center) - box.center).magnitude;
+            if (boxRadius < radius)
+            {
+                center = box.center;
+                radius = boxRadius;
             }
 
             return new BoundingSphere(center, radius * factor);

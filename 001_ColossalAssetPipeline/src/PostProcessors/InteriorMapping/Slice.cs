@@ -41,7 +41,7 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             new UnityEngine.Bounds
             {
                 min = this.Bounds.min - new Vector3(0, BufferMinY, 0),
-                max = this.Bounds.max - new Vector3(0, BufferMaxY, 0)
+                max = this.Bounds.max + new Vector3(0, BufferMaxY, 0)
             };
 
         /// <summary>

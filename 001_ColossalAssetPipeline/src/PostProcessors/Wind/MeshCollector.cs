@@ -276,6 +276,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                     uv3[i * uv3Dimension + c] = c == 0 ? value.x : c == 1 ? value.y : value.z;
                 }
             }
+            // UV3 holds bit patterns, not numbers: marked packed so no later pass rounds its floats.
             vertexData.Add(new ModelImporter.Model.VertexData(VertexAttribute.TexCoord3, VertexAttributeFormat.Float32, uv3Dimension, FromArray(uv3)));
 
             int indexCount = 0;

@@ -755,7 +755,6 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
             if (surfaces.Length > 1)
             {
                 Assert.AreEqual(surfaces[1].template, "VegLeaves");
-                surfaceReport[1].AddImportStep("Post processed by " + PPUtils.GetPostProcessorString(GetType()) + " - Import settings: " + ColossalJSON.ToJSONString(settings));
                 SetDefaultProperties(surfaces[1], height);
             }
         }

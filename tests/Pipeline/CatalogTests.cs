@@ -1,0 +1,114 @@
+using System.IO;
+using System.Linq;
+using Colossal.AssetPipeline;
+using Colossal.AssetPipeline.Collectors;
+using Colossal.AssetPipeline.Diagnostic;
+using Colossal.AssetPipeline.Importers;
+using Colossal.AssetPipeline.PostProcessors;
+using Xunit;
+
+namespace Colossal.Tests.Pipeline
+{
+    /// <summary>P6 character catalogs: the files a catalog uses, its presets and extension catalogs.</summary>
+    public class CatalogTests
+    {
+        private static readonly string[] kFiles =
+        {
+            "Templates/Male/Male_body.fbx", "Clothes/Shirt/Shirt.fbx", "Clothes/Shirt/Shirt_ControlMask.png", "Textures/Skin_BaseColor.png",
+            "Textures/Shirt_BaseColor.png", "Textures/Cull_Mask.png", "Textures/Tattoo.png", "Common/Identity512_MaskMap.png",
+        };
+
+        /// <summary>A catalog folder read as the host reads it; settings.json beside the template when withSettings.</summary>
+        private static (Settings, Report.Asset) Load(TestFolder folder, bool withSettings)
+        {
+            foreach (var file in kFiles)
+                folder.Write(file, "x");
+            if (withSettings)
+                folder.Write("Templates/Male/settings.json", @"{ ""Surface"": { ""materialTemplate"": ""Skin"" } }");
+            var catalog = folder.Copy("catalog/AssetCatalog.json", "Catalog/AssetCatalog.json");
+            var report = new Report().AddAsset("Catalog");
+            var settings = Settings.GetDefault("Catalog");
+            Assert.True(ImporterCache.GetInstance<SettingsImporter>().TryImport(folder.path, catalog, false, true, ref settings,
+                report.AddFile(new SourceAssetCollector.Asset(catalog, folder.path))));
+            return (settings, report);
+        }
+
+        [Fact]
+        public void GetCatalogAssetsListsTheFilesOfUsedAssetsAndReadsTheirSettings()
+        {
+            using var folder = new TestFolder();
+            var (settings, report) = Load(folder, true);
+
+            var assets = AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, false, report);
+
+            var expected = kFiles.Where(f => !f.EndsWith("Shirt_ControlMask.png")).Append("Clothes/Shirt/Shirt_ControlMask.png");
+            Assert.Equal(expected.Select(f => Path.Combine(folder.path, f)).OrderBy(f => f), assets.OrderBy(f => f));
+            var chosen = Preset(settings, "Male_body", new SurfacePostProcessor());
+            Assert.Equal("Skin", ((SurfacePostProcessor.PostProcessSettings)chosen).materialTemplate);
+            // Assets without their own settings take the catalog's character LOD preset.
+            Assert.NotNull(Preset(settings, "Shirt", new CharacterLODPostProcessor()));
+            Assert.Null(Preset(settings, "Male_body", new CharacterLODPostProcessor()));
+        }
+
+        private static ISettings Preset(Settings settings, string name, ISettingable processor)
+        {
+            return settings.GetPostProcessSettings(name, processor, new Report(), out var chosen) ? chosen : null;
+        }
+
+        [Fact]
+        public void WithoutSettingsFilesEveryAssetTakesTheCharacterLodPreset()
+        {
+            using var folder = new TestFolder();
+            var (settings, report) = Load(folder, false);
+
+            AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, true, report);
+
+            var chosen = (CharacterLODPostProcessor.PostProcessSettings)Preset(settings, "Shirt", new CharacterLODPostProcessor());
+            Assert.Equal(0.25f, chosen.levels["LOD1"].percentTriangles);
+        }
+
+        [Fact]
+        public void RedirectCatalogIndicesAddsExtensionGroupsWithBaseIndices()
+        {
+            using var folder = new TestFolder();
+            var (settings, report) = Load(folder, false);
+            folder.Copy("catalog/AssetCatalog_X.json", "Catalog/AssetCatalog_X.json");
+            folder.Copy("catalog/CharacterDescriptor_X.json", "Catalog/CharacterDescriptor_X.json");
+            var group = new SourceAssetCollector(folder.path, "Catalog").Single();
+
+            settings.RedirectCatalogIndices(folder.path, group, (new Report.ImportStep("Redirect"), report));
+
+            Assert.Equal(new[] { "Male", "Female", "Kid" }, settings.templateAssets.Select(t => t.assetName));
+            var tim = settings.groups.Last().characters.Single();
+            Assert.Equal(2, tim.blendInstance.templateAssetIndex);
+            Assert.Equal("Cap", settings.deformableAssets[tim.blendInstance.deformableAssetsIndices[0].deformableAssetIndex].assetName);
+            Assert.Equal("Textures/Cap.png", settings.textures[settings.materials[settings.deformableAssets[1].skinnedRenderObjects[0].materialExportIndex[0]].textureExports[0].textureVariationIndices[0]].path);
+            // The new overlay sits on the base template's material and its own texture.
+            var freckles = settings.overlayAssets[tim.overlayAssetsIndices[0].overlayAssetIndex].overlayMaterialConnections[0];
+            Assert.Equal(0, freckles.materialIndex);
+            Assert.Equal("Textures/Freckles.png", settings.textures[freckles.overlayAtlasInformations[0].variantRegions[0].textureIndex].path);
+            // A new prop in a folder shared with a base prop keeps its own index.
+            Assert.Equal("Cup", settings.propAssets[settings.animationExportData.propBones.Single().targetIndex].assetName);
+        }
+    
+        [Fact]
+        public void ShapeOverlayAndCullHelpersIndexWithinATemplate()
+        {
+            var settings = AssetCatalogSettingsExtensions.GetDefault();
+            settings.shapeAssets.AddRange(new[] { "A", "B", "C", "D" }.Select(n => new ShapeExportAsset { assetName = n, templateIndex = n == "B" ? 1 : 0 }));
+            var shapes = settings.GetShapeIndices(0, new() { new IndexWeight { index = 3, weight = 0.5f }, new IndexWeight { index = 0, weight = 0.25f } });
+            Assert.Equal((2, 0.5f, 0, 0.25f, 0f), (shapes.w0.index, shapes.w0.weight, shapes.w1.index, shapes.w1.weight, shapes.w7.weight));
+
+            var connections = new[] { 0, 2, 5, 5 }.Select(m => new OverlayMaterialConnection { materialIndex = m }).ToList();
+            settings.overlayAssets.Add(new OverlayExportAsset { overlayMaterialConnections = connections });
+            Assert.Equal(8, settings.GetOverlayOffset(0, 5)); // 2 lower materials times 4 connections
+
+            settings.deformableAssets.AddRange(new[] { "g0", "g1" }.Select(g => new ModelExportAsset { assetGuid = g }));
+            var weights = new IndexWeight[2];
+            var at = 0;
+            var used = new System.Collections.Generic.List<DeformableVariationExportAsset> { new() { deformableAssetIndex = 1 }, new() { deformableAssetIndex = 0 } };
+            settings.GetRenderObjectsCullWeights("a", used, new() { ("a", "g0"), ("b", "g1"), ("a", "g1") }, ref at, ref weights);
+            Assert.Equal((2, 2, 0), (at, weights[0].index, weights[1].index));
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Colossal.AssetPipeline;
+using Colossal.AssetPipeline.Importers;
+using Colossal.AssetPipeline.Importers.Internal;
+using Colossal.AssetPipeline.PostProcessors;
+using Unity.Collections;
+using Xunit;
+
+namespace Colossal.Tests.Pipeline
+{
+    /// <summary>P15 post-processor discovery, P17 stable ids, P18 main-thread dispatcher, P19 export data readers.</summary>
+    public class RuntimeTests
+    {
+        private static IEnumerable<string> Names<T>(IEnumerable<T> processors) =>
+            processors.Where(p => p.GetType().Assembly == typeof(PostProcessorCache).Assembly).Select(p => p.GetType().Name);
+
+        [Fact]
+        public void PostProcessorsAreFoundOnceAndOrderedByPriority()
+        {
+            var step = new Colossal.AssetPipeline.Diagnostic.Report.ImportStep("Cache");
+            PostProcessorCache.CachePostProcessors(step);
+
+            var geometry = PostProcessorCache.GetGeometryPostProcessors();
+            Assert.Same(geometry, PostProcessorCache.GetGeometryPostProcessors());
+            Assert.Equal(geometry.Select(p => p.priority).OrderBy(p => p), geometry.Select(p => p.priority));
+            var names = Names(geometry).ToArray();
+            Assert.Equal(new[] { "ImpostorPostProcessor", "WindBakingPostProcessor", "SkinPostProcessor" }, names[..3]);
+            Assert.Equal(new[] { "CharacterLODPostProcessor", "LODPostProcessor" }, names[3..5].OrderBy(n => n));
+            Assert.Equal("AttributePackingPostProcessor", names[5]);
+            Assert.Equal(new[] { "SurfacePostProcessor", "EmissiveBakingPostProcessor" }, Names(PostProcessorCache.GetModelSurfacePostProcessors()));
+            Assert.Equal(new[] { "EyesPostProcessor", "WindowsPostProcessor" }, Names(PostProcessorCache.GetModelPostProcessors()).OrderBy(n => n));
+            Assert.Equal(new[] { "AlphaDetectPostProcessor", "MipBiasPostProcessor" }, Names(PostProcessorCache.GetTexturePostProcessors()).OrderBy(n => n));
+            Assert.Contains(step.messages, m => m.Item1.StartsWith("Geometry Post Processors: Impostor"));
+        }
+
+        [Fact]
+        public void HashesAreStableByPathNameAndKind()
+        {
+            using var texture = TextureImporter.Texture.CreateUncompressed1Mip("Roof", 1, 1, true, new NativeArray<byte>(4, Allocator.Persistent));
+
+            Assert.Equal(HashUtils.GetHash("Art/Roof.Texture"), HashUtils.GetHash(texture, "Art"));
+            Assert.Equal(HashUtils.GetHash(texture, "Art"), HashUtils.GetHash(texture.ToUnityTexture(), "Art"));
+            Assert.NotEqual(HashUtils.GetHash(texture, "Art"), HashUtils.GetHash(new Surface("Roof"), "Art"));
+            Assert.Equal("House_" + HashUtils.GetHash(new UnityEngine.GameObject("House"), "Art"), HashUtils.GetObjectName("House", "Art"));
+            // Without a path every id is new.
+            Assert.NotEqual(HashUtils.GetHash((string)null), HashUtils.GetHash((string)null));
+            Assert.NotEqual(HashUtils.CreateNew(), HashUtils.CreateNew());
+        }
+
+        [Fact]
+        public void DispatcherRunsWorkerTasksOnTheMainThreadInOrder()
+        {
+            var dispatcher = new MainThreadDispatcher();
+            var ranOn = 0;
+            var worker = new Thread(() => ranOn = dispatcher.Dispatch(() => Environment.CurrentManagedThreadId).result);
+            worker.Start();
+            while (worker.IsAlive)
+                dispatcher.ProcessTasks();
+            Assert.Equal(Environment.CurrentManagedThreadId, ranOn);
+
+            var order = new List<int>();
+            var tasks = Enumerable.Range(1, 3).Select(i => dispatcher.Dispatch(() => order.Add(i))).ToList();
+            Assert.Equal((3, true), (dispatcher.pendingTasksCount, dispatcher.hasPendingTasks));
+            dispatcher.ProcessTasks();
+            tasks.ForEach(t => t.Wait());
+            Assert.Equal(new[] { 1, 2, 3 }, order);
+            Assert.False(dispatcher.hasPendingTasks);
+        }
+
+        [Fact]
+        public void ReadBinFileFillsEveryTargetMirrored()
+        {
+            var animation = new AnimationExportAsset
+            {
+                frameCount = 2,
+                templateAnimationData = new AnimationTargetData { boneCount = 2 },
+                shapeAnimationData = new() { new AnimationTargetData { boneCount = 1 } },
+                propAnimationData = new() { new AnimationTargetData { boneCount = 1 } },
+            };
+
+            animation.ReadBinFile(TestFolder.data + "/animation/Wave.bin");
+
+            Assert.Equal(new[] { 0, 1 }, animation.templateAnimationData.boneIndices);
+            var frame1Bone0 = animation.templateAnimationData.elements[2]; // x and z negated
+            Assert.Equal((-2f, 2f, -3f, -0.5f, 0f, -0.5f, 0.5f), (frame1Bone0.position.x, frame1Bone0.position.y, frame1Bone0.position.z,
+                frame1Bone0.rotation.x, frame1Bone0.rotation.y, frame1Bone0.rotation.z, frame1Bone0.rotation.w));
+            Assert.Equal((5, -1f), (animation.shapeAnimationData[0].boneIndices[0], animation.shapeAnimationData[0].elements[1].position.z));
+            Assert.Equal((7, -5f), (animation.propAnimationData[0].boneIndices[0], animation.propAnimationData[0].elements[1].position.x));
+            animation.frameCount = 3; // more frames than the file holds
+            Assert.Throws<EndOfStreamException>(() => animation.ReadBinFile(TestFolder.data + "/animation/Wave.bin"));
+        }
+
+        private class Bone : IDeserialize
+        {
+            public string name;
+
+            public void Deserialize(BinaryReader reader) => name = reader.ReadString();
+        }
+
+        [Fact]
+        public void ReaderExtensionsReadCountedArrays()
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            writer.Write(2); writer.Write(7); writer.Write(-3);
+            writer.Write(1); writer.Write("Root");
+            writer.Write(2); writer.Write("Tip"); writer.Write("End");
+            writer.Write(-1);
+            stream.Position = 0;
+            var reader = new BinaryReader(stream);
+
+            Assert.Equal(new[] { 7, -3 }, reader.ReadIntArray());
+            Assert.Equal(new[] { "Root" }, reader.ReadStringArray());
+            Assert.Equal(new[] { "Tip", "End" }, reader.ReadObjectArray<Bone>().Select(b => b.name));
+            Assert.Throws<OverflowException>(() => reader.ReadIntArray());
+        }
+    }
+}
