@@ -312,11 +312,22 @@ public static class Program
                 id = HashUtils.GetHash(surface, rootPath);
                 AddInfo(surface.name, typeof(Surface), id, rootPath, 0);
                 s_Output.WriteLine($"    surface {surface.name} [{id}]: template {surface.template}, keywords [{string.Join(", ", surface.keywords)}]");
+                // Values and emissive light layers the surface post-processors set (e.g. the impostor's frames, size and offset).
+                var values = surface.floats.Select(p => $"{p.Key} {p.Value:0.###}").Concat(surface.ints.Select(p => $"{p.Key} {p.Value}"))
+                    .Concat(surface.vectors.Select(p => $"{p.Key} ({p.Value.x:0.###}, {p.Value.y:0.###}, {p.Value.z:0.###}, {p.Value.w:0.###})")).ToList();
+                if (values.Count > 0)
+                {
+                    s_Output.WriteLine($"        values: {string.Join(", ", values)}");
+                }
+                if (surface.emissiveLayers.Count > 0)
+                {
+                    s_Output.WriteLine($"        emissive layers: {string.Join(", ", surface.emissiveLayers.Select(l => $"{l.layerId} ({l.color.r:0.##}, {l.color.g:0.##}, {l.color.b:0.##}) luminance {l.luminance:0.###} intensity {l.intensity:0.###}"))}");
+                }
                 foreach (var (property, texture) in surface.textures)
                 {
                     id = HashUtils.GetHash(texture, rootPath);
                     AddInfo(texture.name, typeof(TextureImporter.Texture), id, rootPath, Enumerable.Range(0, texture.mipsCount).Sum(i => (long)texture.GetMipData(0, i).Length));
-                    s_Output.WriteLine($"        {property}: {texture.name} {texture.width}x{texture.height} {texture.format}, {texture.mipsCount} mip(s) [{id}]");
+                    s_Output.WriteLine($"        {property}: {texture.name} {texture.width}x{texture.height} {texture.format}, {texture.mipsCount} mip(s){(texture is TextureImporter.Texture { hasAlpha: true } ? ", alpha" : "")}{(texture.mipBias != 0 ? $", mip bias {texture.mipBias}" : "")} [{id}]");
                 }
             }
         }

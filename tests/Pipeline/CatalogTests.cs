@@ -38,22 +38,19 @@ namespace Colossal.Tests.Pipeline
         {
             using var folder = new TestFolder();
             var (settings, report) = Load(folder, true);
+            folder.Write("Templates/Female/Female_body.fbx", "x"); // no character uses it
 
             var assets = AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, false, report);
 
-            var expected = kFiles.Where(f => !f.EndsWith("Shirt_ControlMask.png")).Append("Clothes/Shirt/Shirt_ControlMask.png");
-            Assert.Equal(expected.Select(f => Path.Combine(folder.path, f)).OrderBy(f => f), assets.OrderBy(f => f));
-            var chosen = Preset(settings, "Male_body", new SurfacePostProcessor());
-            Assert.Equal("Skin", ((SurfacePostProcessor.PostProcessSettings)chosen).materialTemplate);
+            Assert.Equal(kFiles.Select(f => Path.Combine(folder.path, f)).OrderBy(f => f), assets.OrderBy(f => f));
+            Assert.Equal("Skin", ((SurfacePostProcessor.PostProcessSettings)Preset(settings, "Male_body", new SurfacePostProcessor())).materialTemplate);
             // Assets without their own settings take the catalog's character LOD preset.
             Assert.NotNull(Preset(settings, "Shirt", new CharacterLODPostProcessor()));
             Assert.Null(Preset(settings, "Male_body", new CharacterLODPostProcessor()));
         }
 
-        private static ISettings Preset(Settings settings, string name, ISettingable processor)
-        {
-            return settings.GetPostProcessSettings(name, processor, new Report(), out var chosen) ? chosen : null;
-        }
+        private static ISettings Preset(Settings settings, string name, ISettingable processor) =>
+            settings.GetPostProcessSettings(name, processor, new Report(), out var chosen) ? chosen : null;
 
         [Fact]
         public void WithoutSettingsFilesEveryAssetTakesTheCharacterLodPreset()
@@ -63,8 +60,8 @@ namespace Colossal.Tests.Pipeline
 
             AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, true, report);
 
-            var chosen = (CharacterLODPostProcessor.PostProcessSettings)Preset(settings, "Shirt", new CharacterLODPostProcessor());
-            Assert.Equal(0.25f, chosen.levels["LOD1"].percentTriangles);
+            var chosen = Preset(settings, "Shirt", new CharacterLODPostProcessor());
+            Assert.Equal(0.25f, ((CharacterLODPostProcessor.PostProcessSettings)chosen).levels["LOD1"].percentTriangles);
         }
 
         [Fact]
@@ -78,13 +75,12 @@ namespace Colossal.Tests.Pipeline
 
             settings.RedirectCatalogIndices(folder.path, group, (new Report.ImportStep("Redirect"), report));
 
-            Assert.Equal(new[] { "Male", "Female", "Kid" }, settings.templateAssets.Select(t => t.assetName));
-            var tim = settings.groups.Last().characters.Single();
-            Assert.Equal(2, tim.blendInstance.templateAssetIndex);
-            Assert.Equal("Cap", settings.deformableAssets[tim.blendInstance.deformableAssetsIndices[0].deformableAssetIndex].assetName);
-            Assert.Equal("Textures/Cap.png", settings.textures[settings.materials[settings.deformableAssets[1].skinnedRenderObjects[0].materialExportIndex[0]].textureExports[0].textureVariationIndices[0]].path);
+            var tim = settings.groups.Last().characters.Single().blendInstance;
+            var cap = settings.deformableAssets[tim.deformableAssetsIndices[0].deformableAssetIndex];
+            Assert.Equal((2, "Cap"), (tim.templateAssetIndex, cap.assetName));
+            Assert.Equal("Textures/Cap.png", settings.textures[settings.materials[cap.skinnedRenderObjects[0].materialExportIndex[0]].textureExports[0].textureVariationIndices[0]].path);
             // The new overlay sits on the base template's material and its own texture.
-            var freckles = settings.overlayAssets[tim.overlayAssetsIndices[0].overlayAssetIndex].overlayMaterialConnections[0];
+            var freckles = settings.overlayAssets[settings.groups.Last().characters[0].overlayAssetsIndices[0].overlayAssetIndex].overlayMaterialConnections[0];
             Assert.Equal(0, freckles.materialIndex);
             Assert.Equal("Textures/Freckles.png", settings.textures[freckles.overlayAtlasInformations[0].variantRegions[0].textureIndex].path);
             // A new prop in a folder shared with a base prop keeps its own index.
@@ -104,10 +100,8 @@ namespace Colossal.Tests.Pipeline
             Assert.Equal(8, settings.GetOverlayOffset(0, 5)); // 2 lower materials times 4 connections
 
             settings.deformableAssets.AddRange(new[] { "g0", "g1" }.Select(g => new ModelExportAsset { assetGuid = g }));
-            var weights = new IndexWeight[2];
-            var at = 0;
-            var used = new System.Collections.Generic.List<DeformableVariationExportAsset> { new() { deformableAssetIndex = 1 }, new() { deformableAssetIndex = 0 } };
-            settings.GetRenderObjectsCullWeights("a", used, new() { ("a", "g0"), ("b", "g1"), ("a", "g1") }, ref at, ref weights);
+            var (weights, at) = (new IndexWeight[2], 0);
+            settings.GetRenderObjectsCullWeights("a", new() { new() { deformableAssetIndex = 1 }, new() { deformableAssetIndex = 0 } }, new() { ("a", "g0"), ("b", "g1"), ("a", "g1") }, ref at, ref weights);
             Assert.Equal((2, 2, 0), (at, weights[0].index, weights[1].index));
         }
     }

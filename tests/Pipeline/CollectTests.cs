@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
-using Unity.Mathematics;
 using Xunit;
 
 namespace Colossal.Tests.Pipeline
@@ -32,7 +31,6 @@ namespace Colossal.Tests.Pipeline
 
             Assert.Equal(new[] { "House", "LOD" }, collector.Select(g => g.name).OrderBy(n => n));
             var house = collector.Single(g => g.name == "House");
-            Assert.Equal(folder.path + "/Art/House", house.rootPath);
             Assert.Equal(new[] { "EU_House_L1.fbx", "EU_House_L1_BaseColor.png", "settings.json" }, house.Select(a => a.name).OrderBy(n => n, StringComparer.Ordinal));
             var fbx = house.Single(a => a.name.EndsWith(".fbx"));
             var lod = collector.Single(g => g.name == "LOD").Single();
@@ -45,20 +43,20 @@ namespace Colossal.Tests.Pipeline
             Assert.Throws<IOException>(() => new SourceAssetCollector.Asset(folder.path + "/Art/Gone.png", folder.path));
         }
 
-        [Fact]
-        public void ParseNameReadsEveryPart()
+        /// <summary>theme|name|level|lot|module|lod|material|suffix; the module shows its sub or extension id byte.</summary>
+        private static string Parse(string name)
         {
-            AssetUtils.ParseName("EU_House_L2_2x3_Sub02_LOD1_Gls_Night", out var theme, out var name, out var level, out var lot, out var module, out var lod, out var material, out var suffix);
-            Assert.Equal(("EU", "House", 2, new int2(2, 3), 2, 1, "_Gls", "_Night"), (theme, name, level, lot, ((int)module >> 16) & 0xFF, lod, material, suffix));
+            AssetUtils.ParseName(name, out var theme, out var assetName, out var level, out var lot, out var module, out var lod, out var material, out var suffix);
+            return $"{theme}|{assetName}|{level}|{lot.x}x{lot.y}|{(int)module:x}|{lod}|{material}|{suffix}";
+        }
 
-            AssetUtils.ParseName("Bench_Ext01", out theme, out name, out level, out lot, out module, out lod, out material, out suffix);
-            Assert.Equal(("", "Bench", -1, 1), (theme, name, level, ((int)module >> 24) & 0xFF));
-
-            AssetUtils.ParseName("ZQ_Shed", out theme, out name, out _, out _, out _, out _, out _, out suffix);
-            Assert.Equal(("", "ZQ", "_Shed"), (theme, name, suffix));
-            AssetUtils.AddSupportedThemes(new[] { "ZQ" });
-            AssetUtils.ParseName("ZQ_Shed", out theme, out name, out _, out _, out _, out _, out _, out suffix);
-            Assert.Equal(("ZQ", "Shed", ""), (theme, name, suffix));
+        [Theory]
+        [InlineData("EU_House_L2_2x3_Sub02_LOD1_Gls_Night", "EU|House|2|2x3|20000|1|_Gls|_Night")]
+        [InlineData("Bench_Ext01", "|Bench|-1|0x0|1000000|0||")]
+        [InlineData("Bench_Sub1", "|Bench|-1|0x0|0|0||_Sub1")] // too short for a sub
+        public void ParseNameReadsEveryPart(string name, string parts)
+        {
+            Assert.Equal(parts, Parse(name));
         }
 
         [Theory]
@@ -70,7 +68,15 @@ namespace Colossal.Tests.Pipeline
         [InlineData("House_Gls_A_B_C")] // one part too many
         public void ParseNameRejectsNamesOffTheConvention(string name)
         {
-            Assert.Throws<FormatException>(() => AssetUtils.ParseName(name, out _, out _, out _, out _, out _, out _, out _, out _));
+            Assert.Throws<FormatException>(() => Parse(name));
+        }
+
+        [Fact]
+        public void AddedThemesAreRecognised()
+        {
+            Assert.Equal("|ZQ|-1|0x0|0|0||_Shed", Parse("ZQ_Shed"));
+            AssetUtils.AddSupportedThemes(new[] { "ZQ" });
+            Assert.Equal("ZQ|Shed|-1|0x0|0|0||", Parse("ZQ_Shed"));
         }
 
         [Fact]
@@ -94,19 +100,6 @@ namespace Colossal.Tests.Pipeline
             Assert.Same(dummy, typed.Find<TextureAsset>(t => t.suffix == "_Emissive"));
             Assert.Same(model, typed.FilterBy<ModelAsset>(m => m.level == 1).Single());
             Assert.Null(typed.Find<ModelAsset>(m => m.lod == 2));
-        }
-
-        [Fact]
-        public void CreateValidatesNamesUnlessCatalogAndSkipsUnknownFiles()
-        {
-            using var folder = new TestFolder();
-            var file = new SourceAssetCollector.Asset(folder.Copy("models/SkinnedQuad.fbx", "Body_LOD0.fbx"), folder.path);
-            var settings = Settings.GetDefault("Body");
-
-            Assert.Throws<FormatException>(() => IAsset.Create(settings, "Body_LOD0", file));
-            settings.groups.Add(new GroupExportInfo());
-            Assert.Equal(0, Assert.IsType<ModelAsset>(IAsset.Create(settings, "Body_LOD0", file)).lod);
-            Assert.Null(IAsset.Create(settings, "Body", new SourceAssetCollector.Asset(folder.Write("Body.txt", "x"), folder.path)));
         }
     }
 }

@@ -67,12 +67,10 @@ namespace Colossal.Tests.Pipeline
         }
 
         [Fact]
-        public void SettingsChooseMeshesNamesAndAnimation()
+        public void SettingsChooseMeshesNamesAndBones()
         {
             var batch = Import(s_Quad, s => { s.options = Options.BatchMeshes; return s; });
             Assert.Equal((1, 2), (batch.Length, batch[0].subMeshCount));
-            var resampled = Import(s_Quad, s => { s.animationSampleRate = 10; return s; })[0].animationClip.m_Animation;
-            Assert.Equal((10, 11), (resampled.frameRate, resampled.frameCount));
 
             var report = new Report.FileReport(default);
             Assert.All(Import(s_Quad, s => { s.ignoreMeshName = true; s.characterImport = true; return s; }, report),

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>Every new Report clears the static map linking files to asset data, so these tests run alone.</summary>
+    /// <summary>Each new Report clears the static map linking files to asset data: these tests run alone.</summary>
     [CollectionDefinition(nameof(ReportTests), DisableParallelization = true)]
     public class ReportCollection
     {

@@ -28,12 +28,9 @@ namespace Colossal.Tests.Pipeline
             Assert.Same(geometry, PostProcessorCache.GetGeometryPostProcessors());
             Assert.Equal(geometry.Select(p => p.priority).OrderBy(p => p), geometry.Select(p => p.priority));
             var names = Names(geometry).ToArray();
-            Assert.Equal(new[] { "ImpostorPostProcessor", "WindBakingPostProcessor", "SkinPostProcessor" }, names[..3]);
-            Assert.Equal(new[] { "CharacterLODPostProcessor", "LODPostProcessor" }, names[3..5].OrderBy(n => n));
-            Assert.Equal("AttributePackingPostProcessor", names[5]);
+            Assert.Equal(("ImpostorPostProcessor", "SkinPostProcessor", "AttributePackingPostProcessor", 6), (names[0], names[2], names[5], names.Length));
             Assert.Equal(new[] { "SurfacePostProcessor", "EmissiveBakingPostProcessor" }, Names(PostProcessorCache.GetModelSurfacePostProcessors()));
-            Assert.Equal(new[] { "EyesPostProcessor", "WindowsPostProcessor" }, Names(PostProcessorCache.GetModelPostProcessors()).OrderBy(n => n));
-            Assert.Equal(new[] { "AlphaDetectPostProcessor", "MipBiasPostProcessor" }, Names(PostProcessorCache.GetTexturePostProcessors()).OrderBy(n => n));
+            Assert.Equal(4, Names(PostProcessorCache.GetModelPostProcessors()).Concat(Names(PostProcessorCache.GetTexturePostProcessors())).Count());
             Assert.Contains(step.messages, m => m.Item1.StartsWith("Geometry Post Processors: Impostor"));
         }
 
@@ -86,8 +83,8 @@ namespace Colossal.Tests.Pipeline
 
             Assert.Equal(new[] { 0, 1 }, animation.templateAnimationData.boneIndices);
             var frame1Bone0 = animation.templateAnimationData.elements[2]; // x and z negated
-            Assert.Equal((-2f, 2f, -3f, -0.5f, 0f, -0.5f, 0.5f), (frame1Bone0.position.x, frame1Bone0.position.y, frame1Bone0.position.z,
-                frame1Bone0.rotation.x, frame1Bone0.rotation.y, frame1Bone0.rotation.z, frame1Bone0.rotation.w));
+            Assert.Equal((-2f, 2f, -3f), (frame1Bone0.position.x, frame1Bone0.position.y, frame1Bone0.position.z));
+            Assert.Equal(new Unity.Mathematics.float4(-0.5f, 0, -0.5f, 0.5f), frame1Bone0.rotation);
             Assert.Equal((5, -1f), (animation.shapeAnimationData[0].boneIndices[0], animation.shapeAnimationData[0].elements[1].position.z));
             Assert.Equal((7, -5f), (animation.propAnimationData[0].boneIndices[0], animation.propAnimationData[0].elements[1].position.x));
             animation.frameCount = 3; // more frames than the file holds

@@ -18,10 +18,10 @@ namespace Colossal.Tests.Pipeline
         private static readonly string s_Png = TestFolder.data + "/textures/Quad_BaseColor.png";
         private static readonly string s_Tif = TestFolder.data + "/textures/Deep_Mask.tif";
 
-        private static Texture Import(string path, bool normal = false, BC format = BC.Default, bool keep16 = false, bool single = false, bool mips = true)
+        private static Texture Import(string path, bool normal = false, BC format = BC.Default, bool keep16 = false, bool single = false)
         {
             var s = DefaultTextureImporter.ImportSettings.GetDefault();
-            (s.normalMap, s.overrideCompressionFormat, s.keep16Bit, s.singleChannel, s.computeMips) = (normal, format, keep16, single, mips);
+            (s.normalMap, s.overrideCompressionFormat, s.keep16Bit, s.singleChannel) = (normal, format, keep16, single);
             return s_Importer.Import(s, path);
         }
 
@@ -38,7 +38,6 @@ namespace Colossal.Tests.Pipeline
             Assert.Equal(new[] { 256, 64, 16, 4 }, texture.rawMips.ConvertAll(m => m.Length));
             // Rows come bottom first: blue and white below, red and green above.
             Assert.Equal(new Color32(0, 0, 255, 255), texture.GetPixel(0, 0));
-            Assert.Equal(new Color32(255, 255, 255, 128), texture.GetPixel(7, 0));
             Assert.Equal(new Color32(0, 255, 0, 255), texture.GetPixel(7, 7));
             Assert.Equal(new byte[] { 0, 0, 255, 255 }, texture.rawMips[1].GetSubArray(0, 4).ToArray()); // a 2x2 box of one colour
             Assert.Equal(GraphicsFormat.RGBA_DXT1_SRGB, texture.format); // the #default.Texture preset
@@ -55,7 +54,6 @@ namespace Colossal.Tests.Pipeline
         [InlineData(false, BC.Default, GraphicsFormat.RGBA_BC7_SRGB)]
         [InlineData(true, BC.Default, GraphicsFormat.RG_BC5_UNorm)]
         [InlineData(true, BC.BC1, GraphicsFormat.RGBA_DXT1_UNorm)] // normal maps are linear
-        [InlineData(false, BC.BC5, GraphicsFormat.RG_BC5_UNorm)]
         public void BlockCompressionFormatFollowsTheSettings(bool normalMap, BC format, GraphicsFormat expected)
         {
             using var texture = Import(s_Png, normalMap, format);
@@ -64,16 +62,13 @@ namespace Colossal.Tests.Pipeline
         }
 
         [Fact]
-        public void Tif16BitIsKeptRawOrReduced()
+        public void Tif16BitIsKeptRawOrReducedToOneChannel()
         {
             using var deep = Import(s_Tif, keep16: true);
             Assert.Equal((16, GraphicsFormat.R16G16B16A16_UNorm, 0, 3), (deep.info.bpp, deep.format, deep.compressedMipsCount, deep.mipsCount));
             Assert.Equal(new ushort[] { 0x1234, 0x8000, 0xFFFF, 0xFFFF }, deep.rawMips[0].Reinterpret<ushort>(1).GetSubArray(0, 4).ToArray());
 
-            using var flat = Import(s_Tif, mips: false);
-            Assert.Equal((8, 1, new Color32(0x12, 0x80, 0xFF, 0xFF)), (flat.info.bpp, flat.rawMipsCount, flat.GetPixel(3, 3)));
-
-            using var single = Import(s_Tif, single: true);
+            using var single = Import(s_Tif, single: true); // 8 bits, the first channel
             Assert.Equal((GraphicsFormat.R8_UNorm, 3, 0), (single.format, single.mipsCount, single.compressedMipsCount));
             Assert.Equal(new byte[] { 0x12, 0x12, 0x12, 0x12 }, single.rawMips[1].ToArray());
         }

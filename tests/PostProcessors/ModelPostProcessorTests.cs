@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors.InteriorMapping;
 using Unity.Mathematics;
 using UnityEngine;
@@ -17,22 +18,20 @@ namespace Colossal.Tests.PostProcessors
         {
             var settings = LoadSettings("Citizen01");
             var model = Import(settings, "Citizen01", "Citizen01.fbx");
-            using var geometry = new Colossal.AssetPipeline.Geometry(model.instance.models);
-            {
-                Assert.True(Run<EyesPostProcessor>(settings, $"{root}/Citizen01", model));
+            using var geometry = new Geometry(model.instance.models);
+            Assert.True(Run<EyesPostProcessor>(settings, $"{root}/Citizen01", model));
 
-                foreach (var m in model.instance.models)
-                {
-                    bool eye = m.name.EndsWith("_eyeLeft") || m.name.EndsWith("_eyeRight");
-                    Assert.Equal(eye, m.HasAttribute(VertexAttribute.TexCoord1));
-                    if (!eye)
-                        continue;
-                    var positions = m.GetAttribute<float3>(VertexAttribute.Position).ToArray();
-                    var center = (positions.Aggregate(math.min) + positions.Aggregate(math.max)) / 2;
-                    var directions = m.GetAttribute<float3>(VertexAttribute.TexCoord1).ToArray();
-                    for (int i = 0; i < positions.Length; i++)
-                        Assert.True(math.lengthsq(math.normalize(positions[i] - center) * 0.5f - directions[i]) < 1e-10f);
-                }
+            foreach (var m in model.instance.models)
+            {
+                bool eye = m.name.EndsWith("_eyeLeft") || m.name.EndsWith("_eyeRight");
+                Assert.Equal(eye, m.HasAttribute(VertexAttribute.TexCoord1));
+                if (!eye)
+                    continue;
+                var positions = m.GetAttribute<float3>(VertexAttribute.Position).ToArray();
+                var center = (positions.Aggregate(math.min) + positions.Aggregate(math.max)) / 2;
+                var directions = m.GetAttribute<float3>(VertexAttribute.TexCoord1).ToArray();
+                for (int i = 0; i < positions.Length; i++)
+                    Assert.True(math.lengthsq(math.normalize(positions[i] - center) * 0.5f - directions[i]) < 1e-10f);
             }
         }
 
@@ -45,23 +44,22 @@ namespace Colossal.Tests.PostProcessors
         {
             var settings = LoadSettings("Hall01");
             var model = Import(settings, "Hall01", file);
-            using var geometry = new Colossal.AssetPipeline.Geometry(model.instance.models);
-            {
-                Assert.True(Run<WindowsPostProcessor>(settings, $"{root}/Hall01", model));
+            using var geometry = new Geometry(model.instance.models);
+            Assert.True(Run<WindowsPostProcessor>(settings, $"{root}/Hall01", model));
+            Assert.False(Run<EyesPostProcessor>(settings, $"{root}/Hall01", model));
 
-                var m = model.instance.models.Single();
-                var codes = m.GetAttribute<uint>(VertexAttribute.Color).ToArray();
-                // Per storey: north (+z) windows in tile 0, west (mirrored +x) in tile 1, the 45-degree corner alone in tile 7.
-                Assert.Equal(new uint[] { 0x01000000, 0x08010001, 0x10070002, 0x01000003, 0x08010004, 0x10070005 }, codes.Distinct().OrderBy(c => c & 0xffff));
-                Assert.Equal(mode == WindowsPostProcessor.BakeMode.WindowSpace, m.HasAttribute(VertexAttribute.TexCoord3));
-                Assert.Equal(mode == WindowsPostProcessor.BakeMode.OverrideTangent ? 2 : 4, m.GetAttributeData(VertexAttribute.TexCoord0).dimension);
-                if (mode == WindowsPostProcessor.BakeMode.OverrideTangent)
-                {
-                    // Window normals replace the authored ones: the corner's is the mean of its quad's.
-                    var normals = m.GetAttribute<float3>(VertexAttribute.Normal).ToArray();
-                    var corner = normals.Where((_, i) => codes[i] >> 24 == 16).Distinct().Single();
-                    Assert.True(math.lengthsq(new float3(-0.70710678f, 0, 0.70710678f) - corner) < 1e-8f);
-                }
+            var m = model.instance.models.Single();
+            var codes = m.GetAttribute<uint>(VertexAttribute.Color).ToArray();
+            // Per storey: north (+z) windows in tile 0, west (mirrored +x) in tile 1, the 45-degree corner alone in tile 7.
+            Assert.Equal(new uint[] { 0x01000000, 0x08010001, 0x10070002, 0x01000003, 0x08010004, 0x10070005 }, codes.Distinct().OrderBy(c => c & 0xffff));
+            Assert.Equal(mode == WindowsPostProcessor.BakeMode.WindowSpace, m.HasAttribute(VertexAttribute.TexCoord3));
+            Assert.Equal(mode == WindowsPostProcessor.BakeMode.OverrideTangent ? 2 : 4, m.GetAttributeData(VertexAttribute.TexCoord0).dimension);
+            if (mode == WindowsPostProcessor.BakeMode.OverrideTangent)
+            {
+                // Window normals replace the authored ones: the corner's is the mean of its quad's.
+                var normals = m.GetAttribute<float3>(VertexAttribute.Normal).ToArray();
+                var corner = normals.Where((_, i) => codes[i] >> 24 == 16).Distinct().Single();
+                Assert.True(math.lengthsq(new float3(-0.70710678f, 0, 0.70710678f) - corner) < 1e-8f);
             }
         }
 
@@ -73,30 +71,28 @@ namespace Colossal.Tests.PostProcessors
         public void FloorsHoldTheirWindowsAndRoomsSplitByFacing()
         {
             var model = Import(LoadSettings("Hall01"), "Hall01", "Hall01_Win.fbx");
-            using var geometry = new Colossal.AssetPipeline.Geometry(model.instance.models);
+            using var geometry = new Geometry(model.instance.models);
+            var m = model.instance.models.Single();
+            var windows = new List<Window>();
+            var rooms = new List<Room>();
+            var floors = new List<Floor>();
+            WindowsPostProcessor.BuildWindowsAndRooms(m.GetAttribute<float3>(VertexAttribute.Position), m.GetAttribute<float3>(VertexAttribute.Normal),
+                m.GetAttribute<float2>(VertexAttribute.TexCoord0), m.GetIndicesAsSpan(0), windows, rooms, floors, 3.0f, 2.0f, out _, out var islands);
+
+            Assert.Equal(12, islands.Count);
+            Assert.Equal(12, windows.Count);
+            Assert.Equal(2, floors.Count);
+            foreach (var window in windows)
             {
-                var m = model.instance.models.Single();
-                var windows = new List<Window>();
-                var rooms = new List<Room>();
-                var floors = new List<Floor>();
-                WindowsPostProcessor.BuildWindowsAndRooms(m.GetAttribute<float3>(VertexAttribute.Position), m.GetAttribute<float3>(VertexAttribute.Normal),
-                    m.GetAttribute<float2>(VertexAttribute.TexCoord0), m.GetIndicesAsSpan(0), windows, rooms, floors, 3.0f, 2.0f, out _, out var islands);
-
-                Assert.Equal(12, islands.Count);
-                Assert.Equal(12, windows.Count);
-                Assert.Equal(2, floors.Count);
-                foreach (var window in windows)
-                {
-                    var floor = floors[window.floor].bounds;
-                    Assert.InRange(window.bounds.min.y, floor.min.y, floor.max.y);
-                    Assert.InRange(window.bounds.max.y, floor.min.y, floor.max.y);
-                    Assert.Equal(2.5f, floor.size.y, 0.001f);
-                }
-
-                Assert.Equal(6, rooms.Count);
-                Assert.Equal(new[] { (0, 1), (0, 1), (1, 8), (1, 8), (7, 16), (7, 16) }, rooms.Select(r => (r.RoomID, r.Facing)).OrderBy(r => r.Item1));
-                Assert.All(rooms, r => Assert.InRange(r.Bounds.center.y, floors[r.Floor].bounds.min.y, floors[r.Floor].bounds.max.y));
+                var floor = floors[window.floor].bounds;
+                Assert.InRange(window.bounds.min.y, floor.min.y, floor.max.y);
+                Assert.InRange(window.bounds.max.y, floor.min.y, floor.max.y);
+                Assert.Equal(2.5f, floor.size.y, 0.001f);
             }
+
+            Assert.Equal(6, rooms.Count);
+            Assert.Equal(new[] { (0, 1), (0, 1), (1, 8), (1, 8), (7, 16), (7, 16) }, rooms.Select(r => (r.RoomID, r.Facing)).OrderBy(r => r.Item1));
+            Assert.All(rooms, r => Assert.InRange(r.Bounds.center.y, floors[r.Floor].bounds.min.y, floors[r.Floor].bounds.max.y));
         }
     }
 }

@@ -7,6 +7,9 @@ using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.Tests.Pipeline;
+using Unity.Collections;
+using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Colossal.Tests.PostProcessors
 {
@@ -62,13 +65,13 @@ namespace Colossal.Tests.PostProcessors
         public static ModelImporter.Model Model(string name, int[] triangles, params ModelImporter.Model.VertexData[] streams)
         {
             int vertexCount = streams[0].data.Length / streams[0].elementSize;
-            var subMesh = new UnityEngine.Rendering.SubMeshDescriptor(0, triangles.Length);
-            return new ModelImporter.Model(name, UnityEngine.Matrix4x4.identity, vertexCount, new Unity.Collections.NativeArray<int>(triangles, Unity.Collections.Allocator.Persistent), streams, new[] { subMesh });
+            var subMesh = new SubMeshDescriptor(0, triangles.Length);
+            return new ModelImporter.Model(name, Matrix4x4.identity, vertexCount, new NativeArray<int>(triangles, Allocator.Persistent), streams, new[] { subMesh });
         }
 
-        public static ModelImporter.Model.VertexData Stream<T>(UnityEngine.Rendering.VertexAttribute attribute, UnityEngine.Rendering.VertexAttributeFormat format, int dimension, params T[] values) where T : struct
+        public static ModelImporter.Model.VertexData Stream<T>(VertexAttribute attribute, VertexAttributeFormat format, int dimension, params T[] values) where T : struct
         {
-            var data = new Unity.Collections.NativeArray<T>(values, Unity.Collections.Allocator.Persistent);
+            var data = new NativeArray<T>(values, Allocator.Persistent);
             return new ModelImporter.Model.VertexData(attribute, format, dimension, data.Reinterpret<byte>(Unity.Collections.LowLevel.Unsafe.UnsafeUtility.SizeOf<T>()));
         }
 

@@ -154,6 +154,7 @@ namespace Colossal.Tests.UI
             Assert.All(ui.native.ReceivedKeyEvents.Where(e => e.IsAutoRepeat), e => Assert.Equal((EventType.KeyDown, 65), (e.Type, e.KeyCode)));
         }
 
+        // Shows the mend of UIKeyboardModule.Enable, which attached the text handlers once more.
         [Fact]
         public void EnablingTheInputSystemAgainTypesEachCharacterOnce()
         {
@@ -165,6 +166,7 @@ namespace Colossal.Tests.UI
             Assert.Single(ui.native.ReceivedKeyEvents);
         }
 
+        // Shows the mend of the UIView constructor, which made a 0x0 target without pixel-perfect sizing.
         [Fact]
         public void ViewWithoutPixelPerfectSizingRendersAndTakesInputAtItsOwnSize()
         {
@@ -208,6 +210,7 @@ namespace Colossal.Tests.UI
             }
         }
 
+        // Shows the mend of UILiveReload.OnHostLocationAdded, which left a second watcher of a root running.
         [Fact]
         public void DestroyedViewStopsWatchingAFolderSharedByTwoHosts()
         {
@@ -277,6 +280,7 @@ namespace Colossal.Tests.UI
             }
         }
 
+        // Shows the mend of UrlQuery.ToString, which wrote values with EscapeUriString ('&' and '=' kept).
         [Fact]
         public void UrlQueryValuesWithSeparatorsRoundTrip()
         {

@@ -277,7 +277,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                 }
             }
             // UV3 holds bit patterns, not numbers: marked packed so no later pass rounds its floats.
-            vertexData.Add(new ModelImporter.Model.VertexData(VertexAttribute.TexCoord3, VertexAttributeFormat.Float32, uv3Dimension, FromArray(uv3)));
+            vertexData.Add(new ModelImporter.Model.VertexData(VertexAttribute.TexCoord3, VertexAttributeFormat.Float32, uv3Dimension, FromArray(uv3), isPacked: true));
 
             int indexCount = 0;
             foreach (var list in m_Indices)
