@@ -28,6 +28,9 @@ public static class Program
             return 1;
         }
 
+        // The engine's part at start-up: the pipeline's start-up methods run once.
+        UnityEngine.EngineLoop.RunInitializeOnLoadMethods(typeof(Settings).Assembly);
+
         // Post-processors that need the main thread dispatch to it, so the import runs on a worker
         // while this thread pumps the dispatcher.
         string root = Path.GetFullPath(args[0]).ToURI().TrimEnd('/');

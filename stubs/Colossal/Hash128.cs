@@ -19,8 +19,6 @@ namespace Colossal
             m_Low = low;
         }
 
-        public bool isValid => m_High != 0 || m_Low != 0;
-
         /// <summary>Sets this hash to the MD5 of the UTF-8 bytes of the text: the same on every run and machine.</summary>
         public void Calculate(string text)
         {
@@ -102,7 +100,5 @@ namespace Colossal
 
         public static bool operator ==(Hash128 a, Hash128 b) => a.Equals(b);
         public static bool operator !=(Hash128 a, Hash128 b) => !a.Equals(b);
-        public static bool operator <(Hash128 a, Hash128 b) => a.CompareTo(b) < 0;
-        public static bool operator >(Hash128 a, Hash128 b) => a.CompareTo(b) > 0;
     }
 }

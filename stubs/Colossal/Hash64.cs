@@ -11,8 +11,6 @@ namespace Colossal
 
         private ulong m_Value;
 
-        public ulong value => m_Value;
-
         /// <summary>Sets this hash to the FNV-1a hash of the bytes.</summary>
         public void Calculate(byte[] data)
         {
@@ -34,8 +32,5 @@ namespace Colossal
         public override bool Equals(object obj) => obj is Hash64 other && Equals(other);
 
         public override int GetHashCode() => m_Value.GetHashCode();
-
-        public static bool operator ==(Hash64 a, Hash64 b) => a.Equals(b);
-        public static bool operator !=(Hash64 a, Hash64 b) => !a.Equals(b);
     }
 }

@@ -70,11 +70,6 @@ namespace Colossal.Json
             return result == null ? default : (T)result;
         }
 
-        public static void MakeInto<T>(Variant data, out T item)
-        {
-            item = MakeInto<T>(data);
-        }
-
         /// <summary>
         /// Fills an existing object (a boxed struct is filled in its box) from a JSON object: members present in the data are read, the others keep their
         /// values; nested objects are filled in place; [MergeByKey] dictionaries keep their keys and merge the read
@@ -92,12 +87,6 @@ namespace Colossal.Json
                 throw new DecodeException($"Cannot fill {item.GetType()} from {(data == null ? "null" : data.GetType().Name)}");
             }
             JsonDecoder.PopulateObject(item, obj);
-        }
-
-        /// <summary>The object written as JSON text.</summary>
-        public static string Dump(object data, EncodeOptions options = EncodeOptions.None)
-        {
-            return JsonEncoder.Encode(data, options);
         }
     }
 }

@@ -8,14 +8,6 @@ namespace Colossal.Json
     {
         private readonly List<Variant> m_Items = new List<Variant>();
 
-        public int Count => m_Items.Count;
-
-        public override Variant this[int index]
-        {
-            get => m_Items[index];
-            set => m_Items[index] = value;
-        }
-
         public void Add(Variant item) => m_Items.Add(item);
 
         public IEnumerator<Variant> GetEnumerator() => m_Items.GetEnumerator();

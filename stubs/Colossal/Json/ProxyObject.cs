@@ -12,14 +12,10 @@ namespace Colossal.Json
         private readonly List<string> m_Keys = new List<string>();
         private readonly Dictionary<string, Variant> m_Values = new Dictionary<string, Variant>();
 
-        public int Count => m_Keys.Count;
-
-        public IReadOnlyList<string> Keys => m_Keys;
-
         /// <summary>The type name stored under TypeHintKey, or null.</summary>
         public string TypeHint => m_Values.TryGetValue(TypeHintKey, out Variant hint) && hint is ProxyString text ? text.value : null;
 
-        public override Variant this[string key]
+        public Variant this[string key]
         {
             get => m_Values.TryGetValue(key, out Variant value) ? value : null;
             set
@@ -31,24 +27,6 @@ namespace Colossal.Json
                 m_Values[key] = value;
             }
         }
-
-        public void Add(string key, Variant value)
-        {
-            m_Values.Add(key, value);
-            m_Keys.Add(key);
-        }
-
-        public bool Remove(string key)
-        {
-            if (m_Values.Remove(key))
-            {
-                m_Keys.Remove(key);
-                return true;
-            }
-            return false;
-        }
-
-        public bool ContainsKey(string key) => m_Values.ContainsKey(key);
 
         public bool TryGetValue(string key, out Variant value) => m_Values.TryGetValue(key, out value);
 

@@ -1,6 +1,4 @@
 // Stand-in for the maker's JSON library (Colossal.Json.ProxyString/ProxyNumber/ProxyBoolean): JSON leaf values.
-using System.Globalization;
-
 namespace Colossal.Json
 {
     public sealed class ProxyString : Variant
@@ -21,11 +19,6 @@ namespace Colossal.Json
         public ProxyNumber(string text)
         {
             this.text = text;
-        }
-
-        public ProxyNumber(double value)
-        {
-            text = value.ToString("R", CultureInfo.InvariantCulture);
         }
 
         public string text { get; }

@@ -5,12 +5,8 @@ namespace Colossal.Logging
 {
     public interface ILog
     {
-        string name { get; }
-
         /// <summary>Messages below this level are dropped.</summary>
         Level effectivenessLevel { get; set; }
-
-        bool showsErrorsInUI { get; }
 
         bool isTraceEnabled { get; }
 
@@ -20,7 +16,6 @@ namespace Colossal.Logging
 
         ILog SetShowsErrorsInUI(bool value);
 
-        void Verbose(object message);
         void VerboseFormat(string format, params object[] args);
 
         void Trace(object message);

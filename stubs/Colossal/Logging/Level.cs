@@ -10,7 +10,6 @@ namespace Colossal.Logging
         public static readonly Level Info = new Level("INFO", 4000);
         public static readonly Level Warn = new Level("WARN", 6000);
         public static readonly Level Error = new Level("ERROR", 7000);
-        public static readonly Level Disabled = new Level("DISABLED", int.MaxValue);
 
         public string name { get; }
 

@@ -7,7 +7,6 @@ namespace Colossal.Logging
     internal sealed class Logger : ILog
     {
         private volatile Level m_Level;
-        private volatile bool m_ShowsErrorsInUI = true;
 
         public Logger(string name, Level level)
         {
@@ -23,8 +22,6 @@ namespace Colossal.Logging
             set => m_Level = value ?? Level.Info;
         }
 
-        public bool showsErrorsInUI => m_ShowsErrorsInUI;
-
         public bool isTraceEnabled => isLevelEnabled(Level.Trace);
 
         public bool isDebugEnabled => isLevelEnabled(Level.Debug);
@@ -34,9 +31,9 @@ namespace Colossal.Logging
             return level.severity >= m_Level.severity;
         }
 
+        // There is no UI here to show errors in.
         public ILog SetShowsErrorsInUI(bool value)
         {
-            m_ShowsErrorsInUI = value;
             return this;
         }
 
@@ -62,7 +59,6 @@ namespace Colossal.Logging
             }
         }
 
-        public void Verbose(object message) => Log(Level.Verbose, null, message);
         public void VerboseFormat(string format, params object[] args) => LogFormat(Level.Verbose, null, format, args);
 
         public void Trace(object message) => Log(Level.Trace, null, message);

@@ -33,8 +33,6 @@ namespace Unity.Collections
             m_ListData->m_Ptr = (T*)UnsafeUtility.Malloc((long)m_ListData->m_Capacity * sizeof(T), UnsafeUtility.AlignOf<T>(), allocator);
         }
 
-        public bool IsCreated => m_ListData != null;
-
         public int Length => m_ListData->m_Length;
 
         public ref T this[int index]

@@ -110,14 +110,6 @@ namespace UnityEngine.InputSystem
             public InputControl control { get; }
 
             public InputActionPhase phase { get; }
-
-            public TValue ReadValue<TValue>() where TValue : struct
-            {
-                if (control is InputControl<TValue> typed)
-                    return typed.ReadValue();
-                object value = control?.ReadValueAsObject();
-                return value is TValue result ? result : default;
-            }
         }
     }
 }

@@ -34,27 +34,13 @@ namespace Unity.Mathematics
 
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
 
-        public static float3 operator +(float3 a, float b) => new float3(a.x + b, a.y + b, a.z + b);
-
-        public static float3 operator +(float a, float3 b) => new float3(a + b.x, a + b.y, a + b.z);
-
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-
-        public static float3 operator -(float3 a, float b) => new float3(a.x - b, a.y - b, a.z - b);
-
-        public static float3 operator -(float a, float3 b) => new float3(a - b.x, a - b.y, a - b.z);
-
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
 
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
 
         public static float3 operator *(float a, float3 b) => new float3(a * b.x, a * b.y, a * b.z);
 
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
-
         public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
-
-        public static float3 operator /(float a, float3 b) => new float3(a / b.x, a / b.y, a / b.z);
 
         public static float3 operator -(float3 v) => new float3(-v.x, -v.y, -v.z);
 

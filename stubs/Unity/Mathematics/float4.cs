@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics (float4): a 4-component float vector with component-wise operators and conversions to and from UnityEngine.Vector4.
+// Stand-in for Unity.Mathematics (float4): a 4-component float vector with component-wise operators and a conversion from UnityEngine.Vector4.
 using System;
 using UnityEngine;
 
@@ -10,8 +10,6 @@ namespace Unity.Mathematics
         public float y;
         public float z;
         public float w;
-
-        public static readonly float4 zero;
 
         public float4(float x, float y, float z, float w)
         {
@@ -59,33 +57,9 @@ namespace Unity.Mathematics
 
         public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
 
-        public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
-
-        public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-
         public static float4 operator +(float4 a, float b) => new float4(a.x + b, a.y + b, a.z + b, a.w + b);
 
-        public static float4 operator +(float a, float4 b) => new float4(a + b.x, a + b.y, a + b.z, a + b.w);
-
-        public static float4 operator -(float4 a, float4 b) => new float4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-
-        public static float4 operator -(float4 a, float b) => new float4(a.x - b, a.y - b, a.z - b, a.w - b);
-
-        public static float4 operator -(float a, float4 b) => new float4(a - b.x, a - b.y, a - b.z, a - b.w);
-
-        public static float4 operator *(float4 a, float4 b) => new float4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-
         public static float4 operator *(float4 a, float b) => new float4(a.x * b, a.y * b, a.z * b, a.w * b);
-
-        public static float4 operator *(float a, float4 b) => new float4(a * b.x, a * b.y, a * b.z, a * b.w);
-
-        public static float4 operator /(float4 a, float4 b) => new float4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w);
-
-        public static float4 operator /(float4 a, float b) => new float4(a.x / b, a.y / b, a.z / b, a.w / b);
-
-        public static float4 operator /(float a, float4 b) => new float4(a / b.x, a / b.y, a / b.z, a / b.w);
-
-        public static float4 operator -(float4 v) => new float4(-v.x, -v.y, -v.z, -v.w);
 
         public bool Equals(float4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
 

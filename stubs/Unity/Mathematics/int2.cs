@@ -16,41 +16,11 @@ namespace Unity.Mathematics
             this.y = y;
         }
 
-        public int2(int v)
-        {
-            x = v;
-            y = v;
-        }
-
-        public static implicit operator int2(int v) => new int2(v);
-
-        public static int2 operator +(int2 a, int2 b) => new int2(a.x + b.x, a.y + b.y);
-
         public static int2 operator +(int2 a, int b) => new int2(a.x + b, a.y + b);
-
-        public static int2 operator +(int a, int2 b) => new int2(a + b.x, a + b.y);
 
         public static int2 operator -(int2 a, int2 b) => new int2(a.x - b.x, a.y - b.y);
 
         public static int2 operator -(int2 a, int b) => new int2(a.x - b, a.y - b);
-
-        public static int2 operator -(int a, int2 b) => new int2(a - b.x, a - b.y);
-
-        public static int2 operator *(int2 a, int2 b) => new int2(a.x * b.x, a.y * b.y);
-
-        public static int2 operator *(int2 a, int b) => new int2(a.x * b, a.y * b);
-
-        public static int2 operator *(int a, int2 b) => new int2(a * b.x, a * b.y);
-
-        public static int2 operator /(int2 a, int2 b) => new int2(a.x / b.x, a.y / b.y);
-
-        public static int2 operator /(int2 a, int b) => new int2(a.x / b, a.y / b);
-
-        public static int2 operator /(int a, int2 b) => new int2(a / b.x, a / b.y);
-
-        public static int2 operator -(int2 v) => new int2(-v.x, -v.y);
-
-        public static int2 operator <<(int2 a, int n) => new int2(a.x << n, a.y << n);
 
         public static int2 operator >>(int2 a, int n) => new int2(a.x >> n, a.y >> n);
 

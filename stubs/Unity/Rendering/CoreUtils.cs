@@ -13,8 +13,6 @@ namespace UnityEngine.Rendering
             return new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
         }
 
-        public static Material CreateEngineMaterial(string shaderPath) => CreateEngineMaterial(Shader.Find(shaderPath));
-
         public static void Destroy(Object obj)
         {
             if (obj != null)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.RuntimeInitializeOnLoadMethodAttribute, RuntimeInitializeLoadType): marks a method the engine calls at start-up; a host calls them through EngineLoop.RunInitializeOnLoadMethods.
+// Stand-in for the Unity engine (UnityEngine.RuntimeInitializeOnLoadMethodAttribute, RuntimeInitializeLoadType): marks a method the engine calls at start-up.
 using System;
 
 namespace UnityEngine
@@ -17,9 +17,6 @@ namespace UnityEngine
     {
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
-            this.loadType = loadType;
         }
-
-        public RuntimeInitializeLoadType loadType { get; }
     }
 }

@@ -11,11 +11,5 @@ namespace UnityEngine
             position = pos;
             radius = rad;
         }
-
-        public BoundingSphere(Vector4 packedSphere)
-        {
-            position = new Vector3(packedSphere.x, packedSphere.y, packedSphere.z);
-            radius = packedSphere.w;
-        }
     }
 }

@@ -9,12 +9,6 @@ namespace UnityEngine
 
         public Transform transform => m_GameObject.transform;
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
         public override string name
         {
             get => m_GameObject.name;
@@ -22,8 +16,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal void Attach(GameObject gameObject)
         {

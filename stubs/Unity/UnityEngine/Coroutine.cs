@@ -20,13 +20,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             m_Stack.Push(routine);
         }
 
         internal MonoBehaviour owner { get; }
-
-        internal IEnumerator routine { get; }
 
         internal bool isDone { get; private set; }
 
@@ -135,18 +132,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var coroutine in Snapshot())
-            {
-                if (ReferenceEquals(coroutine.owner, owner) && coroutine.routine == routine)
-                {
-                    coroutine.Stop();
-                }
-            }
-            RemoveDone();
-        }
-
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var coroutine in Snapshot())
@@ -172,17 +157,6 @@ namespace UnityEngine
             lock (s_Running)
             {
                 s_Running.RemoveAll(c => c.isDone);
-            }
-        }
-
-        internal static int runningCount
-        {
-            get
-            {
-                lock (s_Running)
-                {
-                    return s_Running.Count;
-                }
             }
         }
 

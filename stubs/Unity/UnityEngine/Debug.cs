@@ -25,13 +25,5 @@ namespace UnityEngine
                 LogError("Assertion failed");
             }
         }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                LogError("Assertion failed: " + message);
-            }
-        }
     }
 }

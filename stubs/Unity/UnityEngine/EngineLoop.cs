@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine's player loop (not a Unity API): the host of a library calls Tick once per frame to play the engine's part: advance Time, resume coroutines, then raise the render pipeline's frame events with the custom passes of every camera.
-using System;
+// Stand-in for the Unity engine's player loop (not a Unity API): the host of a library calls RunInitializeOnLoadMethods once at start-up, and Tick once per frame to play the engine's part: advance Time, resume coroutines, then raise the render pipeline's frame events with the custom passes of every camera.
 using System.Linq;
 using System.Reflection;
 using UnityEngine.Rendering;
@@ -10,9 +9,6 @@ namespace UnityEngine
     public static class EngineLoop
     {
         private static readonly CommandBuffer s_PassBuffer = new CommandBuffer { name = "Custom passes" };
-
-        // Coroutines still running, so a host can tick until its requests are answered.
-        public static int runningCoroutines => CoroutineScheduler.runningCount;
 
         public static void Tick(float deltaTime = 1F / 60F)
         {
@@ -39,30 +35,15 @@ namespace UnityEngine
             RenderPipelineManager.RaiseEndFrameRendering(context, cameras);
         }
 
-        // Calls the assembly's [RuntimeInitializeOnLoadMethod] methods in the engine's order of load types.
+        // Calls the assembly's [RuntimeInitializeOnLoadMethod] methods, as the engine does at start-up.
         public static void RunInitializeOnLoadMethods(Assembly assembly)
         {
-            RuntimeInitializeLoadType[] order =
+            var flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (var method in assembly.GetTypes().SelectMany(t => t.GetMethods(flags)))
             {
-                RuntimeInitializeLoadType.SubsystemRegistration,
-                RuntimeInitializeLoadType.AfterAssembliesLoaded,
-                RuntimeInitializeLoadType.BeforeSplashScreen,
-                RuntimeInitializeLoadType.BeforeSceneLoad,
-                RuntimeInitializeLoadType.AfterSceneLoad,
-            };
-            var methods = assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
-                .Where(x => x.attribute != null && x.method.GetParameters().Length == 0)
-                .ToList();
-            foreach (var loadType in order)
-            {
-                foreach (var (method, attribute) in methods)
+                if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)))
                 {
-                    if (attribute.loadType == loadType)
-                    {
-                        method.Invoke(null, null);
-                    }
+                    method.Invoke(null, null);
                 }
             }
         }

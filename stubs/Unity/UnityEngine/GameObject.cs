@@ -7,12 +7,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         private readonly List<Component> m_Components = new List<Component>();
-        private bool m_ActiveSelf = true;
-
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -20,38 +14,14 @@ namespace UnityEngine
             AddComponent(typeof(Transform));
         }
 
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            foreach (var type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform => (Transform)m_Components[0];
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
 
-        public bool activeSelf => m_ActiveSelf;
-
-        public bool activeInHierarchy
-        {
-            get
-            {
-                Transform parent = transform.parent;
-                return m_ActiveSelf && (parent == null || parent.gameObject.activeInHierarchy);
-            }
-        }
-
-        public void SetActive(bool value)
-        {
-            m_ActiveSelf = value;
-        }
+        // Nothing deactivates a game object here.
+        public bool activeInHierarchy => true;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -95,24 +65,20 @@ namespace UnityEngine
         }
 
         // Depth first, this object before its children, as Unity orders them.
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>()
         {
             var result = new List<T>();
-            CollectInChildren(this, includeInactive, result);
+            CollectInChildren(this, result);
             return result.ToArray();
         }
 
-        private static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> result)
+        private static void CollectInChildren<T>(GameObject go, List<T> result)
         {
-            if (!includeInactive && !go.m_ActiveSelf)
-            {
-                return;
-            }
             result.AddRange(go.GetComponents<T>());
             Transform t = go.transform;
             for (int i = 0; i < t.childCount; i++)
             {
-                CollectInChildren(t.GetChild(i).gameObject, includeInactive, result);
+                CollectInChildren(t.GetChild(i).gameObject, result);
             }
         }
 

@@ -32,9 +32,5 @@ namespace UnityEngine
         public static void IssuePluginEvent(int eventID)
         {
         }
-
-        public static void IssuePluginEvent(System.IntPtr callback, int eventID)
-        {
-        }
     }
 }

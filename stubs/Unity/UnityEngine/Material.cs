@@ -75,15 +75,9 @@ namespace UnityEngine
         // Integers are kept as floats, as Unity keeps them for Int properties set through SetInt.
         public void SetInt(string name, int value) => SetFloat(name, value);
 
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-
         public void SetColor(string name, Color value) => SetVector(Shader.PropertyToID(name), value);
 
-        public void SetColor(int nameID, Color value) => SetVector(nameID, value);
-
         public Color GetColor(string name) => GetVector(Shader.PropertyToID(name));
-
-        public Color GetColor(int nameID) => GetVector(nameID);
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
 

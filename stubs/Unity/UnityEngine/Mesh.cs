@@ -76,11 +76,7 @@ namespace UnityEngine
             set => m_BindPoses = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0];
         }
 
-        public int blendShapeCount => m_BlendShapes.Count;
-
         // ---- vertex layout and streams ----
-
-        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])m_Layout.Clone();
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
@@ -586,22 +582,6 @@ namespace UnityEngine
                 deltaNormals = (Vector3[])deltaNormals?.Clone(),
                 deltaTangents = (Vector3[])deltaTangents?.Clone(),
             });
-        }
-
-        public string GetBlendShapeName(int shapeIndex) => m_BlendShapes[shapeIndex].name;
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            BlendShapeFrame frame = m_BlendShapes[shapeIndex].frames[frameIndex];
-            frame.deltaVertices?.CopyTo(deltaVertices, 0);
-            if (deltaNormals != null)
-            {
-                frame.deltaNormals?.CopyTo(deltaNormals, 0);
-            }
-            if (deltaTangents != null)
-            {
-                frame.deltaTangents?.CopyTo(deltaTangents, 0);
-            }
         }
     }
 }

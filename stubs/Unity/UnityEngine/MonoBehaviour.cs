@@ -15,19 +15,6 @@ namespace UnityEngine
             return CoroutineScheduler.Start(this, routine);
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this)
-            {
-                routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            CoroutineScheduler.Stop(this, routine);
-        }
-
         public void StopAllCoroutines()
         {
             CoroutineScheduler.StopAll(this);

@@ -7,19 +7,6 @@ namespace UnityEngine
     {
         private Material[] m_Materials = new Material[0];
 
-        public Material sharedMaterial
-        {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set
-            {
-                if (m_Materials.Length == 0)
-                {
-                    m_Materials = new Material[1];
-                }
-                m_Materials[0] = value;
-            }
-        }
-
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();

@@ -1,10 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine.ScriptableObject): a data asset made by CreateInstance.
-using System;
-
+// Stand-in for the Unity engine (UnityEngine.ScriptableObject): a data asset.
 namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 }

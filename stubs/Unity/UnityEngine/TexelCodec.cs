@@ -60,7 +60,7 @@ namespace UnityEngine
         internal static Color Read(GraphicsFormat format, byte* texel)
         {
             Kind kind = GetKind(format, out int n);
-            var c = new Color(0F, 0F, 0F, 1F);
+            var c = new Vector4(0F, 0F, 0F, 1F);
             for (int i = 0; i < n; i++)
             {
                 float v;
@@ -77,21 +77,22 @@ namespace UnityEngine
             }
             if (kind == Kind.Bgra8)
             {
-                float r = c.r;
-                c.r = c.b;
-                c.b = r;
+                float r = c.x;
+                c.x = c.z;
+                c.z = r;
             }
             return c;
         }
 
-        internal static void Write(GraphicsFormat format, byte* texel, Color c)
+        internal static void Write(GraphicsFormat format, byte* texel, Color color)
         {
             Kind kind = GetKind(format, out int n);
+            Vector4 c = color;
             if (kind == Kind.Bgra8)
             {
-                float r = c.r;
-                c.r = c.b;
-                c.b = r;
+                float r = c.x;
+                c.x = c.z;
+                c.z = r;
             }
             for (int i = 0; i < n; i++)
             {

@@ -107,43 +107,6 @@ namespace UnityEngine
             return m_Data.GetSubArray(m_MipOffsets[mipLevel], m_MipSizes[mipLevel]).Reinterpret<T>(1);
         }
 
-        public NativeArray<T> GetRawTextureData<T>() where T : struct
-        {
-            ThrowIfDestroyed();
-            CheckReadable();
-            return m_Data.GetSubArray(0, m_Data.Length).Reinterpret<T>(1);
-        }
-
-        public byte[] GetRawTextureData()
-        {
-            ThrowIfDestroyed();
-            CheckReadable();
-            return m_Data.ToArray();
-        }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            ThrowIfDestroyed();
-            if (data == null || data.Length < m_Data.Length)
-            {
-                throw new UnityException($"LoadRawTextureData: not enough data provided (will result in overread).");
-            }
-            fixed (byte* src = data)
-            {
-                UnsafeUtility.MemCpy(m_Data.GetUnsafePtr(), src, m_Data.Length);
-            }
-        }
-
-        public void LoadRawTextureData<T>(NativeArray<T> data) where T : struct
-        {
-            ThrowIfDestroyed();
-            if ((long)data.Length * UnsafeUtility.SizeOf<T>() < m_Data.Length)
-            {
-                throw new UnityException($"LoadRawTextureData: not enough data provided (will result in overread).");
-            }
-            UnsafeUtility.MemCpy(m_Data.GetUnsafePtr(), data.GetUnsafeReadOnlyPtr(), m_Data.Length);
-        }
-
         public Color32[] GetPixels32(int miplevel = 0)
         {
             CheckMip(miplevel);
@@ -174,93 +137,6 @@ namespace UnityEngine
             for (int i = 0; i < count; i++)
             {
                 TexelCodec.Write32(graphicsFormat, dst + i * texel, colors[i]);
-            }
-        }
-
-        public Color[] GetPixels(int miplevel = 0)
-        {
-            CheckMip(miplevel);
-            CheckReadable();
-            TexelCodec.ThrowIfUnsupported(graphicsFormat);
-            int count = MipWidth(miplevel) * MipHeight(miplevel);
-            int texel = TexelSize;
-            byte* src = MipPtr(miplevel);
-            var result = new Color[count];
-            for (int i = 0; i < count; i++)
-            {
-                result[i] = TexelCodec.Read(graphicsFormat, src + i * texel);
-            }
-            return result;
-        }
-
-        public void SetPixels(Color[] colors, int miplevel = 0)
-        {
-            CheckMip(miplevel);
-            TexelCodec.ThrowIfUnsupported(graphicsFormat);
-            int count = MipWidth(miplevel) * MipHeight(miplevel);
-            if (colors == null || colors.Length != count)
-            {
-                throw new ArgumentException("Array size must be at least width*height");
-            }
-            int texel = TexelSize;
-            byte* dst = MipPtr(miplevel);
-            for (int i = 0; i < count; i++)
-            {
-                TexelCodec.Write(graphicsFormat, dst + i * texel, colors[i]);
-            }
-        }
-
-        // Coordinates outside the texture follow the wrap mode.
-        public Color GetPixel(int x, int y, int mipLevel = 0)
-        {
-            CheckMip(mipLevel);
-            CheckReadable();
-            TexelCodec.ThrowIfUnsupported(graphicsFormat);
-            int w = MipWidth(mipLevel);
-            int h = MipHeight(mipLevel);
-            x = Wrap(x, w);
-            y = Wrap(y, h);
-            return TexelCodec.Read(graphicsFormat, MipPtr(mipLevel) + (y * w + x) * TexelSize);
-        }
-
-        // Normalized coordinates; texel centres sit at half-texel offsets.
-        public Color GetPixelBilinear(float u, float v, int mipLevel = 0)
-        {
-            CheckMip(mipLevel);
-            int w = MipWidth(mipLevel);
-            int h = MipHeight(mipLevel);
-            float x = u * w - 0.5F;
-            float y = v * h - 0.5F;
-            int x0 = (int)Math.Floor(x);
-            int y0 = (int)Math.Floor(y);
-            float fx = x - x0;
-            float fy = y - y0;
-            Color c00 = GetPixel(x0, y0, mipLevel);
-            Color c10 = GetPixel(x0 + 1, y0, mipLevel);
-            Color c01 = GetPixel(x0, y0 + 1, mipLevel);
-            Color c11 = GetPixel(x0 + 1, y0 + 1, mipLevel);
-            return Color.Lerp(Color.Lerp(c00, c10, fx), Color.Lerp(c01, c11, fx), fy);
-        }
-
-        private int Wrap(int i, int size)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Clamp:
-                    return Math.Max(0, Math.Min(size - 1, i));
-                case TextureWrapMode.Mirror:
-                {
-                    int period = size * 2;
-                    int m = ((i % period) + period) % period;
-                    return m < size ? m : period - 1 - m;
-                }
-                case TextureWrapMode.MirrorOnce:
-                {
-                    int m = i < 0 ? -i - 1 : i;
-                    return Math.Min(size - 1, m);
-                }
-                default:
-                    return ((i % size) + size) % size;
             }
         }
 

@@ -77,17 +77,6 @@ namespace UnityEngine
             UnsafeUtility.MemCpy((byte*)m_Data.GetUnsafePtr() + offset, (byte*)data.GetUnsafeReadOnlyPtr() + sourceDataStartIndex * elementSize, m_MipSizes[mipLevel]);
         }
 
-        // A view into the array's own memory.
-        public NativeArray<T> GetPixelData<T>(int mipLevel, int element) where T : struct
-        {
-            int offset = Offset(mipLevel, element);
-            if (!isReadable)
-            {
-                throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
-            }
-            return m_Data.GetSubArray(offset, m_MipSizes[mipLevel]).Reinterpret<T>(1);
-        }
-
         // Mips are uploaded as given; the stand-in does not regenerate them.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

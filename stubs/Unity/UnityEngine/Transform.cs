@@ -21,18 +21,6 @@ namespace UnityEngine
             set => m_LocalPosition = value;
         }
 
-        public Quaternion localRotation
-        {
-            get => m_LocalRotation;
-            set => m_LocalRotation = value;
-        }
-
-        public Vector3 localScale
-        {
-            get => m_LocalScale;
-            set => m_LocalScale = value;
-        }
-
         public Transform parent
         {
             get => m_Parent;

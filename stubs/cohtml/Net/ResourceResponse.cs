@@ -1,6 +1,5 @@
-// Stand-in for Coherent Gameface (cohtml.Net.IResourceResponse, ResourceResponse): the answer a resource handler gives a view; it keeps the status, headers, bytes and user image it is given.
+// Stand-in for Coherent Gameface (cohtml.Net.IResourceResponse, ResourceResponse): the answer a resource handler gives a view; it keeps the status, bytes and user image it is given.
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace cohtml.Net
@@ -49,7 +48,6 @@ namespace cohtml.Net
         private readonly object m_Lock = new object();
         private readonly ViewResourceRequest m_Request;
         private readonly Action<ResourceResponse> m_OnFinished;
-        private readonly Dictionary<string, string> m_Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private IntPtr m_Space;
         private ulong m_SpaceSize;
 
@@ -59,14 +57,12 @@ namespace cohtml.Net
             m_OnFinished = onFinished;
         }
 
-        public IResourceRequest Request => m_Request;
         public string Url => m_Request.GetURL();
         public uint Id => m_Request.GetId();
         public bool IsFinished { get; private set; }
         public Status FinishStatus { get; private set; }
         public ushort HttpStatus { get; private set; }
         public string ResponseURL { get; private set; }
-        public IReadOnlyDictionary<string, string> Headers => m_Headers;
         /// <summary>
         /// The body written through GetSpace, once finished (empty when none was written).
         /// </summary>
@@ -101,13 +97,9 @@ namespace cohtml.Net
             }
         }
 
+        // Nothing here reads the headers, so they are not kept.
         public override void SetHeader(string name, string value)
         {
-            lock (m_Lock)
-            {
-                if (!IsFinished)
-                    m_Headers[name] = value;
-            }
         }
 
         public override void SetResponseURL(string url)

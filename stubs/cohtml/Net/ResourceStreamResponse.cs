@@ -31,9 +31,7 @@ namespace cohtml.Net
             m_OnFinished = onFinished;
         }
 
-        public IResourceRequest Request => m_Request;
         public string Url => m_Request.GetURL();
-        public uint Id => m_Request.GetId();
         public bool IsFinished { get; private set; }
         public Status FinishStatus { get; private set; }
         /// <summary>

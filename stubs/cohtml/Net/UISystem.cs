@@ -63,7 +63,6 @@ namespace cohtml.Net
         public int CachedImagesClearCount { get; private set; }
         public IReadOnlyList<string> RegisteredFonts => m_Fonts;
         public IReadOnlyDictionary<uint, GamepadState> Gamepads => m_Gamepads;
-        public IReadOnlyList<View> Views => m_Views;
 
         public uint GetId()
         {

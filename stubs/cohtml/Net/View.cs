@@ -80,7 +80,6 @@ namespace cohtml.Net
         private readonly List<KeyEventData> m_KeyEvents = new List<KeyEventData>();
         private readonly List<IMEEvent> m_IMEEvents = new List<IMEEvent>();
         private readonly List<ResourceResponse> m_Responses = new List<ResourceResponse>();
-        private readonly List<ResourceStreamResponse> m_StreamResponses = new List<ResourceStreamResponse>();
         private bool m_LoadPending;
         private bool m_ReadyForBindings;
         private InputProxy m_FocusedInput;
@@ -125,11 +124,6 @@ namespace cohtml.Net
         public IReadOnlyList<ResourceResponse> Responses
         {
             get { lock (m_Lock) return m_Responses.ToArray(); }
-        }
-
-        public IReadOnlyList<ResourceStreamResponse> StreamResponses
-        {
-            get { lock (m_Lock) return m_StreamResponses.ToArray(); }
         }
 
         /// <summary>
@@ -320,8 +314,6 @@ namespace cohtml.Net
         {
             var request = new ViewResourceRequest(m_System.library.NextRequestId(), url, "GET", null, null);
             var response = new ResourceStreamResponse(request, OnStreamResponseFinished);
-            lock (m_Lock)
-                m_StreamResponses.Add(response);
             var handler = m_System.resourceHandler;
             if (handler == null)
                 response.Finish(ResourceStreamResponse.Status.FAILURE);

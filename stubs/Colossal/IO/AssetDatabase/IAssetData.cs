@@ -9,8 +9,5 @@ namespace Colossal.IO.AssetDatabase
         AssetDatabase database { get; }
 
         Identifier id { get; }
-
-        /// <summary>The file name without its extension.</summary>
-        string name { get; }
     }
 }

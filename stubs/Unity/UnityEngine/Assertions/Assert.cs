@@ -14,14 +14,6 @@ namespace UnityEngine.Assertions
 
     public static class Assert
     {
-        public static void IsTrue(bool condition, string message = null)
-        {
-            if (!condition)
-            {
-                throw new AssertionException("Value was False", message);
-            }
-        }
-
         public static void AreEqual<T>(T expected, T actual, string message = null)
         {
             if (!EqualityComparer<T>.Default.Equals(actual, expected))
