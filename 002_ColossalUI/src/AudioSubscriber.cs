@@ -29,7 +29,6 @@ namespace Colossal.UI
         private int m_Channels;
         private int m_MaxSamples;
         private AudioClip m_Clip;
-        private bool m_Subscribed;
 
         public AudioSubscriber(UIView view)
         {
@@ -38,15 +37,12 @@ namespace Colossal.UI
 
         public void Subscribe()
         {
-            if (m_Subscribed)
-                return;
             var listener = m_View.Listener;
             listener.AudioStreamCreated += OnStreamCreated;
             listener.AudioDataReceived += OnDataReceived;
             listener.AudioStreamPlay += OnStreamPlay;
             listener.AudioStreamPause += OnStreamPause;
             listener.AudioStreamClosed += OnStreamClosed;
-            m_Subscribed = true;
         }
 
         private void OnStreamCreated(int id, int channels, float samplingRate)
@@ -146,16 +142,12 @@ namespace Colossal.UI
 
         public void Dispose()
         {
-            if (m_Subscribed)
-            {
-                var listener = m_View.Listener;
-                listener.AudioStreamCreated -= OnStreamCreated;
-                listener.AudioDataReceived -= OnDataReceived;
-                listener.AudioStreamPlay -= OnStreamPlay;
-                listener.AudioStreamPause -= OnStreamPause;
-                listener.AudioStreamClosed -= OnStreamClosed;
-                m_Subscribed = false;
-            }
+            var listener = m_View.Listener;
+            listener.AudioStreamCreated -= OnStreamCreated;
+            listener.AudioDataReceived -= OnDataReceived;
+            listener.AudioStreamPlay -= OnStreamPlay;
+            listener.AudioStreamPause -= OnStreamPause;
+            listener.AudioStreamClosed -= OnStreamClosed;
             CloseStream();
         }
     }

@@ -155,15 +155,11 @@ public static class Program
             var importSettings = settings.GetImportSettings(texture.fileName, texture.importer, file);
             texture.instance = texture.importer.Import(importSettings, texture.path, file);
             texture.instance.sourceAsset = texture;
-            foreach (var postProcessor in PostProcessorCache.GetTexturePostProcessors())
+            foreach (var (postProcessor, context) in WithSettings(PostProcessorCache.GetTexturePostProcessors(), texture.fileName, file, rootPath, settings))
             {
-                if (settings.GetPostProcessSettings(texture.fileName, postProcessor, file, out var ppSettings))
+                if (postProcessor.ShouldExecute(context, texture))
                 {
-                    var context = new Context(s_Dispatcher, rootPath, null, ppSettings, settings);
-                    if (postProcessor.ShouldExecute(context, texture))
-                    {
-                        postProcessor.Execute(context, texture, file);
-                    }
+                    postProcessor.Execute(context, texture, file);
                 }
             }
         }
@@ -196,15 +192,11 @@ public static class Program
                 }
             }
 
-            foreach (var postProcessor in PostProcessorCache.GetModelPostProcessors())
+            foreach (var (postProcessor, context) in WithSettings(PostProcessorCache.GetModelPostProcessors(), model.fileName, file, group.rootPath, settings))
             {
-                if (settings.GetPostProcessSettings(model.fileName, postProcessor, file, out var ppSettings))
+                if (postProcessor.ShouldExecute(context, model))
                 {
-                    var context = new Context(s_Dispatcher, group.rootPath, null, ppSettings, settings);
-                    if (postProcessor.ShouldExecute(context, model))
-                    {
-                        postProcessor.Execute(context, model, file);
-                    }
+                    postProcessor.Execute(context, model, file);
                 }
             }
 
@@ -232,15 +224,11 @@ public static class Program
                     }
                 }
 
-                foreach (var postProcessor in PostProcessorCache.GetModelSurfacePostProcessors())
+                foreach (var (postProcessor, context) in WithSettings(PostProcessorCache.GetModelSurfacePostProcessors(), name, file, group.rootPath, settings))
                 {
-                    if (settings.GetPostProcessSettings(name, postProcessor, file, out var ppSettings))
+                    if (postProcessor.ShouldExecute(context, model, i, surface))
                     {
-                        var context = new Context(s_Dispatcher, group.rootPath, null, ppSettings, settings);
-                        if (postProcessor.ShouldExecute(context, model, i, surface))
-                        {
-                            postProcessor.Execute(context, model, i, surface, (s_Report, assetReport, file, surfaceData));
-                        }
+                        postProcessor.Execute(context, model, i, surface, (s_Report, assetReport, file, surfaceData));
                     }
                 }
             }
@@ -260,15 +248,23 @@ public static class Program
         sourceData.AddFiles(models);
         AddInfo(name, typeof(ModelAsset), HashUtils.GetHash($"{rootPath}/{name}.{nameof(ModelAsset)}"), rootPath, models.Sum(m => new FileInfo(m.path).Length));
         var lodData = lods.Select(l => s_Report.AddAssetData(l.name, typeof(Geometry))).ToArray();
-        foreach (var postProcessor in PostProcessorCache.GetGeometryPostProcessors())
+        foreach (var (postProcessor, context) in WithSettings(PostProcessorCache.GetGeometryPostProcessors(), name, assetReport, rootPath, settings))
         {
-            if (settings.GetPostProcessSettings(name, postProcessor, assetReport, out var ppSettings))
+            if (postProcessor.ShouldExecute(context, lods))
             {
-                var context = new Context(s_Dispatcher, rootPath, null, ppSettings, settings);
-                if (postProcessor.ShouldExecute(context, lods))
-                {
-                    postProcessor.Execute(context, lods, (s_Report, assetReport, sourceData, lodData));
-                }
+                postProcessor.Execute(context, lods, (s_Report, assetReport, sourceData, lodData));
+            }
+        }
+    }
+
+    // The post-processors that the settings enable for name, each with the context it runs in.
+    private static IEnumerable<(T, Context)> WithSettings<T>(IEnumerable<T> postProcessors, string name, ReportBase report, string rootPath, Settings settings) where T : ISettingable
+    {
+        foreach (var postProcessor in postProcessors)
+        {
+            if (settings.GetPostProcessSettings(name, postProcessor, report, out var ppSettings))
+            {
+                yield return (postProcessor, new Context(s_Dispatcher, rootPath, null, ppSettings, settings));
             }
         }
     }

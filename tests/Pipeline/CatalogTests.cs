@@ -1,11 +1,8 @@
-using System.IO;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors;
-using Xunit;
 
 namespace Colossal.Tests.Pipeline
 {
@@ -19,28 +16,25 @@ namespace Colossal.Tests.Pipeline
         };
 
         /// <summary>A catalog folder read as the host reads it; settings.json beside the template when withSettings.</summary>
-        private static (Settings, Report.Asset) Load(TestFolder folder, bool withSettings)
+        private static Settings Load(TestFolder folder, bool withSettings)
         {
             foreach (var file in kFiles)
                 folder.Write(file, "x");
             if (withSettings)
                 folder.Write("Templates/Male/settings.json", @"{ ""Surface"": { ""materialTemplate"": ""Skin"" } }");
-            var catalog = folder.Copy("catalog/AssetCatalog.json", "Catalog/AssetCatalog.json");
-            var report = new Report().AddAsset("Catalog");
-            var settings = Settings.GetDefault("Catalog");
-            Assert.True(ImporterCache.GetInstance<SettingsImporter>().TryImport(folder.path, catalog, false, true, ref settings,
-                report.AddFile(new SourceAssetCollector.Asset(catalog, folder.path))));
-            return (settings, report);
+            var (settings, _, ok) = TestFolder.ReadSettings("Catalog", folder.path, folder.Copy("catalog/AssetCatalog.json", "Catalog/AssetCatalog.json"));
+            Assert.True(ok);
+            return settings;
         }
 
         [Fact]
         public void GetCatalogAssetsListsTheFilesOfUsedAssetsAndReadsTheirSettings()
         {
             using var folder = new TestFolder();
-            var (settings, report) = Load(folder, true);
+            var settings = Load(folder, true);
             folder.Write("Templates/Female/Female_body.fbx", "x"); // no character uses it
 
-            var assets = AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, false, report);
+            var assets = AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, false, new Report().AddAsset("Catalog"));
 
             Assert.Equal(kFiles.Select(f => Path.Combine(folder.path, f)).OrderBy(f => f), assets.OrderBy(f => f));
             Assert.Equal("Skin", ((SurfacePostProcessor.PostProcessSettings)Preset(settings, "Male_body", new SurfacePostProcessor())).materialTemplate);
@@ -56,9 +50,9 @@ namespace Colossal.Tests.Pipeline
         public void WithoutSettingsFilesEveryAssetTakesTheCharacterLodPreset()
         {
             using var folder = new TestFolder();
-            var (settings, report) = Load(folder, false);
+            var settings = Load(folder, false);
 
-            AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, true, report);
+            AssetCatalogSettingsExtensions.GetCatalogAssets(ref settings, folder.path, true, new Report().AddAsset("Catalog"));
 
             var chosen = Preset(settings, "Shirt", new CharacterLODPostProcessor());
             Assert.Equal(0.25f, ((CharacterLODPostProcessor.PostProcessSettings)chosen).levels["LOD1"].percentTriangles);
@@ -68,12 +62,12 @@ namespace Colossal.Tests.Pipeline
         public void RedirectCatalogIndicesAddsExtensionGroupsWithBaseIndices()
         {
             using var folder = new TestFolder();
-            var (settings, report) = Load(folder, false);
+            var settings = Load(folder, false);
             folder.Copy("catalog/AssetCatalog_X.json", "Catalog/AssetCatalog_X.json");
             folder.Copy("catalog/CharacterDescriptor_X.json", "Catalog/CharacterDescriptor_X.json");
             var group = new SourceAssetCollector(folder.path, "Catalog").Single();
 
-            settings.RedirectCatalogIndices(folder.path, group, (new Report.ImportStep("Redirect"), report));
+            settings.RedirectCatalogIndices(folder.path, group, (new Report.ImportStep("Redirect"), new Report().AddAsset("Catalog")));
 
             var tim = settings.groups.Last().characters.Single().blendInstance;
             var cap = settings.deformableAssets[tim.deformableAssetsIndices[0].deformableAssetIndex];
@@ -86,7 +80,7 @@ namespace Colossal.Tests.Pipeline
             // A new prop in a folder shared with a base prop keeps its own index.
             Assert.Equal("Cup", settings.propAssets[settings.animationExportData.propBones.Single().targetIndex].assetName);
         }
-    
+
         [Fact]
         public void ShapeOverlayAndCullHelpersIndexWithinATemplate()
         {

@@ -1,9 +1,5 @@
-using System;
-using System.IO;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
-using Xunit;
 
 namespace Colossal.Tests.Pipeline
 {

@@ -1,11 +1,7 @@
-using System;
-using System.IO;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
-using Xunit;
 using FbxSettings = Colossal.AssetPipeline.Importers.FBXImporter.ImportSettings;
 
 namespace Colossal.Tests.Pipeline
@@ -30,12 +26,10 @@ namespace Colossal.Tests.Pipeline
         [Fact]
         public void ImportSplitsTheMeshBySubmeshWithSkinShapesAndAnimation()
         {
-            var report = new Report();
-            var settings = Settings.GetDefault("SkinnedQuad");
-            SettingsImporter.Expand(ref settings, report);
-            var fileReport = report.AddAsset("SkinnedQuad").AddFile(new SourceAssetCollector.Asset(s_Quad, null));
+            var settings = TestFolder.ReadSettings("SkinnedQuad").settings;
+            var fileReport = new Report().AddAsset("SkinnedQuad").AddFile(new SourceAssetCollector.Asset(s_Quad, null));
 
-            var models = Import(s_Quad, _ => (FbxSettings)settings.GetImportSettings("SkinnedQuad.fbx", s_Importer, report), fileReport);
+            var models = Import(s_Quad, _ => (FbxSettings)settings.GetImportSettings("SkinnedQuad.fbx", s_Importer, fileReport), fileReport);
 
             Assert.Equal(2, models.Length); // one per material
             Assert.True(fileReport.originalSize > 0);

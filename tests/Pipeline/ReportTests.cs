@@ -1,23 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.Logging;
-using Xunit;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>Each new Report clears the static map linking files to asset data: these tests run alone.</summary>
-    [CollectionDefinition(nameof(ReportTests), DisableParallelization = true)]
-    public class ReportCollection
-    {
-    }
-
     /// <summary>P16 import report: the tree of assets, files, steps, asset data and prefabs, printed and logged.</summary>
-    [Collection(nameof(ReportTests))]
     public class ReportTests
     {
         private class Baked : Report.IAddressableAsset

@@ -1,14 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Threading;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.Importers.Internal;
 using Colossal.AssetPipeline.PostProcessors;
 using Unity.Collections;
-using Xunit;
 
 namespace Colossal.Tests.Pipeline
 {

@@ -1,11 +1,9 @@
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors;
 using UnityEngine;
-using Xunit;
 using SurfaceSettings = Colossal.AssetPipeline.PostProcessors.SurfacePostProcessor.PostProcessSettings;
 using TextureSettings = Colossal.AssetPipeline.Importers.DefaultTextureImporter.ImportSettings;
 
@@ -28,11 +26,7 @@ namespace Colossal.Tests.Pipeline
         private static (Settings, Report.FileReport, bool) Import(string text)
         {
             using var folder = new TestFolder();
-            var file = folder.Write("settings.json", text);
-            var report = new Report().AddAsset("Bus").AddFile(new SourceAssetCollector.Asset(file, folder.path));
-            var settings = Settings.GetDefault("Bus");
-            var ok = ImporterCache.GetInstance<SettingsImporter>().TryImport(folder.path, file, false, true, ref settings, report);
-            return (settings, report, ok);
+            return TestFolder.ReadSettings("Bus", folder.path, folder.Write("settings.json", text));
         }
 
         [Fact]

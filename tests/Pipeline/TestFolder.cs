@@ -1,6 +1,8 @@
-using System;
-using System.IO;
 using System.Runtime.CompilerServices;
+using Colossal.AssetPipeline;
+using Colossal.AssetPipeline.Collectors;
+using Colossal.AssetPipeline.Diagnostic;
+using Colossal.AssetPipeline.Importers;
 
 namespace Colossal.Tests.Pipeline
 {
@@ -36,5 +38,24 @@ namespace Colossal.Tests.Pipeline
         public string Copy(string dataPath, string relativePath) => Write(relativePath, File.ReadAllBytes(Path.Combine(data, dataPath)));
 
         public void Dispose() => Directory.Delete(path, true);
+
+        /// <summary>
+        /// Settings as the example reads them for a group: the defaults, then the settings file (settings.json or a
+        /// catalog) over them when it exists, else the default rules. report is the file's report (null without a file).
+        /// </summary>
+        public static (Settings settings, Report.FileReport report, bool ok) ReadSettings(string mainAsset, string rootPath = null, string file = null)
+        {
+            var settings = Settings.GetDefault(mainAsset);
+            var asset = new Report().AddAsset(mainAsset);
+            if (!File.Exists(file))
+            {
+                SettingsImporter.Expand(ref settings, asset);
+                return (settings, null, true);
+            }
+
+            var report = asset.AddFile(new SourceAssetCollector.Asset(file, rootPath));
+            var ok = ImporterCache.GetInstance<SettingsImporter>().TryImport(rootPath, file, false, true, ref settings, report);
+            return (settings, report, ok);
+        }
     }
 }

@@ -1,11 +1,8 @@
-using System;
-using System.IO;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Importers;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
-using Xunit;
 using BC = Colossal.AssetPipeline.Native.NativeTextures.BlockCompressionFormat;
 using Texture = Colossal.AssetPipeline.Importers.TextureImporter.Texture;
 
@@ -28,11 +25,9 @@ namespace Colossal.Tests.Pipeline
         [Fact]
         public void ImportsPngWithItsPresetMipsAndBlockCompression()
         {
-            var report = new Colossal.AssetPipeline.Diagnostic.Report();
-            var settings = Settings.GetDefault("Quad");
-            SettingsImporter.Expand(ref settings, report);
+            var settings = TestFolder.ReadSettings("Quad").settings;
 
-            using var texture = s_Importer.Import(settings.GetImportSettings("Quad_BaseColor.png", s_Importer, report), s_Png, null);
+            using var texture = s_Importer.Import(settings.GetImportSettings("Quad_BaseColor.png", s_Importer, new Colossal.AssetPipeline.Diagnostic.Report()), s_Png, null);
 
             Assert.Equal(("Quad_BaseColor", 8, 8, 4), (texture.name, texture.width, texture.height, texture.mipsCount));
             Assert.Equal(new[] { 256, 64, 16, 4 }, texture.rawMips.ConvertAll(m => m.Length));

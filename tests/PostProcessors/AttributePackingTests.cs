@@ -1,11 +1,8 @@
-using System.Collections.Generic;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
-using Xunit;
-using static Colossal.Tests.PostProcessors.SampleGroups;
+using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
@@ -15,10 +12,10 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void EveryLodIsPacked()
         {
-            var settings = LoadSettings("Rock01");
-            var lods = Lods(Import(settings, "Rock01", "Rock01.fbx"));
+            var (settings, rock) = Import("Rock01");
+            var lods = Lods(rock);
 
-            Assert.True(Run<AttributePackingPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
+            Assert.NotNull(Run<AttributePackingPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
 
             var model = lods[0].geometry.models[0];
             Assert.Equal("Position Float32x3, Normal SNorm16x2, Tangent Float32x1, TexCoord0 Float16x2",
@@ -44,8 +41,7 @@ namespace Colossal.Tests.PostProcessors
             // Every component holds word: float 1 + 2^-20, gone once 8 mantissa bits drop, or a bone index.
             var data = Stream(attribute, format, dimension, Enumerable.Repeat(word, 3 * dimension).ToArray());
             var stream = new AssetPipeline.Importers.ModelImporter.Model.VertexData(attribute, format, dimension, data.data, packed);
-            using var model = SampleGroups.Model("Part", new[] { 0, 1, 2 },
-                Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, new float3(0, 0, 0), new float3(1, 0, 0), new float3(0, 1, 0)), stream);
+            using var model = Triangle("Part", stream);
 
             AttributePackingPostProcessor.PackModel(AttributePackingPostProcessor.PostProcessSettings.GetDefault(), model, null);
 

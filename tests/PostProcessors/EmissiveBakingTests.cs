@@ -1,14 +1,11 @@
-using System;
-using System.IO;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors.Emissive;
+using Colossal.Tests.Pipeline;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Xunit;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
@@ -17,6 +14,28 @@ namespace Colossal.Tests.PostProcessors
     public class EmissiveBakingTests
     {
         private static readonly Color32[] s_Lights = { default, new(255, 0, 0, 0), new(0, 255, 0, 0), new(0, 0, 255, 0), new(255, 255, 0, 0), new(0, 255, 255, 0), new(255, 0, 255, 0) };
+
+        /// <summary>Quads side by side along x, each made of two triangles over its own four vertices.</summary>
+        private static ModelImporter.Model Strip(string name, int quads, Func<int, int, float2> uv1 = null, bool shareVertices = false)
+        {
+            int columns = shareVertices ? quads + 1 : quads * 2;
+            var positions = new float2[columns * 2];
+            var triangles = new int[quads * 6];
+            for (int c = 0; c < columns; c++)
+            {
+                float x = shareVertices ? c : c / 2 + c % 2;
+                positions[c * 2] = new float2(x, 0);
+                positions[c * 2 + 1] = new float2(x, 1);
+            }
+            for (int q = 0; q < quads; q++)
+            {
+                int a = (shareVertices ? q : q * 2) * 2;
+                new[] { a, a + 2, a + 3, a, a + 3, a + 1 }.CopyTo(triangles, q * 6);
+            }
+            var uv0 = positions.Select(p => p / new float2(quads, 1)).ToArray();
+            var lightmap = uv1 == null ? null : positions.Select((p, i) => uv1(i / 2, i % 2)).ToArray();
+            return Model(name, positions, triangles, uv0, lightmap);
+        }
 
         // Three quads along x, each over lightmap texels x = 2q, 2q + 1 of a 6x2 map (or all over it); lightOf(x, y) gives each texel's light.
         private static (ModelAsset, Surface) Lamp(Func<int, int, int> lightOf, bool idMaps = true, bool shareVertices = false, bool wholeMap = false)
@@ -38,17 +57,8 @@ namespace Colossal.Tests.PostProcessors
             return (ModelAsset("Lamp", model), surface);
         }
 
-        private static (Report, Report.Asset, Report.FileReport, Report.AssetData) Bake(ModelAsset model, Surface surface)
-        {
-            var settings = DefaultSettings("Lamp");
-            var report = SurfaceReport(new Report(), model);
-            var postProcessor = new EmissiveBakingPostProcessor();
-            Assert.True(settings.GetPostProcessSettings(surface.name, postProcessor, report.Item3, out var bakingSettings));
-            var context = Context(bakingSettings, settings, "Lamps");
-            Assert.True(postProcessor.ShouldExecute(context, model, 0, surface));
-            postProcessor.Execute(context, model, 0, surface, report);
-            return report;
-        }
+        private static (Report, Report.Asset, Report.FileReport, Report.AssetData) Bake(ModelAsset model, Surface surface) =>
+            Run<EmissiveBakingPostProcessor>(TestFolder.ReadSettings("Lamp").settings, "Lamps", model, surface);
 
         [Theory]
         [InlineData(true)]

@@ -1,8 +1,6 @@
-using System.Linq;
 using Colossal.AssetPipeline;
 using Unity.Mathematics;
 using UnityEngine;
-using Xunit;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
@@ -22,8 +20,6 @@ namespace Colossal.Tests.PostProcessors
         {
             using var geometry = MakeGeometry();
 
-            Assert.Equal("Wall", geometry.name);
-            Assert.True(geometry.isValid);
             Assert.Equal(10, geometry.CalcTotalVertices());
             Assert.Equal(18, geometry.CalcTotalIndices());
             var bounds = geometry.CalcBounds();

@@ -1,13 +1,10 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.PostProcessors.Impostors;
+using Colossal.Tests.Pipeline;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
-using Xunit;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
@@ -15,27 +12,20 @@ namespace Colossal.Tests.PostProcessors
     /// <summary>P14: impostor baking, on the stand-in renderer (nothing is drawn, so the atlases are blank).</summary>
     public class ImpostorTests
     {
-        // A 1x2 trunk quad with a vegetation surface, baked as the example runs it: on a worker while this thread serves the dispatcher.
+        // A 1x2 trunk quad with a vegetation surface, baked as the example runs it.
         private static (List<LOD>, Report.Asset) Bake(string rootPath)
         {
-            var settings = DefaultSettings("OakTree");
+            var settings = TestFolder.ReadSettings("OakTree").settings;
             settings.importSettings["oakImpostor"] = new ImpostorPostProcessor.ImpostorSettings { hemiSpherical = true, frames = 4, tightBounds = true, tightMesh = 1, resolution = 32, dilate = 2 };
             settings.assetMapping["OakTree"] = new List<string> { "oakImpostor" };
             settings.CacheRegexPatterns();
             var trunk = Model("OakTree", new float2[] { new(0, 0), new(1, 0), new(1, 2), new(0, 2) }, new[] { 0, 2, 1, 0, 3, 2 }, null);
             var lods = new List<LOD> { new LOD(new Geometry(new[] { trunk }), new[] { new Surface("OakTree", Constants.Material.Shader.kVegetationRoot) }, 0) };
-            var report = new Report();
-            var asset = report.AddAsset("OakTree");
 
-            var postProcessor = new ImpostorPostProcessor();
-            Assert.True(settings.GetPostProcessSettings("OakTree", postProcessor, asset, out var impostorSettings));
-            var dispatcher = new MainThreadDispatcher();
-            var context = Context(impostorSettings, settings, rootPath, dispatcher);
-            Assert.True(postProcessor.ShouldExecute(context, lods));
-            var bake = Task.Run(() => postProcessor.Execute(context, lods, (report, asset, report.AddAssetData("OakTree", typeof(Geometry)), new Report.AssetData[0])));
-            while (!bake.Wait(1))
-                dispatcher.ProcessTasks();
-            return (lods, asset);
+            var report = Run<ImpostorPostProcessor>(settings, rootPath, "OakTree", lods);
+
+            Assert.NotNull(report);
+            return (lods, report);
         }
 
         [Fact]

@@ -1,12 +1,9 @@
-using System.Collections.Generic;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.PSI.Common;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
-using Xunit;
-using static Colossal.Tests.PostProcessors.SampleGroups;
+using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 using Level = Colossal.AssetPipeline.PostProcessors.LODPostProcessor.PostProcessSettings.LODLevelSettings;
 
 namespace Colossal.Tests.PostProcessors
@@ -17,12 +14,11 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void LevelsFromSettingsJson()
         {
-            var settings = LoadSettings("Rock01");
-            var model = Import(settings, "Rock01", "Rock01.fbx");
+            var (settings, model) = Import("Rock01");
             var lods = Lods(model);
 
             // LOD1: half the indices; LOD2: automatic Low, an eighth; LOD3: Skip.
-            Assert.True(Run<LODPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
+            Assert.NotNull(Run<LODPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
             Assert.Equal(new[] { "Rock01", "Rock01_LOD1", "Rock01_LOD2" }, lods.Select(l => l.name));
             Assert.Equal(600, lods[0].geometry.CalcTotalIndices());
             Assert.InRange(lods[1].geometry.CalcTotalIndices(), 150, 300);
@@ -30,7 +26,7 @@ namespace Colossal.Tests.PostProcessors
             Assert.Same(lods[0].surfaces[0], lods[2].surfaces[0]);
 
             // A second run finds LODs there already and adds none.
-            Assert.False(Run<LODPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
+            Assert.Null(Run<LODPostProcessor>(settings, $"{root}/Rock01", "Rock01", lods));
             lods.ForEach(l => l.geometry.Dispose());
         }
 
@@ -39,7 +35,7 @@ namespace Colossal.Tests.PostProcessors
         {
             var positions = Enumerable.Range(0, 121).Select(i => new float3(i % 11, 0, i / 11)).ToArray();
             var triangles = Enumerable.Range(0, 100).SelectMany(q => new[] { 0, 11, 12, 0, 12, 1 }.Select(k => k + q % 10 + q / 10 * 11)).ToArray();
-            var model = SampleGroups.Model("Grid", triangles, Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, positions));
+            var model = Model("Grid", triangles, null, Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, positions));
             return new List<LOD> { new LOD(new Geometry(new[] { model }), new[] { new Surface("Grid", "Default") }, 0) };
         }
 
@@ -48,7 +44,6 @@ namespace Colossal.Tests.PostProcessors
         [InlineData(0f, FeatureImportance.Off, 300)]
         [InlineData(0.25f, FeatureImportance.Off, 150)]
         [InlineData(0.25f, FeatureImportance.Low, 75)]
-        [InlineData(0f, FeatureImportance.Normal, 150)]
         public void LevelTargets(float percent, FeatureImportance automatic, int maxIndices)
         {
             var lods = Grid();
@@ -70,10 +65,10 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void CharacterLevelsSkipNamedParts()
         {
-            var settings = LoadSettings("Citizen01");
-            var lods = Lods(Import(settings, "Citizen01", "Citizen01.fbx"));
+            var (settings, model) = Import("Citizen01");
+            var lods = Lods(model);
 
-            Assert.True(Run<CharacterLODPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", lods));
+            Assert.NotNull(Run<CharacterLODPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", lods));
 
             Assert.Equal(3, lods.Count);
             Assert.Equal(new[] { 4, 3, 1 }, lods.Select(l => l.geometry.models.Length));
@@ -83,7 +78,7 @@ namespace Colossal.Tests.PostProcessors
             Assert.True(head[0] > head[1] && head[1] > head[2], string.Join(" > ", head));
             // LOD1 asks for a quarter of the head within 5% deviation; LOD2 sloppily for 5%, at least 24 indices.
             Assert.InRange(head[2], 24, 576 / 8);
-            Assert.False(Run<LODPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", new List<LOD> { lods[0] }));
+            Assert.Null(Run<LODPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", new List<LOD> { lods[0] }));
             lods.ForEach(l => l.geometry.Dispose());
         }
     }

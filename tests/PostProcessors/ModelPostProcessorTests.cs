@@ -1,12 +1,9 @@
-using System.Collections.Generic;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors.InteriorMapping;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Xunit;
-using static Colossal.Tests.PostProcessors.SampleGroups;
+using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
@@ -16,8 +13,7 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void EyesGetDirectionsFromTheirCentre()
         {
-            var settings = LoadSettings("Citizen01");
-            var model = Import(settings, "Citizen01", "Citizen01.fbx");
+            var (settings, model) = Import("Citizen01");
             using var geometry = new Geometry(model.instance.models);
             Assert.True(Run<EyesPostProcessor>(settings, $"{root}/Citizen01", model));
 
@@ -42,8 +38,7 @@ namespace Colossal.Tests.PostProcessors
         [InlineData("Hall01_Win_Override.fbx", WindowsPostProcessor.BakeMode.OverrideTangent)]
         public void WindowsCodeRoomsInEachBakeMode(string file, WindowsPostProcessor.BakeMode mode)
         {
-            var settings = LoadSettings("Hall01");
-            var model = Import(settings, "Hall01", file);
+            var (settings, model) = Import("Hall01", file);
             using var geometry = new Geometry(model.instance.models);
             Assert.True(Run<WindowsPostProcessor>(settings, $"{root}/Hall01", model));
             Assert.False(Run<EyesPostProcessor>(settings, $"{root}/Hall01", model));
@@ -70,7 +65,7 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void FloorsHoldTheirWindowsAndRoomsSplitByFacing()
         {
-            var model = Import(LoadSettings("Hall01"), "Hall01", "Hall01_Win.fbx");
+            var model = Import("Hall01", "Hall01_Win.fbx").model;
             using var geometry = new Geometry(model.instance.models);
             var m = model.instance.models.Single();
             var windows = new List<Window>();

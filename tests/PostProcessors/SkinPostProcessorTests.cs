@@ -1,12 +1,9 @@
-using System.Collections.Generic;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Importers;
 using Colossal.AssetPipeline.PostProcessors;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
-using Xunit;
-using static Colossal.Tests.PostProcessors.SampleGroups;
+using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
@@ -20,12 +17,12 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void PartsShareOneMergedRig()
         {
-            var settings = LoadSettings("Citizen01");
-            var lods = Lods(Import(settings, "Citizen01", "Citizen01.fbx"));
+            var (settings, citizen) = Import("Citizen01");
+            var lods = Lods(citizen);
             var models = lods[0].geometry.models;
             Assert.Equal(new[] { "Jaw" }, models[3].bones.Select(b => b.name));
 
-            Assert.True(Run<SkinPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", lods));
+            Assert.NotNull(Run<SkinPostProcessor>(settings, $"{root}/Citizen01", "Citizen01", lods));
 
             foreach (var model in models)
             {
@@ -42,9 +39,7 @@ namespace Colossal.Tests.PostProcessors
 
         private static ModelImporter.Model Skinned(string name, uint index, params string[] bones)
         {
-            var model = SampleGroups.Model(name, new[] { 0, 1, 2 },
-                Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, new float3(0, 0, 0), new float3(1, 0, 0), new float3(0, 1, 0)),
-                Stream(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 4, Enumerable.Repeat(index, 12).ToArray()));
+            var model = Triangle(name, Stream(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 4, Enumerable.Repeat(index, 12).ToArray()));
             model.bones = bones.Select((b, i) => new ModelImporter.Model.BoneInfo { name = b, parentIndex = i - 1 }).ToArray();
             model.rootBoneIndex = 0;
             return model;

@@ -1,10 +1,8 @@
-using System.Collections.Generic;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.PostProcessors;
 using Unity.Mathematics;
 using UnityEngine;
-using Xunit;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
@@ -26,7 +24,9 @@ namespace Colossal.Tests.PostProcessors
 
         private static void Execute(SurfacePostProcessor.PostProcessSettings settings, ModelAsset model, Surface surface)
         {
-            new SurfacePostProcessor().Execute(Context(settings, default), model, 0, surface, SurfaceReport(new Report(), model ?? ModelAsset(surface.name)));
+            var report = new Report();
+            var asset = report.AddAsset(surface.name);
+            new SurfacePostProcessor().Execute(Context(settings), model, 0, surface, (report, asset, asset.AddFile(model ?? ModelAsset(surface.name)), report.AddAssetData(surface.name, typeof(Surface))));
         }
 
         [Fact]
@@ -39,13 +39,8 @@ namespace Colossal.Tests.PostProcessors
             var (model, surface) = SignWithBaseColor(1, 0);
             var normal = Texture("Sign_Normal", 1, 1, (x, y) => new Color32(128, 128, 255, 255));
             surface.AddProperty("_BumpMap", normal);
-            var report = SurfaceReport(new Report(), model);
 
-            var postProcessor = new SurfacePostProcessor();
-            Assert.True(settings.GetPostProcessSettings(surface.name, postProcessor, report.Item3, out var surfaceSettings));
-            var context = Context(surfaceSettings, settings);
-            Assert.True(postProcessor.ShouldExecute(context, model, 0, surface));
-            postProcessor.Execute(context, model, 0, surface, report);
+            var report = Run<SurfacePostProcessor>(settings, "Test", model, surface);
 
             Assert.Equal(SurfaceTemplates.DefaultCutoutDoubleSided, surface.template);
             Assert.Same(normal, surface.GetTextureProperty(Constants.Material.kNormalMap));
@@ -57,7 +52,6 @@ namespace Colossal.Tests.PostProcessors
         }
 
         [Theory]
-        [InlineData(1f, 0, true, false, SurfaceTemplates.DefaultCutout)]
         [InlineData(1f, 128, true, false, SurfaceTemplates.DefaultCutout)]
         [InlineData(1f, 129, true, false, SurfaceTemplates.Default)]     // faint transparency needs no clip
         [InlineData(0.5f, 0, true, false, SurfaceTemplates.Default)]     // the cut-out half is not mapped

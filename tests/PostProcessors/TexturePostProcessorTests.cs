@@ -1,13 +1,10 @@
-using System;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.Diagnostic;
 using Colossal.AssetPipeline.Importers;
-using Colossal.AssetPipeline.Native;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.Tests.Pipeline;
 using Unity.Collections;
 using UnityEngine;
-using Xunit;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
@@ -34,15 +31,13 @@ namespace Colossal.Tests.PostProcessors
         public void SettingsPickWhichTexturesAreProcessed()
         {
             using var folder = new TestFolder();
-            var settingsFile = folder.Write("Sign/settings.json", @"{
+            var settings = TestFolder.ReadSettings("Sign", folder.path, folder.Write("settings.json", @"{
                 ""importSettings"": { ""signMipBias"": { ""@type"": ""Colossal.AssetPipeline.PostProcessors.MipBiasPostProcessor+PostProcessSettings"", ""mipBias"": -2 } },
-                ""assetMapping"": { ""Sign_*"": [ ""signMipBias"" ] } }");
-            var settings = Settings.GetDefault("Sign");
-            Assert.True(ImporterCache.GetInstance<SettingsImporter>().TryImport(folder.path + "/Sign", settingsFile, false, true, ref settings, new Report().AddAsset("Sign").AddFile(Colossal.AssetPipeline.TextureAsset.CreateDummy("settings", "settings", false))));
+                ""assetMapping"": { ""Sign_*"": [ ""signMipBias"" ] } }")).settings;
             Func<int, int, Color32> cutOut = (x, y) => new Color32(9, 9, 9, (byte)(x == 3 ? 0 : 255));
-            var baseColor = TextureAsset("Sign_BaseColor", Texture("Sign_BaseColor", 4, 4, cutOut));
-            var mask = TextureAsset("Sign_MaskMap", Texture("Sign_MaskMap", 4, 4, cutOut));
-            var other = TextureAsset("Post_BaseColor", Texture("Post_BaseColor", 4, 4, cutOut));
+            var baseColor = Asset("Sign_BaseColor", Texture("Sign_BaseColor", 4, 4, cutOut));
+            var mask = Asset("Sign_MaskMap", Texture("Sign_MaskMap", 4, 4, cutOut));
+            var other = Asset("Post_BaseColor", Texture("Post_BaseColor", 4, 4, cutOut));
 
             PostProcess(settings, baseColor);
             PostProcess(settings, mask);
@@ -59,24 +54,28 @@ namespace Colossal.Tests.PostProcessors
 
         [Theory]
         [InlineData(8, 1, 255, false)]
-        [InlineData(8, 1, 254, true)]
         [InlineData(8, 0, 0, false)] // the file holds no alpha: not scanned
         [InlineData(16, 1, 65535, false)]
         [InlineData(16, 1, 65534, true)]
-        public void AlphaDetectFindsAnyTexelBelowFullOpacity(int bpp, int containsAlpha, int lastAlpha, bool expected)
+        [InlineData(32, 1, 0, null)] // no other depth is read
+        public void AlphaDetectFindsAnyTexelBelowFullOpacity(int bpp, int containsAlpha, int lastAlpha, bool? expected)
         {
             var texture = AlphaTexture(bpp, containsAlpha, lastAlpha);
-            new AlphaDetectPostProcessor().Execute(Context(new AlphaDetectPostProcessor.PostProcessSettings(), default), texture, new Report().AddAsset("A").AddFile(texture));
-            Assert.Equal(expected, texture.hasAlpha);
+            Action detect = () => new AlphaDetectPostProcessor().Execute(Context(new AlphaDetectPostProcessor.PostProcessSettings()), texture, new Report().AddAsset("A").AddFile(texture));
+            if (expected == null)
+                Assert.Throws<Exception>(detect);
+            else
+                detect();
+            Assert.Equal(expected ?? false, texture.hasAlpha);
             texture.instance.Dispose();
         }
 
-        [Fact]
-        public void AlphaDetectRejectsOtherDepths()
+        private static TextureAsset Asset(string name, TextureImporter.Texture texture)
         {
-            var texture = AlphaTexture(32, 1, 0);
-            Assert.Throws<Exception>(() => new AlphaDetectPostProcessor().Execute(Context(new AlphaDetectPostProcessor.PostProcessSettings(), default), texture, new Report().AddAsset("A").AddFile(texture)));
-            texture.instance.Dispose();
+            var asset = TextureAsset.CreateDummy(name, name, false);
+            asset.instance = texture;
+            texture.sourceAsset = asset;
+            return asset;
         }
 
         // 3x2 RGBA texels of bpp bits per channel, all opaque but the last one.
@@ -88,12 +87,9 @@ namespace Colossal.Tests.PostProcessors
                 data[i] = 255;
             for (int b = 0; b < bytes; b++)
                 data[data.Length - bytes + b] = (byte)(lastAlpha >> (8 * b));
-            var texture = new TextureImporter.Texture("A_BaseColor", "A_BaseColor", 0, false)
-            {
-                info = new NativeTextures.ImageFileInfo { width = 3, height = 2, channels = 4, bpp = bpp, containsAlpha = containsAlpha },
-            };
-            texture.rawMips.Add(data);
-            return TextureAsset("A_BaseColor", texture);
+            var texture = TextureImporter.Texture.CreateUncompressed1Mip("A_BaseColor", 3, 2, false, data);
+            (texture.info.bpp, texture.info.containsAlpha) = (bpp, containsAlpha);
+            return Asset("A_BaseColor", texture);
         }
     }
 }

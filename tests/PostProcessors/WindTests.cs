@@ -1,12 +1,9 @@
-using System.Collections.Generic;
-using System.Linq;
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.AssetPipeline.PostProcessors.Wind;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
-using Xunit;
-using static Colossal.Tests.PostProcessors.SampleGroups;
+using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
@@ -19,14 +16,13 @@ namespace Colossal.Tests.PostProcessors
         [Fact]
         public void TreeGetsHierarchyPivotsInUV3()
         {
-            var settings = LoadSettings("OakTree01");
-            var model = Import(settings, "OakTree01", "OakTree01.fbx");
+            var (settings, model) = Import("OakTree01");
             using var lod0 = Lods(model, "VegRoot", "VegLeaves")[0];
             var list = new List<LOD> { lod0 };
             string rootPath = $"{root}/OakTree01";
 
             // One LOD only: the baker records its step in the report data of that LOD.
-            Assert.True(Run<WindBakingPostProcessor>(settings, rootPath, "OakTree01", list));
+            Assert.NotNull(Run<WindBakingPostProcessor>(settings, rootPath, "OakTree01", list));
             var bark = lod0.geometry.models[0];
             var leaves = lod0.geometry.models[1];
             var uv3 = bark.GetAttribute<(uint x, uint y, uint z)>(VertexAttribute.TexCoord3).ToArray();
@@ -52,7 +48,7 @@ namespace Colossal.Tests.PostProcessors
             Assert.Equal(2.2f * 2, lod0.surfaces[0].GetFloatProperty("_WindRangeLvlB"), 0.01f);
 
             // Attribute packing, which runs after, keeps UV3's packed bits as they are.
-            Assert.True(Run<AttributePackingPostProcessor>(settings, rootPath, "OakTree01", list));
+            Assert.NotNull(Run<AttributePackingPostProcessor>(settings, rootPath, "OakTree01", list));
             Assert.Equal(VertexAttributeFormat.Float32, bark.GetAttributeData(VertexAttribute.TexCoord3).format);
             Assert.Equal(uv3, lod0.geometry.models[0].GetAttribute<(uint x, uint y, uint z)>(VertexAttribute.TexCoord3).ToArray());
         }
@@ -64,12 +60,9 @@ namespace Colossal.Tests.PostProcessors
         [InlineData("Assets/Hedge_Bushes", true, false, false)]
         public void TreeAndStumpRules(string rootPath, bool wind, bool lod, bool skin)
         {
-            var model = SampleGroups.Model("Quad", new[] { 0, 1, 2 },
-                Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, new float3(0, 0, 0), new float3(1, 0, 0), new float3(0, 1, 0)),
-                Stream(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 1, 0u, 0u, 0u));
-            using var lod0 = new LOD(new Geometry(new[] { model }), new Surface[0], 0);
+            using var lod0 = new LOD(new Geometry(new[] { Triangle("Quad", Stream(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 1, 0u, 0u, 0u)) }), new Surface[0], 0);
             var lods = new List<LOD> { lod0 };
-            var context = new Context(null, rootPath, null, null, default);
+            var context = Context(null, default, rootPath);
 
             Assert.Equal(wind, new WindBakingPostProcessor().ShouldExecute(context, lods));
             Assert.Equal(lod, new LODPostProcessor().ShouldExecute(context, lods));

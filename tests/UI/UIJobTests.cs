@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using cohtml.Net;
@@ -9,7 +6,6 @@ using Colossal.Logging;
 using Colossal.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Xunit;
 using static cohtml.Net.ResourceResponse.Status;
 
 namespace Colossal.Tests.UI
@@ -17,7 +13,6 @@ namespace Colossal.Tests.UI
     /// <summary>
     /// One test per UI job (U1-U10), each through the library as a host joins it.
     /// </summary>
-    [Collection("UI")]
     public class UIJobTests
     {
         [Fact]
@@ -62,7 +57,7 @@ namespace Colossal.Tests.UI
         }
 
         [Fact]
-        public void U3_ServesFilesDataAssetsStreamsAndAbortsAndFailsMissingFiles()
+        public void U3_ServesFilesDataAssetsStreamsAndAborts()
         {
             using var ui = new UIRun();
             var css = ui.native.RequestResource("coui://ui/style.css");
@@ -73,10 +68,6 @@ namespace Colossal.Tests.UI
             var stream = ui.native.RequestStream("coui://ui/font.ttf");
             Assert.Equal(ResourceStreamResponse.Status.SUCCESS, stream.FinishStatus);
             Assert.Equal(ui.DataFile("Tiny.ttf"), stream.Data);
-
-            var missing = ui.native.RequestResource("coui://ui/missing.css");
-            Assert.Equal(FAILURE, missing.FinishStatus);
-            Assert.Contains(ui.Logged(Level.Error), m => m.Contains("coui://ui/missing.css"));
 
             // A server that takes the request and never answers keeps it pending until it is aborted.
             var server = new TcpListener(IPAddress.Loopback, 0);

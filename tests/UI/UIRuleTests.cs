@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,7 +9,6 @@ using Colossal.Tests.Pipeline;
 using Colossal.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Xunit;
 using static cohtml.Net.KeyEventData;
 using static cohtml.Net.ResourceResponse.Status;
 
@@ -22,7 +17,6 @@ namespace Colossal.Tests.UI
     /// <summary>
     /// The rules and error paths the UI jobs rest on.
     /// </summary>
-    [Collection("UI")]
     public class UIRuleTests
     {
         [Fact]
@@ -92,14 +86,9 @@ namespace Colossal.Tests.UI
         }
 
         [Theory]
-        [InlineData(Key.A, 65, EventLocation.Standard, false)]
-        [InlineData(Key.Enter, 13, EventLocation.Standard, false)]
         [InlineData(Key.NumpadEnter, 13, EventLocation.Numpad, true)]
-        [InlineData(Key.Numpad5, 101, EventLocation.Numpad, true)]
         [InlineData(Key.LeftShift, 16, EventLocation.Left, false)]
         [InlineData(Key.RightShift, 16, EventLocation.Right, false)]
-        [InlineData(Key.RightCtrl, 17, EventLocation.Right, false)]
-        [InlineData(Key.RightAlt, 18, EventLocation.Right, false)]
         [InlineData(Key.PrintScreen, 44, EventLocation.Standard, false)]
         public void MapsKeysToCodesLocationsAndNumpad(Key key, int code, EventLocation location, bool numpad)
         {

@@ -1,8 +1,4 @@
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using cohtml.Net;
@@ -12,18 +8,9 @@ using Colossal.Tests.Pipeline;
 using Colossal.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Xunit;
 
 namespace Colossal.Tests.UI
 {
-    /// <summary>
-    /// UIManager, the input devices and the frame loop are process-wide: these tests run one at a time.
-    /// </summary>
-    [CollectionDefinition("UI", DisableParallelization = true)]
-    public class UICollection
-    {
-    }
-
     /// <summary>
     /// The host's side for one test, in the host order: a main camera, the manager, a system serving a temporary
     /// folder (index.html, style.css, then files) as coui://ui/, a view of coui://ui/index.html and the input system. Frame plays

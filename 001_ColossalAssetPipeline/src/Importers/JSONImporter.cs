@@ -1,8 +1,6 @@
-using System.Collections.Generic;
 using System.IO;
 using Colossal.AssetPipeline.Collectors;
 using Colossal.AssetPipeline.Diagnostic;
-using Colossal.IO;
 using Colossal.Json;
 using Colossal.Logging;
 using static Colossal.AssetPipeline.Diagnostic.Report;
@@ -36,25 +34,14 @@ namespace Colossal.AssetPipeline.Importers
         protected abstract bool Expand(ProxyObject root, string mappingPrefix, bool expand, ref T settings, ReportBase report);
 
         /// <summary>
-        /// Reads filePath into settings. With mergeWithAncestry, the files of the same name in
-        /// rootPath and in every folder between it and the file's folder are read first, from
-        /// the root down, so the nearer file wins. The default rules are expanded once, after the
-        /// last file. False when a file does not hold a JSON object.
+        /// Reads filePath into settings, then expands its entries and, with expand, the default
+        /// rules. The one caller, SettingsImporter.TryImport, never merges the ancestors' files of
+        /// the same name, so rootPath and mergeWithAncestry are not read. False when the file does
+        /// not hold a JSON object.
         /// </summary>
         public bool Import(string rootPath, string filePath, bool mergeWithAncestry, bool expand, ref T settings, FileReport report)
         {
-            var files = new List<string>();
-            if (mergeWithAncestry)
-                files.AddRange(GetAncestors(rootPath, filePath));
-            files.Add(filePath);
-
-            for (int i = 0; i < files.Count; i++)
-            {
-                if (!Read(files[i], null, expand && i == files.Count - 1, ref settings, report))
-                    return false;
-            }
-
-            return true;
+            return Read(filePath, null, expand, ref settings, report);
         }
 
         /// <summary>
@@ -70,7 +57,7 @@ namespace Colossal.AssetPipeline.Importers
         {
             if (!(JSON.Load(LongFile.ReadAllText(filePath)) is ProxyObject root))
             {
-                report?.AddWarning($"{filePath} does not hold a JSON object. Ignored.");
+                report.AddWarning($"{filePath} does not hold a JSON object. Ignored.");
                 return false;
             }
 
@@ -79,28 +66,9 @@ namespace Colossal.AssetPipeline.Importers
             JSON.Populate(root, boxed);
             settings = (T)boxed;
 
-            report?.AddMessage($"Merged {filePath}", Severity.Debug);
+            report.AddMessage($"Merged {filePath}", Severity.Debug);
             Expand(root, mappingPrefix, expand, ref settings, report);
             return true;
-        }
-
-        private static IEnumerable<string> GetAncestors(string rootPath, string filePath)
-        {
-            string fileName = Path.GetFileName(filePath);
-            string root = rootPath.ToURI().TrimEnd('/');
-            string folder = Path.GetDirectoryName(filePath).ToURI().TrimEnd('/');
-            if (!folder.StartsWith(root))
-                yield break;
-
-            // Root first, then each folder down to the parent of the file's own folder.
-            string current = root;
-            foreach (string part in folder.Substring(root.Length).Split(new[] { '/' }, System.StringSplitOptions.RemoveEmptyEntries))
-            {
-                string candidate = current + "/" + fileName;
-                if (LongFile.Exists(candidate))
-                    yield return candidate;
-                current += "/" + part;
-            }
         }
     }
 }

@@ -64,8 +64,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                 }
 
                 // Same rounding and byte order as the 8-bit attribute packing.
-                uint4 bv = (uint4)((saturate(value) * 255.0f) + 0.5f);
-                rasterTarget[index] = bv.x | (bv.y << 8) | (bv.z << 16) | (bv.w << 24);
+                rasterTarget[index] = Pack((uint4)((saturate(value) * 255.0f) + 0.5f));
             }
 
             [BurstCompile]
@@ -75,17 +74,13 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
             }
 
             /// <summary>
-            /// Burst direct-call holder of ExecuteBurst: keeps the function it is called through.
+            /// Burst direct-call holder of ExecuteBurst. Without Burst the function is called
+            /// directly, so there is nothing to set up.
             /// </summary>
             internal static class cc
             {
-                internal delegate void Function(ref ResolveShader shader, int width, int height, ref float2 p0, ref float2 p1, ref float2 p2);
-
-                internal static Function s_Function;
-
                 public static void Initialize()
                 {
-                    s_Function ??= ExecuteBurst;
                 }
             }
         }
@@ -111,17 +106,12 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
             }
 
             /// <summary>
-            /// Burst direct-call holder of ExecuteBurst: keeps the function it is called through.
+            /// Burst direct-call holder of ExecuteBurst; nothing to set up without Burst.
             /// </summary>
             internal static class ce
             {
-                internal delegate void Function(ref MarkStencilShader shader, int width, int height, ref float2 p0, ref float2 p1, ref float2 p2);
-
-                internal static Function s_Function;
-
                 public static void Initialize()
                 {
-                    s_Function ??= ExecuteBurst;
                 }
             }
         }
@@ -139,41 +129,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                 for (int x = 0; x < width; ++x)
                 {
                     int index = y * width + x;
-                    uint texel = src[index];
-                    if (texel != 0)
-                    {
-                        dst[index] = texel;
-                        continue;
-                    }
-
-                    uint4 sum = 0;
-                    uint count = 0;
-                    for (int dy = -1; dy <= 1; ++dy)
-                    {
-                        int ny = y + dy;
-                        if (ny < 0 || ny >= height)
-                        {
-                            continue;
-                        }
-
-                        for (int dx = -1; dx <= 1; ++dx)
-                        {
-                            int nx = x + dx;
-                            if ((dx == 0 && dy == 0) || nx < 0 || nx >= width)
-                            {
-                                continue;
-                            }
-
-                            uint neighbour = src[ny * width + nx];
-                            if (neighbour != 0)
-                            {
-                                sum += Unpack(neighbour);
-                                ++count;
-                            }
-                        }
-                    }
-
-                    dst[index] = count > 0 ? Pack(sum, count) : 0u;
+                    dst[index] = src[index] != 0 ? src[index] : AverageNeighbours(width, height, x, y, src, default, 0u);
                 }
             }
         }
@@ -192,85 +148,79 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                 for (int x = 0; x < width; ++x)
                 {
                     int index = y * width + x;
-                    if (stencil[index] != 0)
-                    {
-                        dst[index] = src[index];
-                        continue;
-                    }
-
-                    uint4 sum = 0;
-                    uint count = 0;
-                    for (int dy = -1; dy <= 1; ++dy)
-                    {
-                        int ny = y + dy;
-                        if (ny < 0 || ny >= height)
-                        {
-                            continue;
-                        }
-
-                        for (int dx = -1; dx <= 1; ++dx)
-                        {
-                            int nx = x + dx;
-                            if ((dx == 0 && dy == 0) || nx < 0 || nx >= width)
-                            {
-                                continue;
-                            }
-
-                            int neighbour = ny * width + nx;
-                            if (stencil[neighbour] != 0)
-                            {
-                                sum += Unpack(src[neighbour]);
-                                ++count;
-                            }
-                        }
-                    }
-
-                    dst[index] = count > 0 ? Pack(sum, count) : src[index];
+                    dst[index] = stencil[index] != 0 ? src[index] : AverageNeighbours(width, height, x, y, src, stencil, src[index]);
                 }
             }
         }
 
-        private static uint4 Unpack(uint texel)
-        {
-            return new uint4(texel & 0xff, (texel >> 8) & 0xff, (texel >> 16) & 0xff, texel >> 24);
-        }
-
         /// <summary>
-        /// Rounded average of count texels whose channels were summed.
+        /// Rounded per-channel average of the eight neighbours of (x, y) that count: those inside
+        /// the stencil, or without a stencil those that are not empty (zero). fallback when none
+        /// counts.
         /// </summary>
-        private static uint Pack(uint4 sum, uint count)
+        private static uint AverageNeighbours(int width, int height, int x, int y, NativeArray<uint> src, NativeArray<byte> stencil, uint fallback)
         {
-            uint4 avg = (sum + (count / 2)) / count;
-            return avg.x | (avg.y << 8) | (avg.z << 16) | (avg.w << 24);
+            uint4 sum = 0;
+            uint count = 0;
+            for (int dy = -1; dy <= 1; ++dy)
+            {
+                int ny = y + dy;
+                if (ny < 0 || ny >= height)
+                {
+                    continue;
+                }
+
+                for (int dx = -1; dx <= 1; ++dx)
+                {
+                    int nx = x + dx;
+                    if ((dx == 0 && dy == 0) || nx < 0 || nx >= width)
+                    {
+                        continue;
+                    }
+
+                    int neighbour = ny * width + nx;
+                    if (stencil.IsCreated ? stencil[neighbour] != 0 : src[neighbour] != 0)
+                    {
+                        uint texel = src[neighbour];
+                        sum += new uint4(texel & 0xff, (texel >> 8) & 0xff, (texel >> 16) & 0xff, texel >> 24);
+                        ++count;
+                    }
+                }
+            }
+
+            if (count == 0)
+            {
+                return fallback;
+            }
+
+            return Pack((sum + (count / 2)) / count);
         }
 
         /// <summary>
-        /// Burst direct-call holder of BlitSmear: keeps the function it is called through.
+        /// Four 8-bit channels into one texel, x in the lowest byte.
+        /// </summary>
+        private static uint Pack(uint4 channels)
+        {
+            return channels.x | (channels.y << 8) | (channels.z << 16) | (channels.w << 24);
+        }
+
+        /// <summary>
+        /// Burst direct-call holder of BlitSmear; nothing to set up without Burst.
         /// </summary>
         internal static class cg
         {
-            internal delegate void Function(int width, int height, NativeArray<uint> src, NativeArray<uint> dst);
-
-            internal static Function s_Function;
-
             public static void Initialize()
             {
-                s_Function ??= BlitSmear;
             }
         }
 
         /// <summary>
-        /// Burst direct-call holder of BlitDilate: keeps the function it is called through.
+        /// Burst direct-call holder of BlitDilate; nothing to set up without Burst.
         /// </summary>
         internal static class ci
         {
-            internal delegate void Function(int width, int height, NativeArray<uint> src, NativeArray<uint> dst, NativeArray<byte> stencil);
-
-            internal static Function s_Function;
-
             public static void Initialize()
             {
-                s_Function ??= BlitDilate;
             }
         }
     }

@@ -25,12 +25,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 return new BoundingSphere(Vector3.zero, 0.0f);
             }
 
-            var bounds = new Bounds(points[0], Vector3.zero);
-            foreach (var point in points)
-            {
-                bounds.Encapsulate(point);
-            }
-
+            var bounds = Enclose(points);
             return new BoundingSphere(bounds.center, bounds.extents.magnitude);
         }
 
@@ -86,11 +81,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 }
             }
 
-            var box = new Bounds(points[0], Vector3.zero);
-            foreach (var point in points)
-            {
-                box.Encapsulate(point);
-            }
+            var box = Enclose(points);
             var boxRadius = (Furthest(points, box.center) - box.center).magnitude;
             if (boxRadius < radius)
             {
@@ -99,6 +90,19 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
             }
 
             return new BoundingSphere(center, radius * factor);
+        }
+
+        /// <summary>
+        /// The box around the points, which must not be empty.
+        /// </summary>
+        private static Bounds Enclose(List<Vector3> points)
+        {
+            var bounds = new Bounds(points[0], Vector3.zero);
+            foreach (var point in points)
+            {
+                bounds.Encapsulate(point);
+            }
+            return bounds;
         }
 
         private static Vector3 Furthest(List<Vector3> points, Vector3 from)

@@ -159,36 +159,35 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
         /// the closest one alone when there is no second; basePos when nothing was found.
         /// </summary>
         public Vector3 FindPivotDist(Vector3 basePos, int start, int end,
-            ref float minWeightedSqrDist0, ref float minWeightedSqrDist1,
+            ref float minSqrDist0, ref float minSqrDist1,
             ref Vector3 minPoint0, ref Vector3 minPoint1)
         {
             for (int i = start; i < end; ++i)
             {
                 var p = m_Positions[i];
-                float weight = 1.0F;
-                var sqrDist = Vector3.SqrMagnitude(p - basePos) * weight;
-                bool samePoint = minWeightedSqrDist0 != float.MaxValue && Vector3.SqrMagnitude(p - minPoint0) < 1e-10F;
+                var sqrDist = Vector3.SqrMagnitude(p - basePos);
+                bool samePoint = minSqrDist0 != float.MaxValue && Vector3.SqrMagnitude(p - minPoint0) < 1e-10F;
 
-                if (sqrDist < minWeightedSqrDist0)
+                if (sqrDist < minSqrDist0)
                 {
                     if (!samePoint)
                     {
-                        minWeightedSqrDist1 = minWeightedSqrDist0;
+                        minSqrDist1 = minSqrDist0;
                         minPoint1 = minPoint0;
                     }
-                    minWeightedSqrDist0 = sqrDist;
+                    minSqrDist0 = sqrDist;
                     minPoint0 = p;
                 }
-                else if (sqrDist < minWeightedSqrDist1 && !samePoint)
+                else if (sqrDist < minSqrDist1 && !samePoint)
                 {
-                    minWeightedSqrDist1 = sqrDist;
+                    minSqrDist1 = sqrDist;
                     minPoint1 = p;
                 }
             }
 
-            if (minWeightedSqrDist0 == float.MaxValue)
+            if (minSqrDist0 == float.MaxValue)
                 return basePos;
-            if (minWeightedSqrDist1 == float.MaxValue)
+            if (minSqrDist1 == float.MaxValue)
                 return minPoint0;
             return (minPoint0 + minPoint1) * 0.5F;
         }
