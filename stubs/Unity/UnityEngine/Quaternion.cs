@@ -139,25 +139,8 @@ namespace UnityEngine
                 lhs.w * rhs.w - lhs.x * rhs.x - lhs.y * rhs.y - lhs.z * rhs.z);
         }
 
-        public static Vector3 operator *(Quaternion rotation, Vector3 point)
-        {
-            float x2 = rotation.x * 2F;
-            float y2 = rotation.y * 2F;
-            float z2 = rotation.z * 2F;
-            float xx = rotation.x * x2;
-            float yy = rotation.y * y2;
-            float zz = rotation.z * z2;
-            float xy = rotation.x * y2;
-            float xz = rotation.x * z2;
-            float yz = rotation.y * z2;
-            float wx = rotation.w * x2;
-            float wy = rotation.w * y2;
-            float wz = rotation.w * z2;
-            return new Vector3(
-                (1F - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
-                (xy + wz) * point.x + (1F - (xx + zz)) * point.y + (yz - wx) * point.z,
-                (xz - wy) * point.x + (yz + wx) * point.y + (1F - (xx + yy)) * point.z);
-        }
+        // The rotation matrix's terms, applied to the point.
+        public static Vector3 operator *(Quaternion rotation, Vector3 point) => Matrix4x4.Rotate(rotation).MultiplyVector(point);
 
         // Unity treats two rotations as equal when their dot product is (almost) one.
         public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1F - kEpsilon;
