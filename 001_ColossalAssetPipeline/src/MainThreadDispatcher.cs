@@ -105,13 +105,11 @@ namespace Colossal.AssetPipeline
             // A zero timeout polls the event without blocking the main thread.
             if (m_DataEvent.WaitOne(0))
             {
+                m_DataEvent.Reset();
                 while (m_DispatchQueue.TryDequeue(out var task))
                 {
                     task.Execute();
                 }
-                // A task enqueued after the loop drains but before this Reset stays queued with
-                // the event cleared, and runs only once a later AddTask sets it again.
-                m_DataEvent.Reset();
             }
         }
     }

@@ -330,6 +330,7 @@ namespace Colossal.UI
             if (!requestData.IsLocalRequest || requestData.IsPreloadedRequest || (requestData.IsLocalRequest && requestData.IsAbsolutePath))
             {
                 yield return RequestStreamAsync(requestData, requestData.UriBuilder.Uri.AbsoluteUri);
+                CheckForFailedRequest(requestData);
             }
             else
             {

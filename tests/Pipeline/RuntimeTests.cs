@@ -64,6 +64,24 @@ namespace Colossal.Tests.Pipeline
         }
 
         [Fact]
+        public void DispatcherRunsTasksAddedWhileItDrains()
+        {
+            // A task queued between the drain and the event's reset used to stay queued for good.
+            var dispatcher = new MainThreadDispatcher();
+            var sum = 0L;
+            var workers = Enumerable.Range(0, 2).Select(_ => new Thread(() =>
+            {
+                for (var i = 0; i < 50000; i++)
+                    Interlocked.Add(ref sum, dispatcher.Dispatch(() => i).result);
+            }) { IsBackground = true }).ToList();
+            workers.ForEach(w => w.Start());
+            var timeout = System.Diagnostics.Stopwatch.StartNew();
+            while (workers.Any(w => w.IsAlive) && timeout.Elapsed < TimeSpan.FromSeconds(30))
+                dispatcher.ProcessTasks();
+            Assert.Equal(2L * 49999 * 50000 / 2, Interlocked.Read(ref sum));
+        }
+
+        [Fact]
         public void ReadBinFileFillsEveryTargetMirrored()
         {
             var animation = new AnimationExportAsset

@@ -43,6 +43,10 @@ namespace Colossal.Tests.UI
                 m => Assert.Contains("coui://mod/c.css", m),
                 m => Assert.Contains("Invalid host locations map.", m),
                 m => Assert.Contains("Cannot abort request with ID: 999", m));
+
+            var stream = ui.native.RequestStream("coui://preloaded/fonts/NotThere.ttf");
+            Assert.True(ui.FramesUntil(() => stream.IsFinished));
+            Assert.Equal(ResourceStreamResponse.Status.FAILURE, stream.FinishStatus);
         }
 
         [Fact]
