@@ -612,7 +612,7 @@ namespace Colossal.AssetPipeline
                             var regions = overlayAtlasConnection.overlayAtlasInformations[i1].variantRegions;
                             settings.textures.Add(extensionSettings.textures[regions.First().textureIndex]);
                             var region = regions[0];
-                            region.textureIndex = settings.textures.Count() - 1;
+                            region.textureIndex = settings.textures.Count - 1;
                             regions[0] = region;
                         }
                     }

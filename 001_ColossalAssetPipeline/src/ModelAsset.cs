@@ -9,7 +9,7 @@ namespace Colossal.AssetPipeline
         /// Builds a model that has no real file, like TextureAsset.CreateDummy; the path looks
         /// like "?:/Foo.Model".
         /// </summary>
-        public static ModelAsset CreateDummy(string name, string dummyPath, bool validateFileName)
+        public static ModelAsset CreateDummy(string name, string dummyPath, bool validateFileName = true)
         {
             var path = "?:/" + dummyPath + ".Model";
             var dummySourceAsset = new SourceAssetCollector.Asset(path,

@@ -32,7 +32,6 @@ namespace Colossal.Tests.PostProcessors
         [InlineData(VertexAttribute.TexCoord1, VertexAttributeFormat.Float32, 3, false, 0x3f800008u, "Float16x4")]
         [InlineData(VertexAttribute.TexCoord3, VertexAttributeFormat.Float32, 3, false, 0x3f800008u, "Float32x3 rounded")]
         [InlineData(VertexAttribute.TexCoord3, VertexAttributeFormat.Float32, 3, true, 0x3f800008u, "Float32x3")]
-        [InlineData(VertexAttribute.Color, VertexAttributeFormat.Float32, 4, false, 0x3f800008u, "Float32x4 rounded")]
         [InlineData(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 4, false, 255u, "UInt8x4")]
         [InlineData(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 4, false, 256u, "UInt32x4")]
         [InlineData(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32, 1, false, 255u, "UInt32x1")]

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using cohtml.Net;
 using Colossal.Logging;
 using Colossal.Tests.Pipeline;
@@ -220,8 +219,8 @@ namespace Colossal.Tests.UI
                 ui.system.DestroyView(ui.view);
                 ui.ClearLogs();
                 ui.folder.Write("b.css", "");
-                Thread.Sleep(500);
-                Assert.False(Detected());
+                // Longer than the watcher's one-second poll: a watcher left running reports b.css by then.
+                Assert.False(ui.FramesUntil(Detected, maxFrames: 150));
             }
             finally
             {

@@ -47,7 +47,7 @@ namespace Colossal.Tests.UI
             var settings = UISystem.Settings.New;
             system = manager.CreateUISystem(systemSettings != null ? systemSettings(settings) : settings);
             handler = (DefaultResourceHandler)system.resourceHandler;
-            handler.coroutineHost = Add(new GameObject("UI Coroutines")).AddComponent<MonoBehaviour>();
+            handler.coroutineHost = Add(new GameObject("UI Coroutines")).AddComponent<CoroutineHost>();
             system.AddHostLocation("ui", folder.path);
             view = system.CreateView("coui://ui/index.html", viewSettings != null ? viewSettings(UIView.Settings.New) : UIView.Settings.New, camera);
             view.enabled = true;
@@ -101,6 +101,10 @@ namespace Colossal.Tests.UI
         public string[] Logged(Level level) => m_Logs.Where(l => l.level == level).Select(l => l.message).ToArray();
 
         public void ClearLogs() => m_Logs.Clear();
+
+        private sealed class CoroutineHost : MonoBehaviour
+        {
+        }
 
         private void OnLog(string logger, Level level, string message)
         {

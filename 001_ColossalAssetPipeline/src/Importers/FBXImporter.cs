@@ -683,7 +683,12 @@ namespace Colossal.AssetPipeline.Importers
                     // A bone without an animated node keeps its rest pose in every frame.
                     for (var i = 0; i < animSamples.Length; i++)
                     {
-                        animSamples[i] ??= Enumerable.Repeat(new NativeModelImport.AnimTransformSample { pos = bones[i].localPosition, rot = bones[i].localRotation, scale = bones[i].localScale }, sampleCount).ToArray();
+                        animSamples[i] ??= Enumerable.Repeat(new NativeModelImport.AnimTransformSample
+                        {
+                            pos = bones[i].localPosition,
+                            rot = bones[i].localRotation,
+                            scale = bones[i].localScale
+                        }, sampleCount).ToArray();
                     }
 
                     for (var i = 0; i < animParentIndices.Length; i++)

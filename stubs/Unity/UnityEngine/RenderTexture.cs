@@ -10,19 +10,7 @@ namespace UnityEngine
         ARGB32 = 0,
         Depth = 1,
         ARGBHalf = 2,
-        Shadowmap = 3,
-        RGB565 = 4,
-        ARGB4444 = 5,
-        ARGB1555 = 6,
         Default = 7,
-        ARGB2101010 = 8,
-        DefaultHDR = 9,
-        ARGBFloat = 11,
-        RGFloat = 12,
-        RGHalf = 13,
-        RFloat = 14,
-        RHalf = 15,
-        R8 = 16,
     }
 
     public enum RenderTextureReadWrite
@@ -164,20 +152,7 @@ namespace UnityEngine
                 case RenderTextureFormat.Default:
                     return srgb ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
                 case RenderTextureFormat.ARGBHalf:
-                case RenderTextureFormat.DefaultHDR:
                     return GraphicsFormat.R16G16B16A16_SFloat;
-                case RenderTextureFormat.ARGBFloat:
-                    return GraphicsFormat.R32G32B32A32_SFloat;
-                case RenderTextureFormat.RGFloat:
-                    return GraphicsFormat.R32G32_SFloat;
-                case RenderTextureFormat.RGHalf:
-                    return GraphicsFormat.R16G16_SFloat;
-                case RenderTextureFormat.RFloat:
-                    return GraphicsFormat.R32_SFloat;
-                case RenderTextureFormat.RHalf:
-                    return GraphicsFormat.R16_SFloat;
-                case RenderTextureFormat.R8:
-                    return GraphicsFormat.R8_UNorm;
                 default:
                     return GraphicsFormat.None;
             }

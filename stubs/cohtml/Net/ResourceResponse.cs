@@ -1,4 +1,4 @@
-// Stand-in for Coherent Gameface (cohtml.Net.IResourceResponse, ResourceResponse): the answer a resource handler gives a view; it keeps the status, bytes and user image it is given.
+// Stand-in for Coherent Gameface (cohtml.Net.IResourceResponse, ResourceResponse): the answer a resource handler gives a view; it keeps the finish status, bytes and user image it is given.
 using System;
 using System.Runtime.InteropServices;
 
@@ -61,8 +61,6 @@ namespace cohtml.Net
         public uint Id => m_Request.GetId();
         public bool IsFinished { get; private set; }
         public Status FinishStatus { get; private set; }
-        public ushort HttpStatus { get; private set; }
-        public string ResponseURL { get; private set; }
         /// <summary>
         /// The body written through GetSpace, once finished (empty when none was written).
         /// </summary>
@@ -88,27 +86,17 @@ namespace cohtml.Net
             m_OnFinished?.Invoke(this);
         }
 
+        // Nothing here reads the status, headers or response URL, so they are not kept.
         public override void SetStatus(ushort status)
         {
-            lock (m_Lock)
-            {
-                if (!IsFinished)
-                    HttpStatus = status;
-            }
         }
 
-        // Nothing here reads the headers, so they are not kept.
         public override void SetHeader(string name, string value)
         {
         }
 
         public override void SetResponseURL(string url)
         {
-            lock (m_Lock)
-            {
-                if (!IsFinished)
-                    ResponseURL = url;
-            }
         }
 
         public override IntPtr GetSpace(ulong size)

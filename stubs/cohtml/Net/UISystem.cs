@@ -59,8 +59,6 @@ namespace cohtml.Net
         public bool EnableDebugger { get; }
         public int DebuggerPort { get; }
         public bool IsDestroyed { get; private set; }
-        public double LastAdvanceTime { get; private set; }
-        public int CachedImagesClearCount { get; private set; }
         public IReadOnlyList<string> RegisteredFonts => m_Fonts;
         public IReadOnlyDictionary<uint, GamepadState> Gamepads => m_Gamepads;
 
@@ -76,7 +74,6 @@ namespace cohtml.Net
 
         public void ClearCachedUnusedImages()
         {
-            CachedImagesClearCount++;
         }
 
         public View CreateView(ViewSettings settings, uint systemId)
@@ -92,7 +89,6 @@ namespace cohtml.Net
         /// </summary>
         public void Advance(double timeMilliseconds)
         {
-            LastAdvanceTime = timeMilliseconds;
             foreach (var view in m_Views.ToArray())
                 view.IssuePendingLoad();
         }

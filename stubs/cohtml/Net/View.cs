@@ -99,7 +99,6 @@ namespace cohtml.Net
         public string Url { get; private set; }
         public bool IsContinuousRepaint { get; private set; }
         public bool IsMarkedForDestroy { get; private set; }
-        public double LastAdvanceTime { get; private set; }
         public string IMEComposition { get; private set; } = string.Empty;
         /// <summary>
         /// The answer to the document request of the last LoadURL or Reload (null before it is asked).
@@ -164,7 +163,6 @@ namespace cohtml.Net
 
         public void Advance(uint systemId, double timeMilliseconds)
         {
-            LastAdvanceTime = timeMilliseconds;
             IssuePendingLoad();
             m_System.library.PostWork(WorkType.Layout);
         }

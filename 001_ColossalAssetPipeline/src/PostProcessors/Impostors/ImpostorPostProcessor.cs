@@ -296,7 +296,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 Geometry generatedGeometry = new Geometry(new[] { CreateModel(geometryName, output.mesh, output.sphericalshot.bounds) });
             
                 ModelAsset generatedModel =
-                    ModelAsset.CreateDummy(geometryName, GetType().Name + "/" + assetRootPath + "/" + geometryName, true);
+                    ModelAsset.CreateDummy(geometryName, GetType().Name + "/" + assetRootPath + "/" + geometryName);
             
                 var geoReportModel = report.Item2.AddFile(generatedModel);
                 geoDataReport.AddFile(generatedModel);
