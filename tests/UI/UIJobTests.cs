@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using cohtml.Net;
 using Colossal.IO.AssetDatabase;
 using Colossal.Logging;
+using Colossal.Tests.Pipeline;
 using Colossal.UI;
+using Colossal.UI.Fatal;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using static cohtml.Net.ResourceResponse.Status;
@@ -11,7 +14,7 @@ using static cohtml.Net.ResourceResponse.Status;
 namespace Colossal.Tests.UI
 {
     /// <summary>
-    /// One test per UI job (U1-U10), each through the library as a host joins it.
+    /// One test per UI job (U1-U12), each through the library as a host joins it.
     /// </summary>
     public class UIJobTests
     {
@@ -198,6 +201,50 @@ namespace Colossal.Tests.UI
             Assert.Equal((true, true, true, true), (query.Read("n", out int n), query.Read("on", out bool on), query.Read("key", out Key key), query.Read("s", out string s)));
             Assert.Equal((5, true, Key.Numpad5, "a b"), (n, on, key, s));
             Assert.False(query.Read("bare", out string _));
+        }
+
+        [Fact]
+        public void U11_PlaysTheSoundOfTheViewsMediaThroughItsAudioSource()
+        {
+            using var ui = new UIRun();
+            var gameObject = new GameObject("UI Audio");
+            var source = ui.view.AudioSource = gameObject.AddComponent<AudioSource>();
+            var listener = ui.view.Listener;
+            listener.OnAudioStreamCreated(7, 2, 100F);
+            listener.OnAudioDataReceived(7, new[] { new[] { 0.1F, 0.2F, 0.3F }, new[] { -0.1F, -0.2F, -0.3F } });
+            listener.OnAudioDataReceived(8, new[] { new[] { 1F }, new[] { 1F } });
+            listener.OnAudioStreamPlay(7);
+            Assert.True(source.isPlaying);
+
+            // Unity's audio thread pulls the interleaved samples through the streamed clip's reader.
+            var read = (AudioClip.PCMReaderCallback)typeof(AudioClip).GetField("m_Reader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(source.clip);
+            var samples = new float[8];
+            read(samples);
+            Assert.Equal(new[] { 0.1F, -0.1F, 0.2F, -0.2F, 0.3F, -0.3F, 0F, 0F }, samples);
+            listener.OnAudioStreamPause(7);
+            Assert.False(source.isPlaying);
+            listener.OnAudioStreamClosed(7);
+            Assert.Null(source.clip);
+            UnityEngine.Object.DestroyImmediate(gameObject);
+        }
+
+        [Fact]
+        public void U12_ServesTheFatalPageFromItsFolderAndReloadsIt()
+        {
+            using var page = new TestFolder();
+            var template = File.ReadAllBytes(page.Write("fatal.template.html", "<html><link rel=\"stylesheet\" href=\"fatal.css\"></html>"));
+            page.Write("fatal.css", "body { color: black; }");
+            using var ui = new UIRun(true, systemSettings: s => { s.resourceHandler = new FatalResourceHandler(page.path + "/", false); return s; }, url: "coui://fatal/");
+            ui.Frame();
+            var document = ui.native.DocumentResponse;
+            Assert.Equal(SUCCESS, document.FinishStatus);
+            Assert.Equal(template, document.Data);
+            Assert.Equal(template, ui.native.RequestStream("coui://fatal/").Data);
+            Assert.Equal(FAILURE, ui.native.RequestResource("coui://fatal/missing.css").FinishStatus);
+
+            File.WriteAllText(page.path + "/fatal.css", "body { color: red; }");
+            Assert.True(ui.FramesUntil(() => ui.native.DocumentResponse != document, 0.1F));
+            Assert.Equal(SUCCESS, ui.native.DocumentResponse.FinishStatus);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Colossal.Tests.UI
 {
     /// <summary>
     /// The host's side for one test, in the host order: a main camera, the manager, a system serving a temporary
-    /// folder (index.html, style.css, then files) as coui://ui/, a view of coui://ui/index.html and the input system. Frame plays
+    /// folder (index.html, style.css, then files) as coui://ui/ when its handler is the default one, a view of url and the input system. Frame plays
     /// one frame; Dispose ends it all. tests/data/ui is the asset database "uitest".
     /// </summary>
     public sealed class UIRun : IDisposable
@@ -35,7 +35,7 @@ namespace Colossal.Tests.UI
         private readonly List<GameObject> m_Objects = new List<GameObject>();
         private readonly List<InputDevice> m_Devices = new List<InputDevice>();
 
-        public UIRun(bool developerMode = false, Func<UIView.Settings, UIView.Settings> viewSettings = null, Func<UISystem.Settings, UISystem.Settings> systemSettings = null, Action<TestFolder> files = null)
+        public UIRun(bool developerMode = false, Func<UIView.Settings, UIView.Settings> viewSettings = null, Func<UISystem.Settings, UISystem.Settings> systemSettings = null, Action<TestFolder> files = null, string url = "coui://ui/index.html")
         {
             folder.Write("index.html", "<html><link rel=\"stylesheet\" href=\"style.css\"></html>");
             folder.Write("style.css", "body { color: black; }");
@@ -46,10 +46,13 @@ namespace Colossal.Tests.UI
             manager = new UIManager(developerMode);
             var settings = UISystem.Settings.New;
             system = manager.CreateUISystem(systemSettings != null ? systemSettings(settings) : settings);
-            handler = (DefaultResourceHandler)system.resourceHandler;
-            handler.coroutineHost = Add(new GameObject("UI Coroutines")).AddComponent<CoroutineHost>();
-            system.AddHostLocation("ui", folder.path);
-            view = system.CreateView("coui://ui/index.html", viewSettings != null ? viewSettings(UIView.Settings.New) : UIView.Settings.New, camera);
+            handler = system.resourceHandler as DefaultResourceHandler;
+            if (handler != null)
+            {
+                handler.coroutineHost = Add(new GameObject("UI Coroutines")).AddComponent<CoroutineHost>();
+                system.AddHostLocation("ui", folder.path);
+            }
+            view = system.CreateView(url, viewSettings != null ? viewSettings(UIView.Settings.New) : UIView.Settings.New, camera);
             view.enabled = true;
             input = new UIInputSystem(system);
         }

@@ -9,7 +9,8 @@ namespace Colossal.UI.Fatal
     /// <summary>
     /// Serves the fatal error page straight from one folder, without the asset database, host
     /// locations or coroutines, so it still works when the rest of the game failed to start.
-    /// Every request is answered at once.
+    /// A URL path that ends with '/' names the page itself, the folder's fatal.template.html,
+    /// which live reload watches as the main file. Every request is answered at once.
     /// </summary>
     public class FatalResourceHandler : ResourceHandler
     {
@@ -35,7 +36,8 @@ namespace Colossal.UI.Fatal
 
         private string ToLocalPath(string url)
         {
-            return Path.GetFullPath(path + Uri.UnescapeDataString(new Uri(url).AbsolutePath));
+            var file = path + Uri.UnescapeDataString(new Uri(url).AbsolutePath);
+            return Path.GetFullPath(file.EndsWith("/") ? file + "fatal.template.html" : file);
         }
 
         public override void OnResourceRequest(IResourceRequest request, IResourceResponse response)
