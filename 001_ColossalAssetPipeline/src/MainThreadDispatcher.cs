@@ -8,16 +8,16 @@ namespace Colossal.AssetPipeline
         public abstract partial class Task
         {
             /// <summary>
-            /// Each task owns its own auto-reset event, so only one Wait call is released per
-            /// Execute; a second Wait after the result was read blocks forever.
+            /// Each task owns its own manual-reset event: once Execute has run, every Wait call,
+            /// and every read of the result, returns at once.
             /// </summary>
-            protected AutoResetEvent m_ReadyEvent;
+            protected ManualResetEvent m_ReadyEvent;
             
             public abstract void Execute();
 
             protected Task()
             {
-                m_ReadyEvent = new AutoResetEvent(false);
+                m_ReadyEvent = new ManualResetEvent(false);
             }
             
             public void Wait()

@@ -54,6 +54,12 @@ namespace Colossal.Tests.Pipeline
                 dispatcher.ProcessTasks();
             Assert.Equal(Environment.CurrentManagedThreadId, ranOn);
 
+            // A task whose result was read once can be waited on and read again.
+            var twice = dispatcher.Dispatch(() => 7);
+            dispatcher.ProcessTasks();
+            Assert.Equal(7, twice.result);
+            Assert.True(System.Threading.Tasks.Task.Run(() => { twice.Wait(); return twice.result; }).Wait(5000));
+
             var order = new List<int>();
             var tasks = Enumerable.Range(1, 3).Select(i => dispatcher.Dispatch(() => order.Add(i))).ToList();
             Assert.Equal((3, true), (dispatcher.pendingTasksCount, dispatcher.hasPendingTasks));
