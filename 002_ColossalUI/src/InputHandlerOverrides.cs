@@ -63,14 +63,14 @@ namespace Colossal.UI
             if (operation == CaseOperation.UpperCase)
             {
                 string text = utf8Text.ToUpperInvariant();
-                transformed.Set(text, (uint)Encoding.Default.GetByteCount(text));
+                transformed.Set(text, (uint)Encoding.UTF8.GetByteCount(text));
                 return true;
             }
 
             if (operation == CaseOperation.LowerCase)
             {
                 string text = utf8Text.ToLowerInvariant();
-                transformed.Set(text, (uint)Encoding.Default.GetByteCount(text));
+                transformed.Set(text, (uint)Encoding.UTF8.GetByteCount(text));
                 return true;
             }
 

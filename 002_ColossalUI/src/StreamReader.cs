@@ -24,10 +24,11 @@ namespace Colossal.UI
 
         public StreamReader(string path)
         {
-            s_StreamReaders.Add(this);
-
-            // Opens read-only and throws if the file does not exist.
+            // Opens read-only and throws if the file does not exist, so a missing file registers
+            // no reader.
             m_Stream = File.Open(path, FileMode.Open, FileAccess.Read);
+
+            s_StreamReaders.Add(this);
         }
 
         public StreamReader(byte[] data)

@@ -30,6 +30,7 @@ namespace Colossal.UI
         /// earlier instances.
         /// </summary>
         private static InputAction s_KeyboardAction;
+        private static UIKeyboardModule s_Owner;
         private static DelayTimer s_KeyRepeatDelayTimer;
         private static EventModifiersState s_ModifiersState;
 
@@ -46,6 +47,10 @@ namespace Colossal.UI
         {
             m_PressedKeys = new Dictionary<int, KeyEventDataCached>();
             s_KeyRepeatDelayTimer = new DelayTimer(kKeyRepeatDelay, kKeyRepeatRate);
+            // The previous instance's action is disposed, so only the newest instance takes key
+            // presses.
+            s_KeyboardAction?.Dispose();
+            s_Owner = this;
             s_KeyboardAction = new InputAction("COUI_ProcessKeyboard", InputActionType.PassThrough, "<keyboard>/<key>");
             s_KeyboardAction.performed += OnKeyboardAction;
             // Enable runs while m_Keyboards is still null, so SubscribeTextInput subscribes
@@ -71,6 +76,7 @@ namespace Colossal.UI
             switch (deviceChange)
             {
                 case InputDeviceChange.Added:
+                case InputDeviceChange.Reconnected:
                     AddKeyboard(keyboard);
                     break;
                 case InputDeviceChange.Removed:
@@ -352,9 +358,12 @@ namespace Colossal.UI
         public override void Dispose()
         {
             // Disable already detaches the action and the text handlers before the subscriptions
-            // are removed.
-            Disable();
-            s_KeyboardAction.performed -= OnKeyboardAction;
+            // are removed. An instance replaced by a newer one leaves the newer one's action alone.
+            if (s_Owner == this)
+            {
+                Disable();
+                s_KeyboardAction.performed -= OnKeyboardAction;
+            }
             UnityEngine.InputSystem.InputSystem.onDeviceChange -= OnDeviceChange;
             UnsubscribeTextInput();
             m_Keyboards?.Clear();

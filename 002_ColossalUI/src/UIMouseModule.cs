@@ -26,6 +26,7 @@ namespace Colossal.UI
 		
 		private static InputAction s_MouseAction;
 		private static InputAction s_MouseVectorAction;
+		private static UIMouseModule s_Owner;
 		private static EventMouseModifiersState s_MouseModifiers;
 
 		private GenericInputEvent m_MouseMoveData;
@@ -76,6 +77,12 @@ namespace Colossal.UI
 					Type = MouseEventData.EventType.MouseWheel,
 				},
 			};
+
+			// The previous instance's actions are disposed, so only the newest instance takes mouse
+			// input.
+			s_MouseAction?.Dispose();
+			s_MouseVectorAction?.Dispose();
+			s_Owner = this;
 
 			// The binding matches every button control on the mouse. Each button change arrives
 			// here as a pass-through, with no phase filtering.
@@ -265,10 +272,15 @@ namespace Colossal.UI
 		public override void Dispose()
 		{
 			// The handlers are detached after disabling so that no callback runs between the two
-			// steps.
-			Disable();
-			s_MouseAction.performed -= OnMouseAction;
-			s_MouseVectorAction.performed -= OnMouseVectorAction;
+			// steps. An instance replaced by a newer one leaves the newer one's actions alone.
+			if (s_Owner == this)
+			{
+				Disable();
+				s_MouseAction.performed -= OnMouseAction;
+				s_MouseVectorAction.performed -= OnMouseVectorAction;
+				s_MouseAction.Dispose();
+				s_MouseVectorAction.Dispose();
+			}
 			base.Dispose();
 		}
 	}

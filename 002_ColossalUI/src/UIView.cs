@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using cohtml.Net;
@@ -136,6 +137,7 @@ namespace Colossal.UI
         private int m_Height;
         private bool m_Enabled;
         private IntPtr m_UserBackgroundPtr;
+        private GCHandle m_ViewTextureHandle;
         private AudioSource m_AudioSource;
 
         public RenderTexture viewTexture => m_ViewTexture;
@@ -303,7 +305,7 @@ namespace Colossal.UI
         {
             if (m_ViewTexture != null)
             {
-                m_ViewTexture.Release();
+                CoreUtils.Destroy(m_ViewTexture);
                 m_ViewTexture = null;
             }
 
@@ -361,7 +363,12 @@ namespace Colossal.UI
             if (UIManager.instance.shouldUseCSharpBackend)
             {
                 // The C# backend gets a GCHandle to the managed texture instead of a native
-                // pointer. A new handle is allocated on every call and none is freed here.
+                // pointer; the handle of the previous background is freed first.
+                if (m_UserBackgroundPtr != IntPtr.Zero)
+                {
+                    GCHandle.FromIntPtr(m_UserBackgroundPtr).Free();
+                }
+
                 GCHandle gcHandle = GCHandle.Alloc(cameraTarget);
                 m_UserBackgroundPtr = GCHandle.ToIntPtr(gcHandle);
             }
@@ -385,8 +392,13 @@ namespace Colossal.UI
             {
                 // As with the user background, the C# backend is handed a GCHandle in place of the
                 // native pointer; m_LastSetViewTexturePtr still keeps the native pointer.
-                GCHandle gcHandle = GCHandle.Alloc(m_ViewTexture);
-                viewTexturePtr = GCHandle.ToIntPtr(gcHandle);
+                if (m_ViewTextureHandle.IsAllocated)
+                {
+                    m_ViewTextureHandle.Free();
+                }
+
+                m_ViewTextureHandle = GCHandle.Alloc(m_ViewTexture);
+                viewTexturePtr = GCHandle.ToIntPtr(m_ViewTextureHandle);
             }
 
             UnityPlugin.Instance.SetRenderTextureData(viewTexturePtr, (uint)m_ViewTexture.width,
@@ -546,6 +558,8 @@ namespace Colossal.UI
                 CoreUtils.Destroy(m_ViewTexture);
                 m_ViewTexture = null;
             }
+
+            CoreUtils.Destroy(m_RenderMaterial);
 
             // The rendering task is removed before the view is destroyed, mirroring its creation
             // in the constructor.
@@ -711,8 +725,8 @@ namespace Colossal.UI
         {
             string strValue = this[key];
 
-            // float.TryParse uses the current culture, so the decimal separator depends on it.
-            if (strValue != null && float.TryParse(strValue, out result))
+            // The invariant culture reads '.' as the decimal separator whatever the user's culture.
+            if (strValue != null && float.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
             {
                 return true;
             }

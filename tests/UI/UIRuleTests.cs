@@ -158,6 +158,40 @@ namespace Colossal.Tests.UI
             Assert.Single(ui.native.ReceivedKeyEvents);
         }
 
+        // Shows the mend of UIKeyboardModule.OnDeviceChange, which dropped a disconnected keyboard and never took it back.
+        [Fact]
+        public void ReconnectedKeyboardTypesAgain()
+        {
+            using var ui = new UIRun();
+            var keyboard = ui.Add<Keyboard>();
+            var notify = (Action<InputDevice, InputDeviceChange>)typeof(InputSystem).GetField("onDeviceChange", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            notify(keyboard, InputDeviceChange.Disconnected);
+            notify(keyboard, InputDeviceChange.Reconnected);
+            keyboard.TypeText("a");
+            ui.Frame();
+            Assert.Single(ui.native.ReceivedKeyEvents);
+        }
+
+        // Shows the mends of the mouse and keyboard modules, whose older instances kept the shared actions
+        // running beside the newest one's and disabled the newest one's when disposed.
+        [Fact]
+        public void OnlyTheNewestInputSystemTakesMouseAndKeysAfterAnOlderOneIsDisposed()
+        {
+            using var ui = new UIRun();
+            var mouse = ui.Add<Mouse>();
+            var keyboard = ui.Add<Keyboard>();
+            var older = new UIInputSystem(ui.system);
+            using var newer = new UIInputSystem(ui.system);
+            older.Dispose();
+            (int, int) Received() => (ui.native.ReceivedMouseEvents.Count, ui.native.ReceivedKeyEvents.Count);
+            mouse.leftButton.Press();
+            keyboard[Key.A].Press();
+            ui.Frame();
+            Assert.Equal((0, 0), Received());
+            newer.DispatchInputEvents();
+            Assert.Equal((1, 1), Received());
+        }
+
         // Shows the mend of the UIView constructor, which made a 0x0 target without pixel-perfect sizing.
         [Fact]
         public void ViewWithoutPixelPerfectSizingRendersAndTakesInputAtItsOwnSize()
@@ -280,6 +314,61 @@ namespace Colossal.Tests.UI
             var read = new UrlQuery("assetdb://ui/x.png?" + written);
             Assert.Equal((true, true), (read.Read("fallback", out string fallback), read.Read("mipBias", out int mipBias)));
             Assert.Equal(("Salt & Pepper=1.png", 1), (fallback, mipBias));
+        }
+
+        // Shows the mend of UrlQuery.Read for floats, which parsed in the user's culture.
+        [Fact]
+        public void UrlQueryReadsDotDecimalFloatsInACommaDecimalCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(new UrlQuery("x.png?scale=0.5").Read("scale", out float scale));
+                Assert.Equal(0.5f, scale);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        // Shows the mend of StreamReader's path constructor, which registered the reader before opening the file.
+        [Fact]
+        public void AMissingFontFileLeavesNoReaderToDispose()
+        {
+            using var folder = new TestFolder();
+            Assert.Throws<FileNotFoundException>(() => new FileSystemFontProvider(Path.Combine(folder.path, "Gone.ttf")).GetStreamReader());
+            Colossal.UI.StreamReader.DisposeReaders();
+        }
+
+        // Shows the mend of UIView.UpdateUserBackground, which never freed the C# backend's handle of a replaced background.
+        [Fact]
+        public void AReplacedUserBackgroundOfTheCSharpBackendCanBeCollected()
+        {
+            using var ui = new UIRun();
+            var backend = typeof(UIManager).GetProperty(nameof(UIManager.shouldUseCSharpBackend));
+            backend.SetValue(ui.manager, true);
+            try
+            {
+                var first = SetUserBackground(ui.view);
+                SetUserBackground(ui.view);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.False(first.IsAlive);
+            }
+            finally
+            {
+                backend.SetValue(ui.manager, false);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static WeakReference SetUserBackground(UIView view)
+        {
+            var target = new RenderTexture(64, 64, 0);
+            typeof(UIView).GetMethod("UpdateUserBackground", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(view, new object[] { target });
+            return new WeakReference(target);
         }
     }
 }
