@@ -69,6 +69,18 @@ namespace Colossal.Tests.Pipeline
         }
 
         [Theory]
+        [InlineData(false, TextureWrapMode.Repeat, 175)] // colour averages in linear light, stored back as sRGB
+        [InlineData(true, TextureWrapMode.Clamp, 109)] // linear data averages as stored
+        public void MipsAreFilteredInTheTexturesColourSpaceWhateverTheWrapMode(bool linear, TextureWrapMode wrap, byte red)
+        {
+            var s = DefaultTextureImporter.ImportSettings.GetDefault();
+            (s.linearTexture, s.wrapMode) = (linear, wrap);
+            using var texture = s_Importer.Import(s, s_Png);
+
+            Assert.Equal(red, texture.rawMips[3][0]); // the 1x1 mip of red, green, blue and half-transparent white
+        }
+
+        [Theory]
         [InlineData(null, typeof(FileNotFoundException))]
         [InlineData("", typeof(ModelImportException))]
         [InlineData("not an image", typeof(TextureImportException))]
@@ -112,6 +124,23 @@ namespace Colossal.Tests.Pipeline
             Assert.Equal(("Leaves_Array", 2, 4, 16), (array.name, array.depth, array.mipsCount, array.GetCompressedMipData(1, 1).Length));
             var unity = (Texture2DArray)array.ToUnityTexture();
             Assert.Equal((2, 8, GraphicsFormat.RGBA_BC7_SRGB), (unity.depth, unity.width, unity.graphicsFormat));
+        }
+
+        [Fact]
+        public void UncompressedSlicesAndThreeChannelTexturesUploadInTheirOwnFormat()
+        {
+            // 16-bit slices are not block-compressed, so the array is built from the raw mips.
+            using var array = new TextureImporter.TextureArray(new[] { Import(s_Tif, keep16: true), Import(s_Tif, keep16: true) });
+            var unity = (Texture2DArray)array.ToUnityTexture();
+            Assert.Equal((GraphicsFormat.R16G16B16A16_UNorm, 3), (unity.graphicsFormat, unity.mipmapCount));
+
+            var source = new Texture2D(2, 1, GraphicsFormat.R8G8B8_UNorm, TextureCreationFlags.None);
+            source.SetPixelData(new NativeArray<byte>(new byte[] { 1, 2, 3, 4, 5, 0xFF }, Allocator.Temp), 0);
+            using var rgb = new Texture("Rgb", "Rgb", source);
+            rgb.Ensure16BitsPerChannel();
+            var upload = (Texture2D)rgb.ToUnityTexture();
+            Assert.Equal(GraphicsFormat.R16G16B16_UNorm, upload.graphicsFormat);
+            Assert.Equal(new ushort[] { 0x0101, 0x0202, 0x0303, 0x0404, 0x0505, 0xFFFF }, upload.GetPixelData<ushort>(0).ToArray());
         }
     }
 }

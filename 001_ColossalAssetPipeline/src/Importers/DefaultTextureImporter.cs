@@ -107,7 +107,10 @@ namespace Colossal.AssetPipeline.Importers
                 image.Length);
             // A short read means the decoded layout differs from the computed size.
             if (bytesRead != image.Length)
+            {
+                image.Dispose();
                 throw new TextureImportException($"Failed to load image info from {filePath} in FileLoad");
+            }
 
             outputTexture.rawMips.Add(image);
 

@@ -524,6 +524,14 @@ namespace Colossal.AssetPipeline.Importers
 
             var submeshes = new SubMeshDescriptor[meshDesc.subMeshCount];
 
+            // Until the model takes them over, a failed submesh check frees the copied buffers.
+            void DisposeBuffers()
+            {
+                indices.Dispose();
+                foreach (var data in vertexData)
+                    data.Dispose();
+            }
+
             for (var i = 0; i < meshDesc.subMeshCount; i++)
             {
                 NativeModelImport.GetMeshSubMesh(meshPtr, i, out var subMeshDesc);
@@ -538,12 +546,18 @@ namespace Colossal.AssetPipeline.Importers
 
                 // Bounds calculation
                 if (vertexData.Length == 0 || vertexData[0].attribute != VertexAttribute.Position || vertexData[0].dimension != 3 || vertexData[0].format != VertexAttributeFormat.Float32)
+                {
+                    DisposeBuffers();
                     throw new ModelImportException($"Model {filePath} submesh #{i} bounds can't be calculated; need vertex attribute #0 to be float3 position");
+                }
 
                 // Validate the index range before reading, so a corrupt submesh gives a clear
                 // error instead of an out-of-range read.
                 if (subMeshDesc.indexStart < 0 || subMeshDesc.indexStart >= indices.Length || subMeshDesc.indexCount <= 0 || subMeshDesc.indexStart + subMeshDesc.indexCount > indices.Length)
+                {
+                    DisposeBuffers();
                     throw new ModelImportException($"Model {filePath} submesh #{i} index ranges out of bounds (start={subMeshDesc.indexStart} count={subMeshDesc.indexCount} total indices={indices.Length}");
+                }
 
                 var minVertex = Int32.MaxValue;
                 var maxVertex = Int32.MinValue;
@@ -552,7 +566,10 @@ namespace Colossal.AssetPipeline.Importers
                 {
                     var idx = indices[subMeshDesc.indexStart + j];
                     if (idx < 0 || idx >= meshDesc.vertexCount)
+                    {
+                        DisposeBuffers();
                         throw new ModelImportException($"Model {filePath} submesh #{i} index #{j} out of bounds (idx={idx} total vertices={meshDesc.vertexCount})");
+                    }
 
                     minVertex = Math.Min(minVertex, idx);
                     maxVertex = Math.Max(maxVertex, idx);

@@ -149,6 +149,12 @@ namespace Colossal.AssetPipeline.Importers
 
             public UnityEngine.Texture ToUnityTexture(bool hideAndDontSave = true)
             {
+                // With no compressed mips, the raw data is uploaded in its place.
+                if (compressedMipsCount == 0)
+                {
+                    return ToUnityTextureRaw(hideAndDontSave);
+                }
+
                 // The cache is shared with ToUnityTextureRaw. Whichever one is called first
                 // decides whether the array holds raw or compressed data.
                 if (m_CachedObject != null)
@@ -440,9 +446,8 @@ namespace Colossal.AssetPipeline.Importers
                 // The sRGB flag is cleared before the early returns, so the 16-bit format is
                 // always set as linear, even when no data is converted.
                 sRGB = false; // this conversion is used to convert from RGB* to R16/RGB16
-                // Any channel count other than 1 maps to RGBA16, but the data loop keeps the
-                // existing channel count. The format therefore assumes a 4-channel source.
-                rawFormat = info.channels == 1 ? GraphicsFormat.R16_UNorm : GraphicsFormat.R16G16B16A16_UNorm;
+                // The data loop keeps the existing channel count, so the format follows it.
+                rawFormat = info.channels == 1 ? GraphicsFormat.R16_UNorm : info.channels == 3 ? GraphicsFormat.R16G16B16_UNorm : GraphicsFormat.R16G16B16A16_UNorm;
 
                 if (info.bpp == 16)
                 {
@@ -540,8 +545,12 @@ namespace Colossal.AssetPipeline.Importers
                 int w = info.width;
                 int h = info.height;
 
-                // Clearing the list does not dispose the arrays it held. Calling this a second
-                // time leaves the earlier compressed mips allocated.
+                // A second call replaces the earlier compressed mips, so they are freed first.
+                foreach (var compressedMip in compressedMips)
+                {
+                    compressedMip.Dispose();
+                }
+
                 compressedMips.Clear();
 
                 Native.NativeTextures.BlockCompressionFormat bcn;

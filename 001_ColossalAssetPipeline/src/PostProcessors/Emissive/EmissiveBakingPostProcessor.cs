@@ -150,8 +150,9 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                 surface, out var width, out var height, out var format, 
                 out var textures, report.reportData))
             {
-                // Any failure here leaves the ID and colour lists from the TempJob allocation
-                // undisposed.
+                // The ID and colour lists are allocated even when collecting fails.
+                textures.colors.Dispose();
+                textures.lightIds.Dispose();
                 return;
             }
             
@@ -200,6 +201,11 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                     if (Helpers.GatherTriangles(textures, indices, uvData, width, height, out triangles,
                             out neighbors, error))
                     {
+                        textures.colors.Dispose();
+                        textures.lightIds.Dispose();
+                        stencilTarget.Dispose();
+                        smearOutput.Dispose();
+                        rasterOutput.Dispose();
                         throw new InvalidProgramException($"Too many lights assigned to individual triangles, model {modelInst.name}");
                     }
 
@@ -260,10 +266,10 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
                     // sharedColor starts false, so needsPatch is false and the second pass below
                     // does not run.
                     bool needsPatch = sharedColor;
-                    // The memory is uninitialized. Vertices not in any rendered group keep
-                    // whatever values it held.
+                    // A new attribute is cleared, so vertices not in any rendered group carry light
+                    // ID 0.
                     var vertexColorIds = modelInst.AddOrGetAttribute<Color32>(VertexAttribute.Color, 4, 
-                        NativeArrayOptions.UninitializedMemory);
+                        NativeArrayOptions.ClearMemory);
                     RenderEmissivesTriangles(layerInfo, resultIndiv, triangles, vertexColorIds, textures, 
                         width, height, rasterOutput, ref sharedColor);
 
