@@ -607,13 +607,16 @@ namespace Colossal.AssetPipeline
 
                         for (int i1 = 0; i1 < overlayAtlasConnection.overlayAtlasInformations.Count; i1++)
                         {
-                            // The extension's texture of the first region is appended, and the
-                            // region is pointed at it in the base list.
+                            // The extension's texture of each region is appended, and the region is
+                            // pointed at it in the base list.
                             var regions = overlayAtlasConnection.overlayAtlasInformations[i1].variantRegions;
-                            settings.textures.Add(extensionSettings.textures[regions.First().textureIndex]);
-                            var region = regions[0];
-                            region.textureIndex = settings.textures.Count - 1;
-                            regions[0] = region;
+                            for (var ri = 0; ri < regions.Count; ri++)
+                            {
+                                var region = regions[ri];
+                                settings.textures.Add(extensionSettings.textures[region.textureIndex]);
+                                region.textureIndex = settings.textures.Count - 1;
+                                regions[ri] = region;
+                            }
                         }
                     }
 

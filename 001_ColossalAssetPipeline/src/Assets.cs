@@ -99,12 +99,12 @@ public static class Extensions
 
     internal static Module SetSubId(this Module module, int id)
     {
-        return (Module)((((int)module + id) << 16) & 0x00FF0000);
+        return (Module)(((int)module & ~0x00FF0000) | ((id << 16) & 0x00FF0000));
     }
 
     internal static Module SetExtensionId(this Module module, int id)
     {
-        return (Module)(int)((((int)module + id) << 24) & 0xFF000000L);
+        return (Module)(((int)module & 0x00FFFFFF) | (id << 24));
     }
 
     /// <summary>

@@ -283,7 +283,7 @@ namespace Colossal.AssetPipeline
                         overrideCompressionFormat = BlockCompressionFormat.BC5,
                         wrapMode = wrapMode,
                         filterMode = filterMode,
-                        anisoLevel = 16,
+                        anisoLevel = anisoLevel,
                     };
 
                 public static DefaultTextureImporter.ImportSettings GetLinear(
@@ -301,7 +301,7 @@ namespace Colossal.AssetPipeline
                         overrideCompressionFormat = BlockCompressionFormat.BC1,
                         wrapMode = wrapMode,
                         filterMode = filterMode,
-                        anisoLevel = 16,
+                        anisoLevel = anisoLevel,
                     };
 
                 /// <summary>
@@ -643,9 +643,9 @@ namespace Colossal.AssetPipeline
                     if (sharedAssetMapping.file == null)
                     {
                         report.AddMessage($"    {sharedAssetMapping.regex} is not an expression. Used without match check.", Severity.Debug);
-                        // Dictionary.Add throws if a resolved name from an earlier, higher-scoring
-                        // pattern entry already used this same key.
-                        fileToSetting.Add(sharedAssetMapping.regex, sharedAssetMapping.setting);
+                        // A name already resolved by an earlier, higher-scoring entry keeps that
+                        // entry's setting.
+                        fileToSetting.TryAdd(sharedAssetMapping.regex, sharedAssetMapping.setting);
                     }
                     else
                     {

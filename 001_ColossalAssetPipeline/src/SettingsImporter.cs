@@ -64,7 +64,7 @@ namespace Colossal.AssetPipeline
 				// A leading "LOD" followed by a digit sets the level from that single digit, so
 				// "LOD1" gives 1 and "LOD12" also gives 1. The "Surface" segment is accepted here
 				// without consuming any later stage.
-				if (lod[0] == 'L' && lod[1] == 'O' && lod[2] == 'D' && char.IsDigit(lod[3]))
+				if (lod.Length > 3 && lod[0] == 'L' && lod[1] == 'O' && lod[2] == 'D' && char.IsDigit(lod[3]))
 				{
 					parsedLOD = CharUnicodeInfo.GetDecimalDigitValue(lod[3]);
 				}

@@ -63,7 +63,9 @@ namespace Colossal.Tests.Pipeline
         {
             using var folder = new TestFolder();
             var settings = Load(folder, false);
-            folder.Copy("catalog/AssetCatalog_X.json", "Catalog/AssetCatalog_X.json");
+            // Freckles gets a second variant region, on the extension's Cap texture.
+            folder.Write("Catalog/AssetCatalog_X.json", File.ReadAllText(Path.Combine(TestFolder.data, "catalog/AssetCatalog_X.json"))
+                .Replace(@"[{ ""textureIndex"": 2 }]", @"[{ ""textureIndex"": 2 }, { ""textureIndex"": 3 }]"));
             folder.Copy("catalog/CharacterDescriptor_X.json", "Catalog/CharacterDescriptor_X.json");
             var group = new SourceAssetCollector(folder.path, "Catalog").Single();
 
@@ -73,10 +75,11 @@ namespace Colossal.Tests.Pipeline
             var cap = settings.deformableAssets[tim.deformableAssetsIndices[0].deformableAssetIndex];
             Assert.Equal((2, "Cap"), (tim.templateAssetIndex, cap.assetName));
             Assert.Equal("Textures/Cap.png", settings.textures[settings.materials[cap.skinnedRenderObjects[0].materialExportIndex[0]].textureExports[0].textureVariationIndices[0]].path);
-            // The new overlay sits on the base template's material and its own texture.
+            // The new overlay sits on the base template's material and its own textures.
             var freckles = settings.overlayAssets[settings.groups.Last().characters[0].overlayAssetsIndices[0].overlayAssetIndex].overlayMaterialConnections[0];
             Assert.Equal(0, freckles.materialIndex);
-            Assert.Equal("Textures/Freckles.png", settings.textures[freckles.overlayAtlasInformations[0].variantRegions[0].textureIndex].path);
+            var regions = freckles.overlayAtlasInformations[0].variantRegions;
+            Assert.Equal(("Textures/Freckles.png", "Textures/Cap.png"), (settings.textures[regions[0].textureIndex].path, settings.textures[regions[1].textureIndex].path));
             // A new prop in a folder shared with a base prop keeps its own index.
             Assert.Equal("Cup", settings.propAssets[settings.animationExportData.propBones.Single().targetIndex].assetName);
         }

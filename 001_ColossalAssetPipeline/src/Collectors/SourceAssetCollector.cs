@@ -42,13 +42,12 @@ namespace Colossal.AssetPipeline.Collectors
                 this.path = path.ToURI();
                 fallbackGuid = Hash128.Empty;
                 // Assets under the shared fallback folder with a .rid sidecar share one hash path
-                // and take their GUID from the sidecar's first line; an unparsable line leaves the
-                // GUID empty.
+                // and take their GUID from the sidecar's first line; an empty sidecar or an
+                // unparsable line leaves the GUID empty.
                 if (path.StartsWith(AssetPipelinePath.kAssetFallbackPath + "/") && LongFile.Exists(ridFilePath))
                 {
                     hashPath = $@"?://Fallback";
-                    // An empty .rid file makes this index throw.
-                    var rid = LongFile.ReadAllLines(ridFilePath)[0];
+                    var rid = LongFile.ReadAllLines(ridFilePath).FirstOrDefault();
                     if (Hash128.TryParse(rid, out var guid))
                     {
                         fallbackGuid = guid;

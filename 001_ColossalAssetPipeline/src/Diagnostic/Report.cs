@@ -390,19 +390,22 @@ namespace Colossal.AssetPipeline.Diagnostic
         }
 
         /// <summary>
-        /// The lookup followed by Enqueue is not atomic. Concurrent calls with the same name and
-        /// type can each miss the lookup and add duplicate entries.
+        /// The lookup and the Enqueue or count raise happen under one lock, so concurrent calls
+        /// with the same name and type share one entry.
         /// </summary>
         public AssetData AddAssetData(string name, Type type, bool generated = false)
         {
-            var report = m_AssetDatas.FirstOrDefault(x => x.name == name && x.type == type);
-            if (report == null)
+            lock (m_AssetDatas)
             {
-                report = new AssetData(name, type, generated);
-                m_AssetDatas.Enqueue(report);
+                var report = m_AssetDatas.FirstOrDefault(x => x.name == name && x.type == type);
+                if (report == null)
+                {
+                    report = new AssetData(name, type, generated);
+                    m_AssetDatas.Enqueue(report);
+                }
+                else report.referenceCount++;
+                return report;
             }
-            else report.referenceCount++;
-            return report;
         }
 
         public AssetData GetAssetData(string name, Type type)
@@ -416,11 +419,15 @@ namespace Colossal.AssetPipeline.Diagnostic
         /// </summary>
         public void AddInfoToAsset(string name, Type type, IAddressableAsset asset)
         {
-            var data = m_AssetDatas.FirstOrDefault(x => x.name == name && x.type == type);
-            if (data == null)
+            AssetData data;
+            lock (m_AssetDatas)
             {
-                data = new AssetData(name, type, true);
-                m_AssetDatas.Enqueue(data);
+                data = m_AssetDatas.FirstOrDefault(x => x.name == name && x.type == type);
+                if (data == null)
+                {
+                    data = new AssetData(name, type, true);
+                    m_AssetDatas.Enqueue(data);
+                }
             }
 
             data.AssignAssetData(asset);

@@ -16,8 +16,8 @@ namespace Colossal.AssetPipeline.Internal
         /// The extension lists are joined as alternatives, and ".Texture" and ".Model" are accepted
         /// as literal names as well.
         /// </summary>
-        private static readonly string kTextureSubstitutionString = $"(?:{string.Join('|', ImporterCache.GetSupportedExtensions(typeof(TextureImporter)))}|.Texture)";
-        private static readonly string kModelSubstitutionString = $"(?:{string.Join('|', ImporterCache.GetSupportedExtensions(typeof(ModelImporter)))}|.Model)";
+        private static readonly string kTextureSubstitutionString = $"(?:{string.Join('|', ImporterCache.GetSupportedExtensions(typeof(TextureImporter))).Replace(".", @"\.")}|\\.Texture)";
+        private static readonly string kModelSubstitutionString = $"(?:{string.Join('|', ImporterCache.GetSupportedExtensions(typeof(ModelImporter))).Replace(".", @"\.")}|\\.Model)";
         private static readonly string kNormalMapSubstitutionString = "(?:_Normal|_NormalMap)";
         private static readonly string kGlassSubstitutionString = "(?:_Gls|_Glm|_Glf)";
         private static readonly string kBakeEmissiveSubstitutionString = $"(?:{string.Join('|', Constants.Material.kEmissiveMaps)}|{string.Join('|', Constants.Material.kEmissiveMapIDs)})";
@@ -33,8 +33,8 @@ namespace Colossal.AssetPipeline.Internal
         public static string FormatPattern(this string format)
         {
             // Dots are escaped before "*" becomes ".*", otherwise the dot added for the wildcard
-            // would itself be escaped. Placeholders are replaced afterwards, so dots inside the
-            // substitution strings stay unescaped.
+            // would itself be escaped. Placeholders are replaced afterwards, so the substitution
+            // strings, which escape their own dots, are not escaped twice.
             var formatted = format
                 .Replace(".", @"\.")
                 .Replace("*", ".*")
