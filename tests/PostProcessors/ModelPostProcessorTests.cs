@@ -58,6 +58,37 @@ namespace Colossal.Tests.PostProcessors
             }
         }
 
+        /// <summary>Each model of an instance gets the codes of its own windows and rooms only.</summary>
+        [Fact]
+        public void EachModelCodesItsOwnRooms()
+        {
+            var (settings, model) = Import("Hall01", "Hall01_Win.fbx");
+            // A north facing pane after the hall, in room tile 0.
+            var normal = new float3(0, 0, 1);
+            var pane = Model("Pane", new[] { 0, 1, 2, 0, 2, 3 }, null, Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, new float3(0, 0, 0), new float3(-1, 0, 0), new float3(-1, 1, 0), new float3(0, 1, 0)),
+                Stream(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3, normal, normal, normal, normal), Stream(VertexAttribute.TexCoord0, VertexAttributeFormat.Float32, 2, new float2[4]));
+            model.instance.models = new[] { model.instance.models.Single(), pane };
+            using var geometry = new Geometry(model.instance.models);
+            Assert.True(Run<WindowsPostProcessor>(settings, $"{root}/Hall01", model));
+
+            Assert.Equal(new uint[] { 0x01000000, 0x08010001, 0x10070002, 0x01000003, 0x08010004, 0x10070005 },
+                model.instance.models[0].GetAttribute<uint>(VertexAttribute.Color).ToArray().Distinct().OrderBy(c => c & 0xffff));
+            Assert.Equal(new uint[] { 0x01000000 }, pane.GetAttribute<uint>(VertexAttribute.Color).ToArray().Distinct());
+        }
+
+        /// <summary>A pane on a roof sloped 60 degrees from the vertical keeps its 2 x 1 size.</summary>
+        [Fact]
+        public void SlopedWindowKeepsItsSize()
+        {
+            float3 slope = new float3(0, 0.5f, -0.8660254f), normal = new float3(0, 0.8660254f, 0.5f);
+            var windows = new List<Window>();
+            WindowsPostProcessor.BuildWindowsAndRooms(new[] { float3.zero, new float3(2, 0, 0), new float3(2, 0, 0) + slope, slope }, new[] { normal, normal, normal, normal },
+                new float2[4], new[] { 0, 2, 1, 0, 3, 2 }, windows, new List<Room>(), new List<Floor>(), 3.0f, 2.0f, out _, out _);
+
+            Assert.Equal(2f, windows.Single().width, 4);
+            Assert.Equal(1f, windows.Single().height, 4);
+        }
+
         /// <summary>
         /// Floors are estimated from the window slices with the buffers that make a 2.5 storey, so
         /// each holds its own windows; rooms split by storey, facing and atlas tile.

@@ -45,20 +45,23 @@ namespace Colossal.Tests.PostProcessors
             return model;
         }
 
-        /// <summary>A LOD's part takes the bones of the same part one LOD up, its bone indices rewritten to them.</summary>
+        /// <summary>
+        /// A LOD's part takes the bones of the same part one LOD up, its bone indices rewritten to them; a bone it adds
+        /// keeps its parent.
+        /// </summary>
         [Fact]
         public void LodBonesMergeWithThePreviousLod()
         {
             var lods = new List<LOD>
             {
                 new LOD(new Geometry(new[] { Skinned("Body", 1, "Root", "Arm") }), new Surface[0], 0),
-                new LOD(new Geometry(new[] { Skinned("Body_LOD1", 0, "Arm") }), new Surface[0], 1),
+                new LOD(new Geometry(new[] { Skinned("Body_LOD1", 0, "Arm", "Hand") }), new Surface[0], 1),
             };
 
             Execute(new SkinPostProcessor(), SkinPostProcessor.PostProcessSettings.GetDefault(), "Bodies", lods);
 
             var lod1 = lods[1].geometry.models[0];
-            Assert.Equal(new[] { "Root", "Arm" }, lod1.bones.Select(b => b.name));
+            Assert.Equal(new[] { ("Root", -1), ("Arm", 0), ("Hand", 1) }, lod1.bones.Select(b => (b.name, b.parentIndex)));
             Assert.Equal(new uint[] { 1 }, lod1.GetAttribute<uint>(VertexAttribute.BlendIndices).Distinct());
             Assert.Equal(new uint[] { 1 }, lods[0].geometry.models[0].GetAttribute<uint>(VertexAttribute.BlendIndices).Distinct());
             lods.ForEach(l => l.geometry.Dispose());

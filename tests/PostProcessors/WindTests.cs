@@ -1,6 +1,7 @@
 using Colossal.AssetPipeline;
 using Colossal.AssetPipeline.PostProcessors;
 using Colossal.AssetPipeline.PostProcessors.Wind;
+using Colossal.Tests.Pipeline;
 using Unity.Mathematics;
 using UnityEngine.Rendering;
 using static Colossal.Tests.PostProcessors.PostProcessorInputs;
@@ -37,11 +38,11 @@ namespace Colossal.Tests.PostProcessors
             Assert.InRange(pivot.y, 2.44f, 2.56f);
             Assert.True(branch.y >> 24 < 64, "branch forward points to -x");
 
-            // Leaves at the branch tip hang from the branch; the leaf on the trunk top is its own level 0.
+            // Leaves at the branch tip hang from the branch; the leaf on the trunk top hangs from the trunk, its root at the origin.
             Assert.Equal(3, leafUV3.Length);
             Assert.Equal(2, leafUV3.Count(v => v.x == branch.x && v.y >> 16 == branch.y >> 16));
             var trunkLeaf = leafUV3.Single(v => v.x != branch.x);
-            Assert.Equal(trunkLeaf.x, trunkLeaf.z);
+            Assert.Equal(0x80000200u, trunkLeaf.x);
             Assert.InRange(Pivot(trunkLeaf.z).y, 3.9f, 4.0f);
 
             Assert.All(lod0.surfaces, s => Assert.Contains("_ANIM_HIERARCHY_PIVOT", s.keywords));
@@ -51,6 +52,23 @@ namespace Colossal.Tests.PostProcessors
             Assert.NotNull(Run<AttributePackingPostProcessor>(settings, rootPath, "OakTree01", list));
             Assert.Equal(VertexAttributeFormat.Float32, bark.GetAttributeData(VertexAttribute.TexCoord3).format);
             Assert.Equal(uv3, lod0.geometry.models[0].GetAttribute<(uint x, uint y, uint z)>(VertexAttribute.TexCoord3).ToArray());
+        }
+
+        /// <summary>One model with a bark and a leaf submesh comes out as one model per surface.</summary>
+        [Fact]
+        public void SubmeshesOfOneModelBecomeModels()
+        {
+            // A bark triangle (green 0) and a leaf triangle (green 255) on top of it.
+            var positions = new[] { new float3(0, 0, 0), new float3(1, 0, 0), new float3(0, 2, 0), new float3(0, 2, 0), new float3(1, 2, 0), new float3(0, 3, 0) };
+            var colors = new[] { 0, 0, 0, 255, 255, 255 }.Select(g => new UnityEngine.Color32(0, (byte)g, 0, 255)).ToArray();
+            var tree = Model("Tree", new[] { 0, 1, 2, 3, 4, 5 }, new[] { 3, 3 }, Stream(VertexAttribute.Position, VertexAttributeFormat.Float32, 3, positions),
+                Stream(VertexAttribute.Color, VertexAttributeFormat.UNorm8, 4, colors));
+            using var lod0 = new LOD(new Geometry(new[] { tree }), new[] { new Surface("Bark", "VegRoot"), new Surface("Leaves", "VegLeaves") }, 0);
+
+            Assert.NotNull(Run<WindBakingPostProcessor>(TestFolder.ReadSettings("Tree").settings, "Assets/Tree", "Tree", new List<LOD> { lod0 }));
+
+            Assert.Equal(new[] { 3, 3 }, lod0.geometry.models.Select(m => m.vertexCount));
+            Assert.All(lod0.geometry.models, m => Assert.True(m.HasAttribute(VertexAttribute.TexCoord3)));
         }
 
         /// <summary>Trees get wind and no LOD or rig fixing; stumps get none of them.</summary>

@@ -187,8 +187,8 @@ namespace Colossal.AssetPipeline.PostProcessors
         }
 
         /// <summary>
-        /// Two-list merge: the earlier LOD's bones come first, then any new ones. The remapping
-        /// sends indices in boneInfos to merged indices.
+        /// Two-list merge: the earlier LOD's bones come first, then any new ones, their parents
+        /// remapped. The remapping sends indices in boneInfos to merged indices.
         /// </summary>
         private static Model.BoneInfo[] MergeBoneInfos(Model.BoneInfo[] previousLODBones, Model.BoneInfo[] boneInfos, out Dictionary<int, int> remapping)
         {
@@ -206,6 +206,14 @@ namespace Colossal.AssetPipeline.PostProcessors
                 {
                     remapping.Add(remappedBoneIndex, boneIndex);
                 }
+            }
+
+            // Bones appended from boneInfos still hold parent indices into boneInfos.
+            for (int boneIndex = previousLODBones.Length; boneIndex < mergedBones.Count; ++boneIndex)
+            {
+                var bone = mergedBones[boneIndex];
+                bone.parentIndex = bone.parentIndex == -1 ? -1 : remapping[bone.parentIndex];
+                mergedBones[boneIndex] = bone;
             }
 
             return mergedBones.ToArray();
@@ -259,7 +267,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 
                         // Remap blend indices
                         NativeArray<uint> blendIndices =
-                            model.GetAttribute<uint>(VertexAttribute.BlendIndices, VertexAttributeFormat.Float32, 4);
+                            model.GetAttribute<uint>(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32);
 
                         for (int i = 0; i < blendIndices.Length; ++i)
                         {
@@ -286,7 +294,7 @@ namespace Colossal.AssetPipeline.PostProcessors
                 for (int i = 0; i < geometry.models.Length; i++)
                 {
                     var model = geometry.models[i];
-                    var blendIndices = model.GetAttribute<uint>(VertexAttribute.BlendIndices, VertexAttributeFormat.Float32, 4);
+                    var blendIndices = model.GetAttribute<uint>(VertexAttribute.BlendIndices, VertexAttributeFormat.UInt32);
                     var remapping = remappings[i];
                     
                     for (var j = 0; j < blendIndices.Length; j++)

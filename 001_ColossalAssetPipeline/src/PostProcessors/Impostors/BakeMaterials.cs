@@ -176,7 +176,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
             CommandBuffer userCmd = null)
         {
             // A pooled buffer is used only when the caller gives none; in that case this method
-            // runs it and releases it.
+            // releases it. Either buffer is run here, before the pixels are read.
             var cmd = userCmd ?? CommandBufferPool.Get("ImpostorUserBake");
 
             var mrts = new RenderTargetIdentifier[renderSettings.TextureBindings.Length];
@@ -193,13 +193,9 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
 
             GenerateUserImpostor(cmd, scene, assets.sphericalshot, bindings, userShaderBindings, renderSettings, settings.dilate);
 
-            // With a caller's buffer nothing runs here, yet CreateFillInMaterial still reads
-            // pixels right away; the caller must run the buffer first for those reads to see the
-            // bake.
-            if (userCmd == null)
-            {
-                Graphics.ExecuteCommandBuffer(cmd);
-            }
+            // The buffer runs before CreateFillInMaterial reads the pixels and destroys the
+            // render textures it draws to.
+            Graphics.ExecuteCommandBuffer(cmd);
             CreateFillInMaterial(cmd, bindings, renderSettings.Material, assets);
 
             if (userCmd == null)
@@ -250,7 +246,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 t.Apply();
                 RenderTexture.active = null;
 
-                SetAssetMaterialTexture(assets.material, t, propertyBinding, assets.sphericalshot.shape == ImpostorShape.Octahedral);
+                SetAssetMaterialTexture(assets.material, ref t, propertyBinding, assets.sphericalshot.shape == ImpostorShape.Octahedral);
 
                 // Each render texture is destroyed once copied, so the bindings cannot be read
                 // again after this loop.
@@ -268,11 +264,12 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
             assets.material.SetVector("_ImpostorOffset", sa.sphereBounds.position);
         }
 
-        private static void SetAssetMaterialTexture(Material material, Texture2D tex, BakeMaterials.TextureBinding binding, bool isSpherical)
+        private static void SetAssetMaterialTexture(Material material, ref Texture2D tex, BakeMaterials.TextureBinding binding, bool isSpherical)
         {
 
             // A texture in which every pixel equals 0xFF000000 counts as empty. It is destroyed,
-            // its keyword is turned off, and no texture is assigned.
+            // its keyword is turned off, no texture is assigned, and the caller's reference is
+            // cleared.
             if (binding.EnableKeywordIfNonBlack != null)
             {
                 var isBlack = true;

@@ -33,7 +33,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 scene.Render(ssSnapshot.from, ssSnapshot.to, 0F, ss.radius * 2f, ss.radius, top);
 
                 cmd.Clear();
-                cmd.SetRenderTarget(shapeTexture, RenderBufferLoadAction.DontCare, RenderBufferStoreAction.Store);
+                cmd.SetRenderTarget(shapeTexture, RenderBufferLoadAction.Load, RenderBufferStoreAction.Store);
                 cmd.DrawProcedural(Matrix4x4.identity, mat, 0, MeshTopology.Quads, 4);
                 // The texture is set after DrawProcedural is recorded, but before the buffer runs,
                 // so the draw still reads top.

@@ -318,12 +318,14 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
 
             normal = math.normalize(normal);
             // Tangent is horizontal. When the normal is near vertical the cross product with world
-            // up vanishes, so world X is used instead.
+            // up vanishes, so world X is used instead. It is made unit length so a tilted window
+            // keeps its size.
             tangent = math.cross(normal, new float3(0, 1, 0));
             if (math.lengthsq(tangent) < math.EPSILON)
             {
                 tangent = math.cross(normal, new float3(1, 0, 0));
             }
+            tangent = math.normalize(tangent);
 
             // Up lies in the window plane, perpendicular to both the normal and the tangent.
             up = math.cross(tangent, normal);

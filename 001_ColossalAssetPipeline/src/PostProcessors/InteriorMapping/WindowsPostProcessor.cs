@@ -71,8 +71,8 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             using (report.AddImportStep("Post processed by " + PPUtils.GetPostProcessorString(GetType(), true) +
                 $" - Import settings: {settings.ToJSONString(EncodeOptions.PrettyPrint | EncodeOptions.EnforceHierarchyOrder)}"))
             {
-                // These lists are shared across all models, so windows, rooms and floors pile up
-                // from one model to the next.
+                // These lists are reused for every model; each bake clears them first, so a model
+                // only gets its own windows, rooms and floors.
                 var dataDebug = new List<Window>();
                 var roomResult = new List<Room>();
                 var floors = new List<Floor>();
@@ -502,6 +502,9 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             var colors = source.AddOrGetAttribute<Color32>(VertexAttribute.Color, VertexAttributeFormat.UNorm8);
             var uv = source.GetAttribute<float2>(VertexAttribute.TexCoord0);
             var indices = source.GetIndicesAsSpan(subMesh);
+            windows.Clear();
+            rooms.Clear();
+            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             // Here the four-component TexCoord0 stream receives the window coordinates, with no
             // rotation stream.
@@ -577,6 +580,9 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             // attribute is created if missing.
             var tangents = source.AddOrGetAttribute<quaternion>(VertexAttribute.TexCoord3);
             var indices = source.GetIndicesAsSpan(subMesh);
+            windows.Clear();
+            rooms.Clear();
+            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             var extUVs = source.GetAttribute<float4>(VertexAttribute.TexCoord0);
             int roomCount = 0;
@@ -645,6 +651,9 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             var colors = source.AddOrGetAttribute<Color32>(VertexAttribute.Color, VertexAttributeFormat.UNorm8);
             var uv = source.GetAttribute<float2>(VertexAttribute.TexCoord0);
             var indices = source.GetIndicesAsSpan(subMesh);
+            windows.Clear();
+            rooms.Clear();
+            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             int roomCount = 0;
 

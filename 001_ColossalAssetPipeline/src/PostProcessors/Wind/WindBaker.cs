@@ -631,7 +631,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                         foreach (var trunk in leafSearch)
                         {
                             if (q.FindClosestVertex(trunk, true, respectBounds, ref q.pivot, ref closestSqrDist))
-                                q.parent = q;
+                                q.parent = trunk;
                         }
 
                         if (q.parent == null)
@@ -645,7 +645,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                             foreach (var trunk in leafSearch)
                             {
                                 if (q.FindClosestVertex(trunk, false, respectBounds, ref q.pivot, ref closestSqrDist))
-                                    q.parent = q;
+                                    q.parent = trunk;
                             }
                         }
 
@@ -733,13 +733,14 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                 collectorsSurfaces.Add(q.surface);
             }
 
-            // The merged collectors must line up one-to-one with surfaces. Models beyond that
-            // count are left untouched.
+            // The merged collectors must line up one-to-one with surfaces. The models array grows
+            // to the collector count; models beyond that count are left untouched.
             Assert.AreEqual(collectors.Count, surfaces.Length);
+            Array.Resize(ref models, Math.Max(models.Length, collectors.Count));
             for (int i = 0, n = collectors.Count; i < n; i++)
             {
                 // Indices past the original model count reuse model 0 as the template.
-                var src = i < models.Length ? models[i] : models[0];
+                var src = models[i] ?? models[0];
                 models[i] = collectors[i].WriteModel(src, 3);
             }
 
