@@ -58,7 +58,9 @@ namespace Colossal.Tests.Pipeline
             var twice = dispatcher.Dispatch(() => 7);
             dispatcher.ProcessTasks();
             Assert.Equal(7, twice.result);
-            Assert.True(System.Threading.Tasks.Task.Run(() => { twice.Wait(); return twice.result; }).Wait(5000));
+            var again = new Thread(() => { twice.Wait(); _ = twice.result; }) { IsBackground = true };
+            again.Start();
+            Assert.True(again.Join(5000));
 
             var order = new List<int>();
             var tasks = Enumerable.Range(1, 3).Select(i => dispatcher.Dispatch(() => order.Add(i))).ToList();
