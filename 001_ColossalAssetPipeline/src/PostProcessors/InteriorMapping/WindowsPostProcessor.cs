@@ -71,8 +71,8 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             using (report.AddImportStep("Post processed by " + PPUtils.GetPostProcessorString(GetType(), true) +
                 $" - Import settings: {settings.ToJSONString(EncodeOptions.PrettyPrint | EncodeOptions.EnforceHierarchyOrder)}"))
             {
-                // These lists are reused for every model; each bake clears them first, so a model
-                // only gets its own windows, rooms and floors.
+                // These lists are reused for every model; BuildWindowsAndRooms clears them first, so
+                // a model only gets its own windows, rooms and floors.
                 var dataDebug = new List<Window>();
                 var roomResult = new List<Room>();
                 var floors = new List<Floor>();
@@ -482,12 +482,15 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
 
         /// <summary>
         /// The order matters: triangles and islands, then windows and floors, then rooms that
-        /// depend on both. The caller's lists are appended to, not cleared.
+        /// depend on both. The caller's lists are cleared first, then filled.
         /// </summary>
         public static void BuildWindowsAndRooms(ReadOnlySpan<float3> vertices, ReadOnlySpan<float3> normals, ReadOnlySpan<float2> uvs, ReadOnlySpan<int> indices,
             List<Window> windows, List<Room> rooms, List<Floor> floors, float floorHeight, float maxWindowDistance,
             out List<Triangle> triangles, out List<Island> islands)
         {
+            windows.Clear();
+            rooms.Clear();
+            floors.Clear();
             GenerateTrianglesAndIslands(vertices, indices, out triangles, out islands);
 
             BuildWindows(windows, floors, islands, indices, normals, vertices, uvs, floorHeight);
@@ -502,9 +505,6 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             var colors = source.AddOrGetAttribute<Color32>(VertexAttribute.Color, VertexAttributeFormat.UNorm8);
             var uv = source.GetAttribute<float2>(VertexAttribute.TexCoord0);
             var indices = source.GetIndicesAsSpan(subMesh);
-            windows.Clear();
-            rooms.Clear();
-            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             // Here the four-component TexCoord0 stream receives the window coordinates, with no
             // rotation stream.
@@ -580,9 +580,6 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             // attribute is created if missing.
             var tangents = source.AddOrGetAttribute<quaternion>(VertexAttribute.TexCoord3);
             var indices = source.GetIndicesAsSpan(subMesh);
-            windows.Clear();
-            rooms.Clear();
-            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             var extUVs = source.GetAttribute<float4>(VertexAttribute.TexCoord0);
             int roomCount = 0;
@@ -651,9 +648,6 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             var colors = source.AddOrGetAttribute<Color32>(VertexAttribute.Color, VertexAttributeFormat.UNorm8);
             var uv = source.GetAttribute<float2>(VertexAttribute.TexCoord0);
             var indices = source.GetIndicesAsSpan(subMesh);
-            windows.Clear();
-            rooms.Clear();
-            floors.Clear();
             BuildWindowsAndRooms(vertices, normals, uv, indices, windows, rooms, floors, floorHeight, maxWindowDistance, out var triangles, out var islands);
             int roomCount = 0;
 
