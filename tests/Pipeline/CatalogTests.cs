@@ -6,7 +6,7 @@ using Colossal.AssetPipeline.PostProcessors;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P6 character catalogs: the files a catalog uses, its presets and extension catalogs.</summary>
+    /// <summary>Character catalogs: the files a catalog uses, its presets and extension catalogs.</summary>
     public class CatalogTests
     {
         private static readonly string[] kFiles =

@@ -3,7 +3,7 @@ using Colossal.AssetPipeline.Collectors;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P1 collect a folder into groups, P2 parse asset names, P3 make typed assets.</summary>
+    /// <summary>Collect a folder into groups, parse asset names, make typed assets.</summary>
     public class CollectTests
     {
         private static void MakeProject(TestFolder folder)

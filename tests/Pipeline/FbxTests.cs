@@ -6,7 +6,7 @@ using FbxSettings = Colossal.AssetPipeline.Importers.FBXImporter.ImportSettings;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P8 import an .fbx into models and its animation data.</summary>
+    /// <summary>Import an .fbx into models and its animation data.</summary>
     public class FbxTests
     {
         private static readonly FBXImporter s_Importer = ImporterCache.GetInstance<FBXImporter>();

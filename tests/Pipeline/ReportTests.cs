@@ -6,7 +6,7 @@ using Colossal.Logging;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P16 import report: the tree of assets, files, steps, asset data and prefabs, printed and logged.</summary>
+    /// <summary>Import report: the tree of assets, files, steps, asset data and prefabs, printed and logged.</summary>
     public class ReportTests
     {
         private class Baked : Report.IAddressableAsset

@@ -7,7 +7,7 @@ using Unity.Collections;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P15 post-processor discovery, P17 stable ids, P18 main-thread dispatcher, P19 export data readers.</summary>
+    /// <summary>Post-processor discovery, stable ids, main-thread dispatcher, export data readers.</summary>
     public class RuntimeTests
     {
         private static IEnumerable<string> Names<T>(IEnumerable<T> processors) =>

@@ -9,7 +9,7 @@ using TextureSettings = Colossal.AssetPipeline.Importers.DefaultTextureImporter.
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P4 read settings.json into Settings, P5 pick the preset of an asset or post-processor.</summary>
+    /// <summary>Read settings.json into Settings, pick the preset of an asset or post-processor.</summary>
     public class SettingsTests
     {
         private const string kSettings = @"{ ""ignoreSuffixes"": [""_Proxy""],

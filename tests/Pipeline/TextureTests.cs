@@ -8,7 +8,7 @@ using Texture = Colossal.AssetPipeline.Importers.TextureImporter.Texture;
 
 namespace Colossal.Tests.Pipeline
 {
-    /// <summary>P7 import a .png/.tif texture with mips and block compression; channel ops and sampling.</summary>
+    /// <summary>Import a .png/.tif texture with mips and block compression; channel ops and sampling.</summary>
     public class TextureTests
     {
         private static readonly DefaultTextureImporter s_Importer = ImporterCache.GetInstance<DefaultTextureImporter>();

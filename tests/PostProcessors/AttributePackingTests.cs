@@ -6,7 +6,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P13 AttributePacking: the default preset ("#default.Geometry", mapped to every asset).</summary>
+    /// <summary>AttributePacking: the default preset ("#default.Geometry", mapped to every asset).</summary>
     public class AttributePackingTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P12: emissive baking (light layers, vertex light ids, baked emissive texture).</summary>
+    /// <summary>Emissive baking (light layers, vertex light ids, baked emissive texture).</summary>
     public class EmissiveBakingTests
     {
         private static readonly Color32[] s_Lights = { default, new(255, 0, 0, 0), new(0, 255, 0, 0), new(0, 0, 255, 0), new(255, 255, 0, 0), new(0, 255, 255, 0), new(255, 0, 255, 0) };

@@ -5,7 +5,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P9: geometry, LOD and surface objects.</summary>
+    /// <summary>Geometry, LOD and surface objects.</summary>
     public class GeometryTests
     {
         // "Wall": two 1x1 quads in two submeshes; "Roof": one 2x2 quad above them.

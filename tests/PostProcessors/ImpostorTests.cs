@@ -9,7 +9,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P14: impostor baking, on the stand-in renderer (nothing is drawn, so the atlases are blank).</summary>
+    /// <summary>Impostor baking, on the stand-in renderer (nothing is drawn, so the atlases are blank).</summary>
     public class ImpostorTests
     {
         // A 1x2 trunk quad with a vegetation surface, baked as the example runs it.

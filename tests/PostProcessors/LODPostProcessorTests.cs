@@ -8,7 +8,7 @@ using Level = Colossal.AssetPipeline.PostProcessors.LODPostProcessor.PostProcess
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P13 LOD and CharacterLOD: new levels simplified from LOD0 (Rock01: 600 indices; Citizen01: head, eyes, mouth).</summary>
+    /// <summary>LOD and CharacterLOD: new levels simplified from LOD0 (Rock01: 600 indices; Citizen01: head, eyes, mouth).</summary>
     public class LODPostProcessorTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P11: Eyes and Windows (interior mapping) on the sample groups Citizen01 and Hall01.</summary>
+    /// <summary>Eyes and Windows (interior mapping) on the sample groups Citizen01 and Hall01.</summary>
     public class ModelPostProcessorTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P13 Skin: one rig for every part of a LOD and across LODs.</summary>
+    /// <summary>Skin: one rig for every part of a LOD and across LODs.</summary>
     public class SkinPostProcessorTests
     {
         /// <summary>

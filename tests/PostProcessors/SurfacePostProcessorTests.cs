@@ -7,7 +7,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P12: the surface post-processor (template choice, alpha clip detection).</summary>
+    /// <summary>The surface post-processor (template choice, alpha clip detection).</summary>
     public class SurfacePostProcessorTests
     {
         // A quad over u in [0, uMax], v in [0, 1] with a 4x4 base colour map whose right half (u > 0.5) has the given alpha.

@@ -9,7 +9,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P10: texture post-processors (AlphaDetect, MipBias).</summary>
+    /// <summary>Texture post-processors (AlphaDetect, MipBias).</summary>
     public class TexturePostProcessorTests
     {
         /// <summary>Runs the texture post-processors as the example does: each where the settings map the file to a preset of its own.</summary>

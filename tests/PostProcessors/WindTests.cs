@@ -8,7 +8,7 @@ using static Colossal.Tests.PostProcessors.PostProcessorInputs;
 
 namespace Colossal.Tests.PostProcessors
 {
-    /// <summary>P13 Wind: hierarchy pivots baked into UV3 of a tree (OakTree01: trunk, one branch, three leaves).</summary>
+    /// <summary>Wind: hierarchy pivots baked into UV3 of a tree (OakTree01: trunk, one branch, three leaves).</summary>
     public class WindTests
     {
         /// <summary>Level-0 pivot packed in a UV3 word: x, z over [-8, 8] in 10 bits, y over [0, 32] in 12 bits.</summary>

@@ -14,7 +14,7 @@ using static cohtml.Net.ResourceResponse.Status;
 namespace Colossal.Tests.UI
 {
     /// <summary>
-    /// One test per UI job (U1-U12), each through the library as a host joins it.
+    /// One test per UI job, each through the library as a host joins it.
     /// </summary>
     public class UIJobTests
     {
