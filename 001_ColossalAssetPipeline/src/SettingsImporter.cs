@@ -24,8 +24,8 @@ namespace Colossal.AssetPipeline
 
 		private static bool ParseName(string key, out string name, out int lod, out Module module, out string moduleStr, out string material, out string suffix)
 		{
-			string[] array = key.Split('_', StringSplitOptions.None);
-			if (array.Length == 0)
+			string[] entries = key.Split('_', StringSplitOptions.None);
+			if (entries.Length == 0)
 			{
 				name = key;
 				lod = 0;
@@ -35,7 +35,7 @@ namespace Colossal.AssetPipeline
 				suffix = null;
 				return false;
 			}
-			ParseName(array, out name, out lod, out module, out moduleStr, out material, out suffix);
+			ParseName(entries, out name, out lod, out module, out moduleStr, out material, out suffix);
 			return true;
 		}
 
@@ -79,8 +79,8 @@ namespace Colossal.AssetPipeline
 			{
 				// Only segments of at least four characters yield a three-letter prefix. This
 				// keeps the type[3] reads below inside the string whenever a prefix is tested.
-				string text = ((type.Length < 4) ? string.Empty : type.Substring(0, 3));
-				if (Constants.Asset.IsSubType(text))
+				string typeName = ((type.Length < 4) ? string.Empty : type.Substring(0, 3));
+				if (Constants.Asset.IsSubType(typeName))
 				{
 					parsedModuleStr = type;
 					int value = -1;
@@ -94,7 +94,7 @@ namespace Colossal.AssetPipeline
 						}
 						// Any other recognised prefix only records the segment text in
 						// parsedModuleStr, and the module stays Base.
-						switch (text)
+						switch (typeName)
 						{
 						case "Sub":
 							parsedModule = Module.Sub.SetSubId(value);
@@ -106,7 +106,7 @@ namespace Colossal.AssetPipeline
 					}
 					else
 					{
-						JSONImporter<Settings>.log.Warn((object)("Could not parse " + type + " correctly"));
+						JSONImporter<Settings>.log.Warn("Could not parse " + type + " correctly");
 					}
 				}
 				else
@@ -133,12 +133,12 @@ namespace Colossal.AssetPipeline
 			}
 			void ParseSuffix(string suffix)
 			{
-				string[] array2 = suffix.Split(':', StringSplitOptions.None);
+				string[] parts = suffix.Split(':', StringSplitOptions.None);
 				// A suffix is accepted only in the exact form "SUF:value". Text with no colon or
 				// with extra colons is not taken as a suffix.
-				if (array2.Length == 2 && array2[0] == "SUF")
+				if (parts.Length == 2 && parts[0] == "SUF")
 				{
-					parsedSuffix = array2[1];
+					parsedSuffix = parts[1];
 				}
 				else
 				{
@@ -154,12 +154,12 @@ namespace Colossal.AssetPipeline
 			// Once the queue is empty, the remaining segments are ignored. For "Surface_Sub1",
 			// "Surface" is taken as the name. "Sub1" then fails the LOD stage, and if "Sub" is a
 			// recognised subtype it reaches the type stage, which sets Sub with id 1.
-			for (int num = 0; num < entries.Length; num++)
+			for (int i = 0; i < entries.Length; i++)
 			{
 				AssetUtils.ParseMethod parseMethod;
 				if (parseQueue.TryDequeue(out parseMethod))
 				{
-					parseMethod(entries[num]);
+					parseMethod(entries[i]);
 				}
 			}
 			name = parsedName;
@@ -174,16 +174,16 @@ namespace Colossal.AssetPipeline
 		// "Sub1", "Glass") gives "House_Sub1_Glass". The module argument is not used.
 		private string GetAssetName(string name, Module module, string moduleStr, string material)
 		{
-			string text = name;
+			string assetName = name;
 			if (moduleStr != null)
 			{
-				text = text + "_" + moduleStr;
+				assetName = assetName + "_" + moduleStr;
 			}
 			if (material != null)
 			{
-				text = text + "_" + material;
+				assetName = assetName + "_" + material;
 			}
-			return text;
+			return assetName;
 		}
 
 		// The root path is converted to URI form before importing. Any exception becomes a warning
@@ -209,7 +209,7 @@ namespace Colossal.AssetPipeline
 			bool changed = false;
 			// With a mapping prefix, setting keys become "#prefix.LODS..." or
 			// "#prefix.Surface...". Without one they carry no prefix.
-			string text = (string.IsNullOrEmpty(mappingPrefix) ? string.Empty : ("#" + mappingPrefix + "."));
+			string keyPrefix = (string.IsNullOrEmpty(mappingPrefix) ? string.Empty : ("#" + mappingPrefix + "."));
 			// The mapping rule name is the prefix when one is given. Otherwise it is "*" for
 			// catalog imports, so the setting matches every asset, or the main asset name.
 			string ruleName = (string.IsNullOrEmpty(mappingPrefix) ? (settings.IsAssetCatalogImport() ? "*" : settings.mainAsset) : mappingPrefix);
@@ -227,7 +227,7 @@ namespace Colossal.AssetPipeline
 							// The setting key is built as "LODS", then the module text, then the
 							// material, for example "LODS_Sub1_Glass". Every level parsed for that
 							// module and material lands in one shared LOD settings object.
-							string expression = text + "LODS";
+							string expression = keyPrefix + "LODS";
 							if (moduleStr != null)
 							{
 								expression = expression + "_" + moduleStr;
@@ -247,44 +247,44 @@ namespace Colossal.AssetPipeline
 						}
 						else if (suffix.Equals("CHARACTER"))
 						{
-							CharacterLODPostProcessor.PostProcessSettings.LODLevelSettings setting2 = JSON.MakeInto<CharacterLODPostProcessor.PostProcessSettings.LODLevelSettings>(item.Value);
-							string expression2 = text + "LODS";
+							CharacterLODPostProcessor.PostProcessSettings.LODLevelSettings setting = JSON.MakeInto<CharacterLODPostProcessor.PostProcessSettings.LODLevelSettings>(item.Value);
+							string expression = keyPrefix + "LODS";
 							if (moduleStr != null)
 							{
-								expression2 = expression2 + "_" + moduleStr;
+								expression = expression + "_" + moduleStr;
 							}
 							if (material != null)
 							{
-								expression2 = expression2 + "_" + material;
+								expression = expression + "_" + material;
 							}
-							changed = ExpandCharacterLODSettings(expression2, lod, setting2, ref settings, report) || changed;
+							changed = ExpandCharacterLODSettings(expression, lod, setting, ref settings, report) || changed;
 							if (changed)
 							{
-								changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material), new List<string> { expression2 }, ref settings, report) || changed;
+								changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material), new List<string> { expression }, ref settings, report) || changed;
 							}
 						}
 					}
 					if (name.StartsWith("Surface"))
 					{
-						SurfacePostProcessor.PostProcessSettings setting3 = JSON.MakeInto<SurfacePostProcessor.PostProcessSettings>(item.Value);
-						string expression3 = text + "Surface";
+						SurfacePostProcessor.PostProcessSettings setting = JSON.MakeInto<SurfacePostProcessor.PostProcessSettings>(item.Value);
+						string expression = keyPrefix + "Surface";
 						if (moduleStr != null)
 						{
-							expression3 = expression3 + "_" + moduleStr;
+							expression = expression + "_" + moduleStr;
 						}
 						if (material != null)
 						{
-							expression3 = expression3 + "_" + material;
+							expression = expression + "_" + material;
 						}
-						changed = ExpandImportSettings(expression3, setting3, ref settings, report) || changed;
+						changed = ExpandImportSettings(expression, setting, ref settings, report) || changed;
 						if (changed)
 						{
-							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material), new List<string> { expression3 }, ref settings, report) || changed;
+							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material), new List<string> { expression }, ref settings, report) || changed;
 							// The surface setting is also mapped to the "_LOD1" and "_LOD2"
 							// variants of the asset name, so those LOD meshes get the same surface
 							// settings as the base asset.
-							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material) + "_LOD1", new List<string> { expression3 }, ref settings, report) || changed;
-							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material) + "_LOD2", new List<string> { expression3 }, ref settings, report) || changed;
+							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material) + "_LOD1", new List<string> { expression }, ref settings, report) || changed;
+							changed = ExpandAssetMapping(GetAssetName(ruleName, module, moduleStr, material) + "_LOD2", new List<string> { expression }, ref settings, report) || changed;
 						}
 					}
 				}
@@ -521,8 +521,8 @@ namespace Colossal.AssetPipeline
 			}
 			// Levels are stored under "LOD" plus the index, so index 2 becomes "LOD2". A second
 			// entry for the same level is rejected and the first one is kept.
-			string key2 = "LOD" + index;
-			if (!postProcessSettings.levels.TryAdd(key2, setting))
+			string levelKey = "LOD" + index;
+			if (!postProcessSettings.levels.TryAdd(levelKey, setting))
 			{
 				report.AddWarning("Import setting LODS for " + key + " already exists in importSettings. Skipping...");
 				return false;
@@ -565,8 +565,8 @@ namespace Colossal.AssetPipeline
 			{
 				settings.importSettings = new Dictionary<string, ISettings>();
 			}
-			string key2 = "LOD" + index;
-			if (!postProcessSettings.levels.TryAdd(key2, setting))
+			string levelKey = "LOD" + index;
+			if (!postProcessSettings.levels.TryAdd(levelKey, setting))
 			{
 				report.AddWarning("Import setting LODS for " + key + " already exists in importSettings. Skipping...");
 				return false;
