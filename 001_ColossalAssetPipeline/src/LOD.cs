@@ -76,8 +76,8 @@ namespace Colossal.AssetPipeline {
         var materials = new Material[lod.surfaces.Length];
         for (int i = 0; i < lod.surfaces.Length; ++i) {
           materials[i] = lod.surfaces[i].ToUnityMaterial(hideAndDontSave);
-          foreach (var v in lod.surfaces[i].textures) {
-            m_Resources.Add(materials[i].GetTexture(v.Key));
+          foreach (var kv in lod.surfaces[i].textures) {
+            m_Resources.Add(materials[i].GetTexture(kv.Key));
           }
         }
 
@@ -85,7 +85,7 @@ namespace Colossal.AssetPipeline {
 
         // Materials are handed out in order across all meshes by submesh, so surfaces must number
         // at least the total submesh count or indexing throws.
-        var m = 0;
+        var materialIndex = 0;
         foreach (var mesh in meshes) {
           GameObject submesh = new GameObject(mesh.name) {
             transform = { parent = m_Root.transform, localPosition = Vector3.zero }
@@ -94,7 +94,7 @@ namespace Colossal.AssetPipeline {
           MeshRenderer mr = submesh.AddComponent<MeshRenderer>();
           var sm = new Material[mesh.subMeshCount];
           for (int i = 0; i < mesh.subMeshCount; ++i)
-            sm[i] = materials[m++];
+            sm[i] = materials[materialIndex++];
           mr.sharedMaterials = sm;
         }
       }
