@@ -226,8 +226,8 @@ namespace Colossal.AssetPipeline {
       foreach (string keyword in keywords) {
         // Keywords are enabled as local keywords on the preset's shader and are also written as a
         // float of 1 under the same name.
-        var gKeyword = new UnityEngine.Rendering.LocalKeyword(m.shader, keyword);
-        m.SetKeyword(gKeyword, true);
+        var localKeyword = new UnityEngine.Rendering.LocalKeyword(m.shader, keyword);
+        m.SetKeyword(localKeyword, true);
         // Some materials do not handle checks like Shader.IsKeywordEnabled(_KEYWORD) for any RP and bridge acts as workaround
         m.SetFloat(keyword, 1);
       }
