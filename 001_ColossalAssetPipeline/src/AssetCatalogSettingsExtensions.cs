@@ -624,8 +624,8 @@ namespace Colossal.AssetPipeline
                     settings.overlayAssets.Add(overlayAsset);
                 }
 
-                var redirectShapeIndex = settings.overlayAssets.FindIndex(d => d.assetName == overlayAsset.assetName);
-                redirections[AssetType.Overlay].Add(oi, redirectShapeIndex);
+                var redirectOverlayIndex = settings.overlayAssets.FindIndex(d => d.assetName == overlayAsset.assetName);
+                redirections[AssetType.Overlay].Add(oi, redirectOverlayIndex);
             }
 
             for (var pi = 0; pi < extensionSettings.propAssets.Count; pi++)
