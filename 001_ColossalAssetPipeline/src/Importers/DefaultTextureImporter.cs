@@ -44,7 +44,7 @@ namespace Colossal.AssetPipeline.Importers
                     singleChannel = false,
                     keep16Bit = false,
                     compressBC = true,
-                    compressionEffort = 3,
+                    compressionEffort = NativeTextures.CompressionProfile.BALANCED,
                     overrideCompressionFormat = NativeTextures.BlockCompressionFormat.Default,
                     filterMode = FilterMode.Bilinear,
                     wrapMode = TextureWrapMode.Clamp,
