@@ -145,8 +145,7 @@ namespace Colossal.AssetPipeline.Importers
                             {
                                 for (var i = 0; i < meshCount; i++)
                                 {
-                                    var model = ImportMesh(importSettings, filePath, scene, i, importStep, report);
-                                    models[i] = model;
+                                    models[i] = ImportMesh(importSettings, filePath, scene, i, importStep, report);
                                 }
 
                                 // Sorting by name makes the model order independent of mesh order
@@ -219,10 +218,10 @@ namespace Colossal.AssetPipeline.Importers
 
                     // The bone hierarchy count comes from the scene and can differ from the
                     // animated node count.
-                    var nodeCount = NativeModelImport.GetBoneCount(scene);
-                    var boneParents = new int[nodeCount];
+                    var boneCount = NativeModelImport.GetBoneCount(scene);
+                    var boneParents = new int[boneCount];
                     var parentIdx = 0;
-                    for (int boneIndex = 0; boneIndex < nodeCount; boneIndex++)
+                    for (int boneIndex = 0; boneIndex < boneCount; boneIndex++)
                     {
                         // parentIdx is passed by ref and reused. Each call overwrites it before it
                         // is stored.
@@ -260,9 +259,9 @@ namespace Colossal.AssetPipeline.Importers
             var size = array.Length * UnsafeUtility.SizeOf<T>();
             var nativeArray = new NativeArray<byte>(size, Allocator.Persistent);
 
-            fixed (void* ptr = array)
+            fixed (void* srcPtr = array)
             {
-                UnsafeUtility.MemCpy(nativeArray.GetUnsafePtr(), ptr, size);
+                UnsafeUtility.MemCpy(nativeArray.GetUnsafePtr(), srcPtr, size);
             }
 
             return nativeArray;
@@ -280,8 +279,8 @@ namespace Colossal.AssetPipeline.Importers
             fixed (void* srcPtr = array)
             {
                 // The source pointer is shifted by offset bytes to select which component is read.
-                var dstPtr = (byte*)srcPtr + offset;
-                UnsafeUtility.MemCpyStride(nativeArray.GetUnsafePtr(), elementSize, dstPtr, sizePerElement, elementSize, totalCount);
+                var componentPtr = (byte*)srcPtr + offset;
+                UnsafeUtility.MemCpyStride(nativeArray.GetUnsafePtr(), elementSize, componentPtr, sizePerElement, elementSize, totalCount);
             }
             
             return nativeArray;
@@ -294,7 +293,7 @@ namespace Colossal.AssetPipeline.Importers
             // wherever UV, normal or tangent differ.
             var newVertices = new Dictionary<(int, Vector3, Vector2, Vector3, Vector3), int>();
             var newIndices = new List<int>();
-            var unusedVertices = new HashSet<int>();
+            var usedVertices = new HashSet<int>();
 
             var oldIndices = Enumerable.Repeat(0, meshDesc.uniqueVertexCount).ToList();
             var oldPositions = Enumerable.Repeat(new Vector3(), meshDesc.uniqueVertexCount).ToList();
@@ -330,7 +329,7 @@ namespace Colossal.AssetPipeline.Importers
                     // The first combination seen for an indexed vertex keeps that vertex's slot.
                     // Any later, different combination for the same index becomes a duplicate
                     // appended at the end.
-                    if (unusedVertices.Add(vertex.indexedVertexIndex))
+                    if (usedVertices.Add(vertex.indexedVertexIndex))
                     {
                         oldIndices[vertex.indexedVertexIndex] = i;
                         oldPositions[vertex.indexedVertexIndex] = vertex.position;
@@ -635,7 +634,7 @@ namespace Colossal.AssetPipeline.Importers
 
             if (importSettings.importAnimations)
             {
-                Dictionary<string, (int i, int pi)> boneMap = null;
+                Dictionary<string, (int boneIndex, int parentIndex)> boneMap = null;
                 if (meshDesc.boneCount > 0)
                 {
                     boneMap = new Dictionary<string, (int boneIndex, int parentIndex)>(meshDesc.boneCount);
@@ -683,9 +682,9 @@ namespace Colossal.AssetPipeline.Importers
 
                         if (boneMap.TryGetValue(nodeName, out var boneMapping))
                         {
-                            anim.m_BoneHierarchy[boneMapping.i] = boneMapping.pi;
-                            animSamples[boneMapping.i] = nodeSamples;
-                            animParentIndices[boneMapping.i] = animMeta.ParentId;
+                            anim.m_BoneHierarchy[boneMapping.boneIndex] = boneMapping.parentIndex;
+                            animSamples[boneMapping.boneIndex] = nodeSamples;
+                            animParentIndices[boneMapping.boneIndex] = animMeta.ParentId;
                         }
                         else
                         {
