@@ -145,7 +145,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 						// 	position, normal, tangent, color, uv
 						// position and uvs are implicitly supplied to the simplifier.
 						var attrWeights = new NativeArray<float>(meshDesc.attributesCount - 1, Allocator.Persistent);
-						int ptr = 0;
+						int writeIdx = 0;
 						for (int a = 0; a < meshDesc.attributesCount;++a)
 						{
 							NativeModelImport.GetMeshVertexAttribute(mesh, a, out NativeModelImport.AttributeData attributeData);
@@ -159,15 +159,15 @@ namespace Colossal.AssetPipeline.PostProcessors
 							if (attributeData.attribute == VertexAttribute.Color)
 								weight = 1.0f;
 
-							attrWeights[ptr] = weight;
-							++ptr;
+							attrWeights[writeIdx] = weight;
+							++writeIdx;
 						}
 
 						unsafe
 						{
-							fixed (int* __ptr = optIndices)
+							fixed (int* optIndicesPtr = optIndices)
 							{
-								int resultSimplified = NativeModelImport.MeshSimplify(mesh, target_index_count, target_error, (nint)attrWeights.GetUnsafeReadOnlyPtr(), level.mode == PostProcessSettings.LODLevelSettings.LODMode.SimplifySloppy ? 1 : 0, (nint)__ptr);
+								int resultSimplified = NativeModelImport.MeshSimplify(mesh, target_index_count, target_error, (nint)attrWeights.GetUnsafeReadOnlyPtr(), level.mode == PostProcessSettings.LODLevelSettings.LODMode.SimplifySloppy ? 1 : 0, (nint)optIndicesPtr);
 								// Keep a single degenerate triangle when nothing is left after the simplification.
 								if (resultSimplified < 3 && optIndices.Length >= 3)
 								{

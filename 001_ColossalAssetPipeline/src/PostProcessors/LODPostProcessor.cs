@@ -129,7 +129,7 @@ namespace Colossal.AssetPipeline.PostProcessors
                 return;
             }
 
-            using LODInputData instaLodData = new LODInputData(report.Item2, asset[0].geometry.models, hasInstaLOD, hasMeshOptimizer);
+            using LODInputData inputData = new LODInputData(report.Item2, asset[0].geometry.models, hasInstaLOD, hasMeshOptimizer);
             using LODOutputData outputData = new LODOutputData(hasInstaLOD, hasMeshOptimizer);
 
             int inputTriCount = asset[0].geometry.CalcTotalIndices() / 3;
@@ -151,7 +151,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 
                 if (levelDesc.mode == PostProcessSettings.LODLevelSettings.LODMode.SimplifyEdgeCollapse)
                 {
-                    DoSimplifyEdgeCollapse(levelDesc, instaLodData, outputData);
+                    DoSimplifyEdgeCollapse(levelDesc, inputData, outputData);
                 }
                 else
                 {
