@@ -157,7 +157,7 @@ namespace Colossal.AssetPipeline.PostProcessors
 
                 // Add dummy to report
                 ModelAsset modelDummy = ModelAsset.CreateDummy(name, dummyName, parseNameForMatSuffix);
-                FileReport fileReport = ((Colossal.AssetPipeline.Diagnostic.Report.Asset)report.Item1).AddFile(modelDummy);
+                FileReport fileReport = report.Item1.AddFile(modelDummy);
                 report.Item2.AddFile(modelDummy);
                 var ppStep = fileReport.AddImportStep(importStepName);
                 try
@@ -244,12 +244,12 @@ namespace Colossal.AssetPipeline.PostProcessors
                             {
                                 // Chains the two remaps: original vertex to welded vertex to
                                 // optimized vertex. A -1 at either step skips the vertex.
-                                int preWeldIdx = weldRemap[j];
-                                if (preWeldIdx == -1)
+                                int postWeldIdx = weldRemap[j];
+                                if (postWeldIdx == -1)
                                 {
                                     continue;
                                 }
-                                int postOptimizeIdx = optimizeRemap[preWeldIdx];
+                                int postOptimizeIdx = optimizeRemap[postWeldIdx];
                                 if (postOptimizeIdx == -1)
                                 {
                                     continue;
