@@ -104,10 +104,10 @@ namespace Colossal.AssetPipeline.PostProcessors
         /// Counts ancestors minus one: a root gives -1 and its direct child gives 0. The walk never
         /// ends if the parent links form a cycle.
         /// </summary>
-        private static int CalculateDepth(Model.BoneInfo[] model, int boneIndex)
+        private static int CalculateDepth(Model.BoneInfo[] bones, int boneIndex)
         {
             int depth = -1;
-            for (int i = model[boneIndex].parentIndex; i != -1; i = model[i].parentIndex)
+            for (int i = bones[boneIndex].parentIndex; i != -1; i = bones[i].parentIndex)
             {
                 depth++;
             }

@@ -364,9 +364,9 @@ namespace Colossal.AssetPipeline.PostProcessors
 
             if (settings.keywords != null)
             {
-                foreach (var pair in settings.keywords)
+                foreach (var keyword in settings.keywords)
                 {
-                    surface.AddKeyword(pair);
+                    surface.AddKeyword(keyword);
                 }
             }
         }
