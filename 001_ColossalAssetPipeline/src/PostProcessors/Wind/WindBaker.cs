@@ -578,11 +578,11 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
 
             {
                 // Find node branch pivots.
-                var leafSearch = uniqueComponents.Where(x => x.kind == MeshComponent.Kind.Trunk);
+                var trunkSearch = uniqueComponents.Where(x => x.kind == MeshComponent.Kind.Trunk);
                 foreach (var q in uniqueComponents.Where(x => x.kind == MeshComponent.Kind.Branch))
                 {
                     var closestSqrDist = float.MaxValue;
-                    foreach (var trunk in leafSearch)
+                    foreach (var trunk in trunkSearch)
                     {
                         // The branch pivot is its vertex closest to any trunk, and bounds must
                         // intersect for a candidate to count.
@@ -594,7 +594,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                     {
                         Debug.LogWarning("NULL parent in branch component.");
                         // FirstOrDefault yields null when there is no trunk.
-                        q.parent = leafSearch.FirstOrDefault();
+                        q.parent = trunkSearch.FirstOrDefault();
                     }
 
                     var dim = q.bounds.size;
@@ -628,7 +628,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                             if (q.FindClosestVertex(branch, true, respectBounds, ref q.pivot, ref closestSqrDist))
                                 q.parent = branch;
                         }
-                        foreach (var trunk in leafSearch)
+                        foreach (var trunk in trunkSearch)
                         {
                             if (q.FindClosestVertex(trunk, true, respectBounds, ref q.pivot, ref closestSqrDist))
                                 q.parent = trunk;
@@ -642,7 +642,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                                 if (q.FindClosestVertex(branch, false, respectBounds, ref q.pivot, ref closestSqrDist))
                                     q.parent = branch;
                             }
-                            foreach (var trunk in leafSearch)
+                            foreach (var trunk in trunkSearch)
                             {
                                 if (q.FindClosestVertex(trunk, false, respectBounds, ref q.pivot, ref closestSqrDist))
                                     q.parent = trunk;
@@ -656,7 +656,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Wind
                             if (pass != 0)
                             {
                                 Debug.LogWarning("Still NULL parent in leaf component, falling back to random trunk root.");
-                                q.parent = leafSearch.FirstOrDefault();
+                                q.parent = trunkSearch.FirstOrDefault();
                             }
                         }
                     }
