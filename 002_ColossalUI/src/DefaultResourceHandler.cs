@@ -238,9 +238,9 @@ namespace Colossal.UI
                     // The mipBias query value applies only to textures and defaults to 0 when
                     // absent or unparsable.
                     if (!string.IsNullOrEmpty(uriBuilder.Query) &&
-                            new UrlQuery(requestData.UriBuilder.Query).Read("mipBias", out int val))
+                            new UrlQuery(requestData.UriBuilder.Query).Read("mipBias", out int queryMipBias))
                     {
-                        mipBias = val;
+                        mipBias = queryMipBias;
                     }
 
                     requestData.ReceiveUserImage(userImagesManager.GetUserImageData(texture, mipBias));
@@ -257,11 +257,11 @@ namespace Colossal.UI
                         var ptr = requestData.GetSpace((ulong)stream.Length);
                         if (ptr != IntPtr.Zero)
                         {
-                            var arr = new byte[8192];
+                            var buffer = new byte[8192];
                             int len;
-                            while ((len = stream.Read(arr, 0, arr.Length)) > 0)
+                            while ((len = stream.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                Marshal.Copy(arr, 0, ptr, len);
+                                Marshal.Copy(buffer, 0, ptr, len);
                                 ptr = IntPtr.Add(ptr, len);
                             }
                             RespondWithSuccess(requestData);
@@ -367,9 +367,9 @@ namespace Colossal.UI
             {
                 // A data URI is answered with its own original string encoded as bytes; the native
                 // buffer receives the whole URI text.
-                var arr = cohtml.Utils.EncodeString(requestData.UriBuilder.Uri.OriginalString);
-                var ptr = requestData.GetSpace((ulong)arr.Length);
-                Marshal.Copy(arr, 0, ptr, arr.Length);
+                var data = cohtml.Utils.EncodeString(requestData.UriBuilder.Uri.OriginalString);
+                var ptr = requestData.GetSpace((ulong)data.Length);
+                Marshal.Copy(data, 0, ptr, data.Length);
                 RespondWithSuccess(requestData);
                 yield break;
             }
