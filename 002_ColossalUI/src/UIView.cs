@@ -487,7 +487,7 @@ namespace Colossal.UI
         private string PrintImageList(Options options)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            int num = 0;
+            int imageCount = 0;
 
             using (ImagesList usedImagesList = m_View.GetUsedImagesList(options))
             {
@@ -496,13 +496,13 @@ namespace Colossal.UI
                 {
                     stringBuilder.AppendLine(next);
                     next = usedImagesList.Next();
-                    num++;
+                    imageCount++;
                 }
             }
 
             string result = stringBuilder.ToString();
             stringBuilder.Clear();
-            stringBuilder.AppendFormat("{0} {1}", num, options.ToString());
+            stringBuilder.AppendFormat("{0} {1}", imageCount, options.ToString());
             stringBuilder.AppendLine(":");
             stringBuilder.Append(result);
 
@@ -511,12 +511,12 @@ namespace Colossal.UI
 
         public void DebugImageList()
         {
-            string text = string.Empty;
-            text += PrintImageList(Options.Lazy);
-            text += PrintImageList(Options.Interactive);
-            text += PrintImageList(Options.NonInteractive);
+            string imageLists = string.Empty;
+            imageLists += PrintImageList(Options.Lazy);
+            imageLists += PrintImageList(Options.Interactive);
+            imageLists += PrintImageList(Options.NonInteractive);
 
-            log.Info(text);
+            log.Info(imageLists);
         }
 
         /// <summary>
