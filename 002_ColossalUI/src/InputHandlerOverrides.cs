@@ -38,12 +38,12 @@ namespace Colossal.UI
         {
             if (text is null)
                 text = string.Empty;
-            string text2 = proxy.GetText(0u);
-            uint start = (uint)((text2 != null) ? text2.Length : 0);
+            string currentText = proxy.GetText(0u);
+            uint end = (uint)((currentText != null) ? currentText.Length : 0);
             Range selection = new Range
             {
                 Start = 0u,
-                End = start
+                End = end
             };
             // SetText takes the length in UTF-8 bytes, not characters; "é" is 1 character but 2
             // bytes.
