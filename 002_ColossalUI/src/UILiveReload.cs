@@ -91,10 +91,10 @@ namespace Colossal.UI
                             // Plain string concatenation is used instead of Path.Combine because
                             // uri.Path starts with '/', and Path.Combine would discard the root.
                             // When several roots contain the main file, the last match wins.
-                            var p = Path.GetFullPath(root + uri.Path);
-                            if (File.Exists(p))
+                            var main_path = Path.GetFullPath(root + uri.Path);
+                            if (File.Exists(main_path))
                             {
-                                m_MainPath = p;
+                                m_MainPath = main_path;
                                 m_DevServerActivePath = Path.Combine(root, kDevServerActive);
                             }
                         }
@@ -131,39 +131,39 @@ namespace Colossal.UI
                     if (rh.DatabaseHostLocationsMap.TryGetValue(uri.Host, out var databases))
                     {
                         m_Watchers = new(databases.Count);
-                        foreach (var (scheme, path) in databases)
+                        foreach (var (databaseUri, mipBias) in databases)
                         {
                             // A '@' in the path marks a package, and packages are skipped rather
                             // than watched.
-                            if (scheme.AbsolutePath.Contains('@')) // it is a package
+                            if (databaseUri.AbsolutePath.Contains('@')) // it is a package
                             {
-                                log.DebugFormat("Package can not be watched for host {0}", scheme.Host);
+                                log.DebugFormat("Package can not be watched for host {0}", databaseUri.Host);
                                 continue;
                             }
-                            var found = AssetDatabase.global.TryGetDatabase(scheme, out var database);
+                            var found = AssetDatabase.global.TryGetDatabase(databaseUri, out var database);
                             if (found)
                             {
                                 if (database.rootPath != null)
                                 {
-                                    var p = Path.GetFullPath(database.rootPath + scheme.AbsolutePath);
+                                    var root = Path.GetFullPath(database.rootPath + databaseUri.AbsolutePath);
                                     try
                                     {
-                                        var main_path = Path.GetFullPath(p + uri.Path);
+                                        var main_path = Path.GetFullPath(root + uri.Path);
                                         if (File.Exists(main_path))
                                         {
                                             m_MainPath = main_path;
-                                            m_DevServerActivePath = Path.Combine(p, kDevServerActive);
+                                            m_DevServerActivePath = Path.Combine(root, kDevServerActive);
                                         }
 
-                                        var watcher = new BufferedFileSystemWatcher(p, "*.*", true);
+                                        var watcher = new BufferedFileSystemWatcher(root, "*.*", true);
                                         watcher.Polling = BufferedFileSystemWatcher.PollingMode.DirectoryLastWrites;
                                         watcher.All += OnChanged;
                                         watcher.StartWatching();
-                                        m_Watchers.Add(p, watcher);
+                                        m_Watchers.Add(root, watcher);
                                     }
                                     catch (Exception e)
                                     {
-                                        log.ErrorFormat(e, "Error while creating watcher for {0}", p);
+                                        log.ErrorFormat(e, "Error while creating watcher for {0}", root);
                                     }
                                 }
                                 else
@@ -173,7 +173,7 @@ namespace Colossal.UI
                             }
                             else
                             {
-                                log.WarnFormat("No database found for host {0}", scheme.Host);
+                                log.WarnFormat("No database found for host {0}", databaseUri.Host);
                             }
                         }
                     }
