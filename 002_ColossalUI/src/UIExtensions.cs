@@ -65,12 +65,12 @@ namespace Colossal.UI
 
         public static string ToUri(this TextureAsset asset, TextureAsset fallbackAsset = null, int mipBias = 0)
         {
-            string url = string.Empty;
+            string query = string.Empty;
 
             // A mipBias of 2 appends "?mipBias=2"; zero appends nothing.
             if (mipBias != 0)
             {
-                url = $"?mipBias={mipBias}";
+                query = $"?mipBias={mipBias}";
             }
 
             if (asset == null)
@@ -79,7 +79,7 @@ namespace Colossal.UI
                 {
                     // The fallback is used only through its assigned uri, never a database
                     // address.
-                    return fallbackAsset.uri + url;
+                    return fallbackAsset.uri + query;
                 }
                 else
                 {
@@ -89,11 +89,11 @@ namespace Colossal.UI
 
             if (asset.uri != null)
             {
-                return asset.uri + url;
+                return asset.uri + query;
             }
             else
             {
-                return $"assetdb://{asset.database.hostname}/{asset.id.guid}{url}";
+                return $"assetdb://{asset.database.hostname}/{asset.id.guid}{query}";
             }
         }
     }
