@@ -482,8 +482,8 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
             void* pMask = (void*)new IntPtr();
             for (int i = 0; i < source.colors.Length; i++)
             {
-                pLight = ((IntPtr)source.colors[i]).ToPointer();
-                pMask = ((IntPtr)source.lightIds[i]).ToPointer();
+                pLight = source.colors[i].ToPointer();
+                pMask = source.lightIds[i].ToPointer();
 
                 for (int j = 0, lenJ = width * height; j != lenJ; ++j)
                 {
