@@ -49,7 +49,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 // Hemi uses cell corners so the edges reach the horizon; for frames = 10, j = 9
                 // gives u = 1. frames = 1 divides by zero here.
                 float f = (float)(frames - 1);
-                int num = 0;
+                int index = 0;
                 for (int i = 0; i < frames; i++)
                 {
                     for (int j = 0; j < frames; j++)
@@ -63,12 +63,12 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                                 (((0.5f / (float)frames)) + ((float)i / (float)frames)) * 2f - 1f));
 
                         direction = direction.normalized;
-                        points[num].from = origin + (direction * radius);
-                        points[num].to = origin;
+                        points[index].from = origin + (direction * radius);
+                        points[index].to = origin;
                         // Each snapshot owns a 1/frames square of the atlas, with column j and row
                         // i.
-                        points[num].uv = new Rect(j / (float)frames, i / (float)frames, 1f / frames, 1f / frames);
-                        num++;
+                        points[index].uv = new Rect(j / (float)frames, i / (float)frames, 1f / frames, 1f / frames);
+                        index++;
                     }
                 }
             }
