@@ -223,11 +223,11 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
 
             for (int j = 0; j != bindings.Length; j++)
             {
-                var rt = bindings[j];
-                var propertyBinding = rt.TexturePropertyBinding;
+                var binding = bindings[j];
+                var propertyBinding = binding.TexturePropertyBinding;
 
-                var width = rt.OutputRenderTexture.width;
-                var height = rt.OutputRenderTexture.width;
+                var width = binding.OutputRenderTexture.width;
+                var height = binding.OutputRenderTexture.width;
 
                 // Mip maps are always made for non-impostor assets; impostors get them only when
                 // the binding asks for them.
@@ -239,7 +239,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
                 t.wrapMode = TextureWrapMode.Clamp;
 
                 // Specify used render target
-                RenderTexture.active = rt.OutputRenderTexture;
+                RenderTexture.active = binding.OutputRenderTexture;
                 // The pixels are read from the active render texture, so it must be set before
                 // this call and cleared after it.
                 t.ReadPixels(new Rect(0, 0, width, height), 0, 0, true);
@@ -250,7 +250,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Impostors
 
                 // Each render texture is destroyed once copied, so the bindings cannot be read
                 // again after this loop.
-                Object.DestroyImmediate(rt.OutputRenderTexture);
+                Object.DestroyImmediate(binding.OutputRenderTexture);
                 assets.textures[j] = t;
             }
 
