@@ -62,12 +62,12 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
 
         public void Execute(Context context, ModelAsset model, FileReport report)
         {
-            Execute((PostProcessSettings)(object)context.settings, model, report);
+            Execute((PostProcessSettings)context.settings, model, report);
         }
 
         private void Execute(PostProcessSettings settings, ModelAsset model, FileReport report)
         {
-            using var p = s_ProfExecute.Auto();
+            using var profScope = s_ProfExecute.Auto();
             using (report.AddImportStep("Post processed by " + PPUtils.GetPostProcessorString(GetType(), true) +
                 $" - Import settings: {settings.ToJSONString(EncodeOptions.PrettyPrint | EncodeOptions.EnforceHierarchyOrder)}"))
             {
