@@ -139,10 +139,10 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             // Merging uses a wider 0.5 reach than the 0.1 used when adding islands.
             if (window.m_Bounds.Intersects(m_Bounds) || Utils.ClosestDistance(window.m_Bounds, m_Bounds) < 0.5f)
             {
-                var y = Mathf.Min(m_Bounds.min.y, window.m_Bounds.min.y);
+                var yMin = Mathf.Min(m_Bounds.min.y, window.m_Bounds.min.y);
                 var yMax = Mathf.Max(m_Bounds.max.y, window.m_Bounds.max.y);
                 // Refuses merges whose combined height would exceed 4 units.
-                if (yMax - y > 4.0f)
+                if (yMax - yMin > 4.0f)
                 {
                     return false;
                 }
