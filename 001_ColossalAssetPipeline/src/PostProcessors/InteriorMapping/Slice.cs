@@ -207,27 +207,27 @@ namespace Colossal.AssetPipeline.PostProcessors.InteriorMapping
             return distance >= this.Distance;
         }
         
-        public ScoredSlice(Slice current, Slice mergeTarget)
+        public ScoredSlice(Slice current, Slice source)
         {
             this.Target = current;
-            this.Source = mergeTarget;
+            this.Source = source;
 
-            float totalDistance = Utils.ClosestDistance(current.Bounds, mergeTarget.Bounds);
+            float totalDistance = Utils.ClosestDistance(current.Bounds, source.Bounds);
 
             this.Distance = 0.0f;
 
             // Close slices score only by vertical gap; ones that overlap vertically score zero.
             if (totalDistance < 5.0f) // Prevents overlaps when slices are under a sill distance.
             {
-                // If current slice is under, compute distance from current.Max.y to target.min.y
-                if (current.Bounds.max.y < mergeTarget.Bounds.min.y)
+                // If current slice is under, compute distance from current.Max.y to source.min.y
+                if (current.Bounds.max.y < source.Bounds.min.y)
                 {
-                    this.Distance =  mergeTarget.Bounds.min.y - current.Bounds.max.y;
+                    this.Distance =  source.Bounds.min.y - current.Bounds.max.y;
                 }
-                // If current slice is over, compute distance from current.Min.y to target.max.y
-                else if (current.Bounds.min.y > mergeTarget.Bounds.max.y)
+                // If current slice is over, compute distance from current.Min.y to source.max.y
+                else if (current.Bounds.min.y > source.Bounds.max.y)
                 {
-                    this.Distance =current.Bounds.min.y - mergeTarget.Bounds.max.y;
+                    this.Distance =current.Bounds.min.y - source.Bounds.max.y;
                 }
             }
             else
