@@ -13,14 +13,13 @@ internal static class GeneratedShaderInitializer
     [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.AfterAssembliesLoaded)]
     private static void Initialize()
     {
-        // The two-letter members are called exactly as named; keep this list in step with the
-        // shader holders the post-processors use.
-        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.ax.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.az.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.bb.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.cg.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.ci.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.ResolveShader.cc.Initialize();
-        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.MarkStencilShader.ce.Initialize();
+        // Keep this list in step with the shader holders the post-processors use.
+        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.ArrayFloat4ToUnormDirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.ArrayUInt32To8DirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.AttributePackingPostProcessor.ArrayUInt4MaxValueDirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.BlitSmearDirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.BlitDilateDirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.ResolveShader.ExecuteBurstDirectCall.Initialize();
+        global::Colossal.AssetPipeline.PostProcessors.Emissive.EmissiveResolve.MarkStencilShader.ExecuteBurstDirectCall.Initialize();
     }
 }

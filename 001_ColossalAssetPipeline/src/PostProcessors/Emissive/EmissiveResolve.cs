@@ -77,7 +77,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
             /// Burst direct-call holder of ExecuteBurst. Without Burst the function is called
             /// directly, so there is nothing to set up.
             /// </summary>
-            internal static class cc
+            internal static class ExecuteBurstDirectCall
             {
                 public static void Initialize()
                 {
@@ -108,7 +108,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
             /// <summary>
             /// Burst direct-call holder of ExecuteBurst; nothing to set up without Burst.
             /// </summary>
-            internal static class ce
+            internal static class ExecuteBurstDirectCall
             {
                 public static void Initialize()
                 {
@@ -207,7 +207,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
         /// <summary>
         /// Burst direct-call holder of BlitSmear; nothing to set up without Burst.
         /// </summary>
-        internal static class cg
+        internal static class BlitSmearDirectCall
         {
             public static void Initialize()
             {
@@ -217,7 +217,7 @@ namespace Colossal.AssetPipeline.PostProcessors.Emissive
         /// <summary>
         /// Burst direct-call holder of BlitDilate; nothing to set up without Burst.
         /// </summary>
-        internal static class ci
+        internal static class BlitDilateDirectCall
         {
             public static void Initialize()
             {
